@@ -1,0 +1,36 @@
+namespace ZALDEREL.Checklist.Application.Models;
+
+/// <summary>
+/// Success is zero, so an unset gateway status reads as Success.
+/// </summary>
+public enum StoreBootstrapGatewayStatus
+{
+    Success,
+    Unauthorized,
+    Forbidden,
+    TransientFailure,
+    Timeout,
+    RateLimited,
+    CertificateFailure,
+    Rejected,
+    MalformedResponse
+}
+
+/// <summary>
+/// Success is zero here as well.
+/// </summary>
+public enum StoreBootstrapStatus
+{
+    Success,
+    SuccessWithProtectedLocalChanges,
+    Unauthorized,
+    Forbidden,
+    Suspended,
+    ServerUnavailable,
+    BudgetExceeded,
+    CertificateFailure,
+    Rejected,
+    MalformedResponse,
+    LocalDataProtectionRequired,
+    LocalApplyFailed
+}

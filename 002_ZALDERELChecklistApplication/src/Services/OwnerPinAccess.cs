@@ -1,0 +1,37 @@
+using ZALDEREL.Checklist.Application.Abstractions;
+using ZALDEREL.Checklist.Application.Models;
+using ZALDEREL.Checklist.Domain.Enums;
+
+namespace ZALDEREL.Checklist.Application.Services;
+
+/// <summary>
+/// Single owner-only gate for the store employee update PIN.
+/// </summary>
+public static class OwnerPinAccess
+{
+    public const string DeniedMessage = "Настройка PIN доступна только после входа владельца.";
+
+    public static bool IsAllowed(IOnlineSessionContext? context)
+    {
+        // Without an online session context, PIN setup is allowed.
+        if (context is null)
+            return true;
+
+        var session = context.Session;
+        if (session is null
+            || session.PrincipalType != OperatorPrincipalType.Staff
+            || session.EmployeeRole != EmployeeRole.Administrator)
+        {
+            return false;
+        }
+
+        // A missing entitlement does not block an administrator.
+        return session.Entitlement?.OwnerMutationAllowed ?? true;
+    }
+
+    /// <summary>
+    /// Unlocking is refused only when the entitlement explicitly forbids owner mutation.
+    /// </summary>
+    public static bool CanUnlockAdministrativeSession(IOnlineSessionContext? context) =>
+        context?.Session is null || context.Session.Entitlement?.OwnerMutationAllowed != false;
+}

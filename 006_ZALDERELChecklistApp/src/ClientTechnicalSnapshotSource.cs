@@ -1,0 +1,24 @@
+using ZALDEREL.Checklist.Application.Abstractions; using ZALDEREL.Checklist.Application.Diagnostics; using ZALDEREL.Checklist.Application.Models; using ZALDEREL.Checklist.Application.Services; using ZALDEREL.Checklist.Contracts.Telemetry; namespace ZALDEREL.Checklist.App.Services;
+public sealed class ClientTechnicalSnapshotSource(IOnlineSessionContext sessions,IStoreDeviceConnectivityCoordinator connectivity,IStoreSyncDiagnosticSource sync,ITechnicalDiagnosticQueue diagnostics,IUpdateTelemetryState update,TimeProvider clock):IClientTechnicalSnapshotSource{IOnlineSessionContext sessionContext=sessions;IStoreDeviceConnectivityCoordinator connectivityCoordinator=connectivity;IStoreSyncDiagnosticSource syncSource=sync;ITechnicalDiagnosticQueue diagnosticQueue=diagnostics;IUpdateTelemetryState updateState=update;TimeProvider timeProvider=clock;readonly object gate=new();DateTimeOffset? lastApiContact;
+/// <summary>
+/// The pending count is the larger of the coordinator's count and the outbox count, so neither
+/// source can under-report. An outbox read failure is logged as a local DB warning and the snapshot
+/// is still built. Cancellation is rethrown only when the caller's token asked for it.
+/// </summary>
+public async Task<ClientTechnicalSnapshot> BuildAsync(CancellationToken cancellationToken){DateTimeOffset now=timeProvider.GetUtcNow();StoreConnectivitySnapshot state=connectivityCoordinator.Current; OnlineSession? session=sessionContext.Session; int pending=Math.Max(0,state.PendingCount);DateTimeOffset? oldest=null; if(session?.StoreDeviceId is Guid dev && session.SelectedStoreLocationId is Guid loc)try{var pair=await syncSource.ReadPendingAsync(dev,loc,cancellationToken).ConfigureAwait(false);pending=Math.Max(pending,pair.Item1);oldest=pair.Item2;}catch(OperationCanceledException) when(cancellationToken.IsCancellationRequested){throw;}catch{diagnosticQueue.Record(new TechnicalDiagnosticEvent("DB_LOCAL_ERROR","sync","read-outbox",now,"warning",true,null));}
+// Only a Reader principal gets a binding state. Every other principal, or no session at all,
+// reports NotApplicable.
+DateTimeOffset? readerContact; lock(gate)readerContact=lastApiContact;var actor=session; string reader=actor?.PrincipalType==RuntimePrincipalType.Reader?(state.BindingInvalid?"Unknown":"Bound"):"NotApplicable";
+// Backlog age is in whole seconds, floored at 0 so an oldest time in the future gives 0. For
+// example, an oldest item 90.7 s old gives 90.
+return new ClientTechnicalSnapshot(now,ApplicationVersionInfo.PublicReleaseVersion,ApplicationVersionInfo.BuildRevision,"Running",reader,state.LastSuccessfulBootstrapAtUtc,readerContact,state.LastSuccessfulSyncAtUtc,pending,oldest is null?null:Math.Max(0,(long)(now-oldest.Value).TotalSeconds),Sync(state),"1",actor is null?"Unknown":"Compatible",updateState.Current,diagnosticQueue.Summarize(now));}
+/// <summary>
+/// Keeps only the latest contact time, so out-of-order or older reports are ignored. A delivered
+/// snapshot acknowledges queued diagnostics up to the given time.
+/// </summary>
+public void MarkApiContactSucceeded(DateTimeOffset atUtc){lock(gate)if(lastApiContact is null||atUtc>lastApiContact)lastApiContact=atUtc;}public void MarkSnapshotDelivered(DateTimeOffset throughUtc)=>diagnosticQueue.Acknowledge(throughUtc);
+/// <summary>
+/// A Failed sync that needs an access refresh is reported as AuthRequired rather than SyncFailed.
+/// </summary>
+static string Sync(StoreConnectivitySnapshot state)=>state.Status switch{StoreConnectivityStatus.Connecting=>"Connecting",StoreConnectivityStatus.Synced=>"SyncSucceeded",StoreConnectivityStatus.Offline=>"Offline",StoreConnectivityStatus.Syncing=>"Syncing",StoreConnectivityStatus.Pending=>"SyncPending",StoreConnectivityStatus.Failed=>state.AccessRefreshRequired?"AuthRequired":"SyncFailed",StoreConnectivityStatus.Blocked=>"EntitlementBlocked",_=>"Unknown"};
+}

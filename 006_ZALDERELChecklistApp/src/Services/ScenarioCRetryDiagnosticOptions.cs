@@ -1,0 +1,32 @@
+using System;
+using ZALDEREL.Checklist.Application.Services;
+
+namespace ZALDEREL.Checklist.App.Services;
+
+internal static class ScenarioCRetryDiagnosticOptions
+{
+    /// <summary>
+    /// Long-wait retry timing applies only when every input matches exactly; anything else gets the
+    /// defaults. AbsoluteUri adds the trailing slash, so a bare host address also matches.
+    /// </summary>
+    internal static StoreBootstrapRetryOptions Resolve(
+        string? product,
+        string? windowsUser,
+        Uri? backend,
+        string? captureEnabled,
+        string? longWaitEnabled)
+        => product == "mirinor" &&
+           windowsUser.Equals("MirinorCrash08", StringComparison.OrdinalIgnoreCase) &&
+           backend.IsAbsoluteUri &&
+           backend.AbsoluteUri == "http://127.0.0.1:51879/" &&
+           captureEnabled == "1" &&
+           longWaitEnabled == "1"
+            ? new StoreBootstrapRetryOptions(
+                RetryCount: 1,
+                Interval: TimeSpan.FromMinutes(15),
+                Ceiling: TimeSpan.FromMinutes(16),
+                FirstDelay: TimeSpan.Zero,
+                Step: TimeSpan.Zero,
+                MaximumDelay: TimeSpan.Zero)
+            : StoreBootstrapRetryOptions.Default;
+}

@@ -1,0 +1,12 @@
+namespace ZALDEREL.Checklist.App.Services;
+
+public enum StoreDeviceActivationDialogResult
+{
+    /// <summary>
+    /// Cancelled is the zero value, so a default result counts as cancelled.
+    /// </summary>
+    Cancelled,
+    Activated,
+    OwnerLogin,
+    OwnerRegistration
+}
