@@ -1,6 +1,6 @@
 namespace ZALDEREL.Checklist.Contracts.Platform;
 
-using System.Text.Json.Serialization;
+using global::System.Text.Json.Serialization;
 using ZALDEREL.Checklist.Contracts.Telemetry;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using ZALDEREL.Checklist.Domain.Entities;
 using ZALDEREL.Checklist.Domain.Enums;
 
@@ -176,10 +177,17 @@ public static class ZalderelProductionTemplate
             name,
             null,
             10,
-            TaskDayBlock.Weekly,
+            TaskDayBlock.Scheduled,
             TaskExecutionType.Checkbox,
             TaskScheduleType.Weekly,
             ScheduledDayOfWeek: day);
+
+    /// <summary>
+    /// The same store and template always give the same id, and other stores get other ids, so a
+    /// store's seeded row can be found again by this id.
+    /// </summary>
+    public static Guid CreateStoreScopedId(Guid storeLocationId, Guid templateId) =>
+        new(SHA256.HashData([.. storeLocationId.ToByteArray(), .. templateId.ToByteArray()])[..16]);
 
     private static ProductionDailyRuleTemplateItem Rule(string id, int displayOrder, string title, string body) =>
         new(Guid.Parse(id), displayOrder, title, body);
