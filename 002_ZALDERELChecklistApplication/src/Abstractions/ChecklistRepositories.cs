@@ -1,130 +1,61 @@
-using ZALDEREL.Checklist.Application.Models;
 using ZALDEREL.Checklist.Domain.Entities;
+using ZALDEREL.Checklist.Domain.Enums;
 
 namespace ZALDEREL.Checklist.Application.Abstractions;
 
 /// <summary>
-/// Storage for the task catalog and its schedule windows.
+/// Storage for the current store's task catalog.
 /// </summary>
 public interface ITaskDefinitionRepository
 {
+    /// <summary>
+    /// Active and inactive tasks; archived ones only when asked for.
+    /// </summary>
+    Task<IReadOnlyList<TaskDefinition>> GetAllAsync(bool includeArchived = false, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// The active tasks whose schedule applies on the work date.
+    /// </summary>
+    Task<IReadOnlyList<TaskDefinition>> GetScheduledForDateAsync(DateOnly workDate, CancellationToken cancellationToken = default);
+
     Task<TaskDefinition?> GetByIdAsync(Guid taskDefinitionId, CancellationToken cancellationToken = default);
-    Task<IReadOnlyList<TaskDefinition>> GetAllAsync(CancellationToken cancellationToken = default);
-    Task<IReadOnlyList<TaskDefinition>> GetEnabledAsync(CancellationToken cancellationToken = default);
-    /// <summary>
-    /// Unlike GetEnabledAsync this takes a date, so which tasks apply can differ from one working
-    /// day to another.
-    /// </summary>
-    Task<IReadOnlyList<TaskDefinition>> GetApplicableAsync(DateOnly workDate, CancellationToken cancellationToken = default);
 
-    Task<TaskReference?> GetReferenceByDefinitionIdAsync(
-        Guid taskDefinitionId,
-        CancellationToken cancellationToken = default);
+    Task<int> GetNextDisplayOrderAsync(TaskDayBlock dayBlock, CancellationToken cancellationToken = default);
 
-    Task<IReadOnlyList<TaskDefinition>> LoadForCatalogImportAsync(CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// The prepared catalog changes and the schedule windows go in one call so they can be stored
-    /// together.
-    /// </summary>
-    Task SavePreparedChangesAsync(
-        PreparedTaskCatalogChanges preparedChanges,
-        IEnumerable<TaskScheduleWindow> scheduleWindows,
-        CancellationToken cancellationToken = default);
-
-    /// <summary>
-    /// Enabling or disabling is by id, so the caller does not need the loaded definition.
-    /// </summary>
-    Task SetEnabledAsync(Guid taskDefinitionId, bool isEnabled, CancellationToken cancellationToken = default);
     Task AddAsync(TaskDefinition taskDefinition, CancellationToken cancellationToken = default);
-    Task AddScheduleWindowAsync(TaskScheduleWindow scheduleWindow, CancellationToken cancellationToken = default);
-    Task UpdateScheduleWindowAsync(TaskScheduleWindow scheduleWindow, CancellationToken cancellationToken = default);
+
+    Task UpdateAsync(TaskDefinition taskDefinition, CancellationToken cancellationToken = default);
+
+    Task SetActiveAsync(Guid taskDefinitionId, bool isActive, DateTime updatedAtUtc, CancellationToken cancellationToken = default);
+
+    Task ArchiveAsync(Guid taskDefinitionId, DateTime archivedAtUtc, CancellationToken cancellationToken = default);
 }
 
 /// <summary>
-/// Storage for task executions, looked up by definition and working date.
+/// One execution per task and work date in the current store.
 /// </summary>
 public interface ITaskExecutionRepository
 {
-    Task AppendAsync(TaskExecution taskExecution, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<TaskExecution>> GetForDateAsync(DateOnly workDate, CancellationToken cancellationToken = default);
 
-    /// <summary>
-    /// Returns one execution, the latest for that definition and date, or null when there is none.
-    /// </summary>
-    Task<TaskExecution?> GetLatestByDefinitionAndDateAsync(
-        Guid taskDefinitionId,
-        DateOnly workDate,
-        CancellationToken cancellationToken = default);
+    Task SetCompletionAsync(Guid taskDefinitionId, DateOnly workDate, bool completed, DateTimeOffset changedAt, CancellationToken cancellationToken = default);
+
+    Task SaveMetricAnswerAsync(Guid taskDefinitionId, DateOnly workDate, decimal? numberAnswer, string? textAnswer, DateTimeOffset changedAt, CancellationToken cancellationToken = default);
 }
 
 public interface ITemperatureHumidityReadingRepository
 {
-    Task AppendAsync(TemperatureHumidityReading reading, CancellationToken cancellationToken = default);
-
-    Task<TemperatureHumidityReading?> GetLatestReadingAsync(
-        DateOnly workDate,
-        CancellationToken cancellationToken = default);
-}
-
-public interface ITimedTaskExecutionRepository
-{
-    Task AppendAsync(TimedTaskExecution execution, CancellationToken cancellationToken = default);
-
-    Task<TimedTaskExecution?> GetByDefinitionAndDateAsync(
-        Guid taskDefinitionId,
-        DateOnly workDate,
-        CancellationToken cancellationToken = default);
-}
-
-public interface IOperatorSignatureRepository
-{
-    Task AppendAsync(OperatorSignature signature, CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<TemperatureHumidityReading>> GetForDateAsync(DateOnly workDate, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Null means the task has no active signature on that date.
+    /// Both dates are included.
     /// </summary>
-    Task<OperatorSignature?> GetActiveByTaskDefinitionAndDateAsync(
-        Guid taskDefinitionId,
-        DateOnly workDate,
-        CancellationToken cancellationToken = default);
-}
+    Task<IReadOnlyList<TemperatureHumidityReading>> GetForDateRangeAsync(DateOnly firstWorkDate, DateOnly lastWorkDate, CancellationToken cancellationToken = default);
 
-public interface IOperatorSignatureNameRepository
-{
-    /// <summary>
-    /// Null means no name has been saved yet, so callers need their own default.
-    /// </summary>
-    Task<string?> GetActiveNameAsync(CancellationToken cancellationToken = default);
-    Task SaveNameAsync(string name, CancellationToken cancellationToken = default);
-}
-
-public interface ITaskReminderRepository
-{
-    Task AppendAsync(TaskReminder reminder, CancellationToken cancellationToken = default);
+    Task<TemperatureHumidityReading?> GetLatestAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Returns a list because one task can have several reminders on the same date.
+    /// Stores the reading and the completion of its task together.
     /// </summary>
-    Task<IReadOnlyList<TaskReminder>> GetByDefinitionAndDateAsync(
-        Guid taskDefinitionId,
-        DateOnly workDate,
-        CancellationToken cancellationToken = default);
-}
-
-public interface ITaskReminderSettingRepository
-{
-    /// <summary>
-    /// Null means no reminder setting has been saved, so callers must fall back to a default.
-    /// </summary>
-    Task<TaskReminderSetting?> GetActiveAsync(CancellationToken cancellationToken = default);
-    Task AppendAsync(TaskReminderSetting setting, CancellationToken cancellationToken = default);
-}
-
-public interface IOperatorInstructionVersionRepository
-{
-    /// <summary>
-    /// Null means no instruction version has been saved yet.
-    /// </summary>
-    Task<OperatorInstructionVersion?> GetActiveAsync(CancellationToken cancellationToken = default);
-    Task AppendAsync(OperatorInstructionVersion version, CancellationToken cancellationToken = default);
+    Task SaveWithCompletionAsync(TemperatureHumidityReading reading, TaskExecution completion, CancellationToken cancellationToken = default);
 }

@@ -1,7 +1,6 @@
 // Файл: src/Application/Models/ApplicationModels.cs
 // Описание: Application DTO contracts for ZALDEREL.Checklist.
 
-using ZALDEREL.Checklist.Contracts.Dto;
 using ZALDEREL.Checklist.Domain.Enums;
 
 namespace ZALDEREL.Checklist.Application.Models;

@@ -1,5 +1,3 @@
-using ZALDEREL.Checklist.Domain.Users;
-
 namespace ZALDEREL.Checklist.Application.Models;
 
 public sealed record StoredRefreshSession(

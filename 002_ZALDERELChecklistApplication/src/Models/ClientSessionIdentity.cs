@@ -1,8 +1,5 @@
 using ZALDEREL.Checklist.Contracts;
 using System.Text.Json;
-using ZALDEREL.Checklist.Domain.Identity;
-using ZALDEREL.Checklist.Domain.Organizations;
-using ZALDEREL.Checklist.Domain.Stores;
 
 namespace ZALDEREL.Checklist.Application.Models;
 

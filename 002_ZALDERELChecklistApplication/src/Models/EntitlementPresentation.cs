@@ -12,7 +12,7 @@ public static class EntitlementPresentation
         e?.Subscription?.AccessStatus == "Archived" ? "Организация в архиве" :
         e?.EffectiveStatus switch
         {
-            OrganizationEntitlementStatus.PartnerTrialActive => "Пробный период",
+            OrganizationEntitlementStatus.Trial => "Пробный период",
             OrganizationEntitlementStatus.GracePeriod => "Льготный период",
             OrganizationEntitlementStatus.Suspended => "Доступ приостановлен",
             _ => ""
@@ -26,7 +26,7 @@ public static class EntitlementPresentation
             ? "Данные сохранены. Для восстановления доступа обратитесь в поддержку. Повторная активация устройства не требуется."
             : e?.EffectiveStatus switch
             {
-                OrganizationEntitlementStatus.PartnerTrialActive => e.Subscription?.RemainingDays is { } days ? $"Осталось {days} дн. Полный доступ до {e.TrialEndsAtUtc?.ToLocalTime():dd.MM.yyyy HH:mm}." : $"Полный доступ до {e.TrialEndsAtUtc?.ToLocalTime():dd.MM.yyyy HH:mm}.",
+                OrganizationEntitlementStatus.Trial => e.Subscription?.RemainingDays is { } days ? $"Осталось {days} дн. Полный доступ до {e.TrialEndsAtUtc?.ToLocalTime():dd.MM.yyyy HH:mm}." : $"Полный доступ до {e.TrialEndsAtUtc?.ToLocalTime():dd.MM.yyyy HH:mm}.",
                 OrganizationEntitlementStatus.GracePeriod => $"Доступ необходимо продлить до {e.GraceEndsAtUtc?.ToLocalTime():dd.MM.yyyy HH:mm}. Сейчас работа и синхронизация доступны.",
                 OrganizationEntitlementStatus.Suspended => "Изменение данных недоступно. Данные и привязка устройства сохранены. Для продления обратитесь в поддержку.",
                 _ => ""

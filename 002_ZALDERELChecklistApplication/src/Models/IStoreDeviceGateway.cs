@@ -32,10 +32,10 @@ public sealed record StoreDeviceResult(
     string? Message = null)
 {
     /// <summary>
-    /// Pending and Activated count as authenticated alongside Active; every other status reports
-    /// false, even when Device is set.
+    /// Offline and restricted offline sessions count as authenticated alongside Authenticated;
+    /// every other status reports false, even when Device is set.
     /// </summary>
-    public bool IsAuthenticated => Status is StoreDeviceStatus.Pending or StoreDeviceStatus.Activated or StoreDeviceStatus.Active;
+    public bool IsAuthenticated => Status is StoreDeviceStatus.Authenticated or StoreDeviceStatus.AuthenticatedOffline or StoreDeviceStatus.RestrictedOffline;
 }
 
 /// <summary>

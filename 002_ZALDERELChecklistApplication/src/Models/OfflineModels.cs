@@ -2,17 +2,6 @@ namespace ZALDEREL.Checklist.Application.Models;
 
 using ZALDEREL.Checklist.Domain.Enums;
 
-public enum RuntimePrincipalType
-{
-    /// <summary>
-    /// Zero is the enum default, so an unset PrincipalType reads as None.
-    /// </summary>
-    None = 0,
-    User = 1,
-    StoreDevice = 2,
-    Admin = 3
-}
-
 public sealed record OnlineSession(
     Guid? UserAccountId,
     Guid? EmployeeId,
@@ -35,12 +24,15 @@ public sealed record OnlineSession(
     /// Guid? never equals a location Id.
     /// </summary>
     public OnlineStoreLocation? SelectedStoreLocation => StoreLocations.FirstOrDefault(location => location.Id == SelectedStoreLocationId);
-}
 
-public sealed record OnlineStoreLocation(
-    Guid Id,
-    string Code,
-    string Name);
+    /// <summary>
+    /// A Mirinor account that registered and verified its email but has no organization yet.
+    /// </summary>
+    public bool IsVerifiedMirinorRegistrant => ProductId == "mirinor"
+        && OrganizationId is null
+        && PlatformRole == PlatformRole.None
+        && EmailVerifiedAtUtc is not null;
+}
 
 public sealed record ClientAuthenticationResult(
     ClientAuthenticationStatus Status,

@@ -34,3 +34,14 @@ public enum StoreBootstrapStatus
     LocalDataProtectionRequired,
     LocalApplyFailed
 }
+
+/// <summary>
+/// A store's unsent local work is never overwritten: such a bootstrap is refused, or applied
+/// around the protected rows.
+/// </summary>
+public enum LocalStoreBootstrapStatus
+{
+    Applied,
+    AppliedWithProtectedLocalChanges,
+    RejectedPendingLocalChanges
+}

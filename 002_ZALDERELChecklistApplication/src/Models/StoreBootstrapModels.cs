@@ -8,9 +8,10 @@ public sealed record StoreBootstrapResult(
     string? Message = null)
 {
     /// <summary>
-    /// A store that was already set up also counts as success; every other status is a failure.
+    /// A load that kept protected local changes also counts as success; every other status is a
+    /// failure.
     /// </summary>
-    public bool Succeeded => Status is StoreBootstrapStatus.Ready or StoreBootstrapStatus.AlreadyReady;
+    public bool Succeeded => Status is StoreBootstrapStatus.Success or StoreBootstrapStatus.SuccessWithProtectedLocalChanges;
 }
 
 public sealed record StoreBootstrapGatewayResult(

@@ -1,5 +1,3 @@
-using ZALDEREL.Checklist.Domain.Sync;
-
 namespace ZALDEREL.Checklist.Application.Models;
 
 public sealed record StoreConnectivitySnapshot(

@@ -12,7 +12,7 @@ public static class AdministrativeAccess
     /// </summary>
     public static bool IsAllowed(IOwnerPinService pin, IOnlineSessionContext context)=>context?.Session switch
     {
-        {PrincipalType:RuntimePrincipalType.UserAccount} session=>session.EmployeeRole==EmployeeRole.Manager&&(session.Entitlement?.OwnerMutationAllowed??true),
+        {PrincipalType:RuntimePrincipalType.UserAccount} session=>session.EmployeeRole==EmployeeRole.Owner&&(session.Entitlement?.OwnerMutationAllowed??true),
         {PrincipalType:RuntimePrincipalType.StoreDevice} session=>pin.IsAdministrativeSessionUnlocked&&(session.Entitlement?.StoreDeviceMutationAllowed??true),
         _=>pin.IsAdministrativeSessionUnlocked
     };

@@ -21,7 +21,7 @@ public sealed class AdministrativeSyncDispatcher(
     INetworkDiagnosticLog? diagnosticLog = null) : IAdministrativeSyncDispatcher
 {
     public Task PushTaskAsync(TaskDefinition task, CancellationToken ct = default) =>
-        PushAsync(task.Id, StoreSyncMutationType.UpsertTask, (int)ServerSyncEntityType.Task, JsonSerializer.Serialize(
+        PushAsync(task.Id, StoreSyncMutationType.UpsertTaskDefinition, (int)ServerSyncEntityType.TaskDefinition, JsonSerializer.Serialize(
             new TaskDefinitionMutationDto(
                 task.Id,
                 task.AssignedEmployeeId,
@@ -83,7 +83,7 @@ public sealed class AdministrativeSyncDispatcher(
             // Only an upgrade-required result for a task with ExecutionType 3 or higher throws.
             // Any other queue failure returns normally.
             if (queued.FailureStatus == StoreSyncGatewayStatus.ServerUpgradeRequired &&
-                type == StoreSyncMutationType.UpsertTask &&
+                type == StoreSyncMutationType.UpsertTaskDefinition &&
                 JsonSerializer.Deserialize<TaskDefinitionMutationDto>(payload)?.ExecutionType >= 3)
             {
                 throw new ChecklistValidationException(
@@ -101,7 +101,7 @@ public sealed class AdministrativeSyncDispatcher(
         // A null or empty Items list gives null and counts as a failure. More than one item makes
         // SingleOrDefault throw.
         var response = attempt.Items?.SingleOrDefault();
-        if (attempt.Status != StoreSyncGatewayStatus.Succeeded || response is null)
+        if (attempt.Status != StoreSyncGatewayStatus.Success || response is null)
         {
             throw new ChecklistValidationException(attempt.Status ==
                 StoreSyncGatewayStatus.ServerUpgradeRequired
@@ -118,8 +118,8 @@ public sealed class AdministrativeSyncDispatcher(
 
         // Duplicate counts as success, so the returned revision is still recorded and the store
         // refreshed.
-        if (response.Status is not StoreSyncItemResultStatus.Accepted
-            and not StoreSyncItemResultStatus.Duplicate)
+        if (response.Status is not StoreSyncItemResultStatus.Applied
+            and not StoreSyncItemResultStatus.AlreadyApplied)
         {
             throw new ChecklistValidationException("Сервер отклонил изменение.");
         }

@@ -127,7 +127,7 @@ public sealed class ClientAuthenticationService(
     {
         var stored = await secureSessionStore.ReadAsync(cancellationToken);
         // A missing session deletes nothing and leaves memory untouched.
-        if (stored.Status == SecureSessionReadStatus.Missing)
+        if (stored.Status == SecureSessionReadStatus.NotFound)
             return new ClientAuthenticationResult(
                 ClientAuthenticationStatus.NoStoredSession,
                 null);
@@ -399,7 +399,7 @@ public sealed class ClientAuthenticationService(
         }
 
         // A manager with no locations is still allowed in. Every other role is refused.
-        if (session.StoreLocations.Count == 0 && session.EmployeeRole != EmployeeRole.Manager)
+        if (session.StoreLocations.Count == 0 && session.EmployeeRole != EmployeeRole.Owner)
         {
             return new ClientAuthenticationResult(ClientAuthenticationStatus.NoAvailableStoreLocations, session,
                 "Для пользователя нет доступных торговых точек.");

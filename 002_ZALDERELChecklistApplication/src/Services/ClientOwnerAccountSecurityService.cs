@@ -94,7 +94,7 @@ public sealed class ClientOwnerAccountSecurityService : IClientOwnerAccountSecur
 
         if (string.IsNullOrWhiteSpace(code))
         {
-            return Task.FromResult(new ClientPasswordResetResult(ClientPasswordResetStatus.InvalidOrExpired));
+            return Task.FromResult(new ClientPasswordResetResult(ClientPasswordResetStatus.InvalidOrExpiredCode));
         }
 
         // Only the e-mail is trimmed; the code and passwords are passed exactly as entered.

@@ -70,7 +70,7 @@ public sealed class ClimateMonitoringService : IClimateMonitoringService
         // Only measurement tasks map to a block, so readings under any other task id fall out of
         // both slots.
         var blocksByTask = taskDefinitions
-            .Where(task => task.ExecutionType == TaskExecutionType.Measurement)
+            .Where(task => task.ExecutionType == TaskExecutionType.TemperatureHumidity)
             .ToDictionary(task => task.Id, task => task.DayBlock);
 
         // Days are returned newest first, one entry per calendar day. A day with no readings still
@@ -79,7 +79,7 @@ public sealed class ClimateMonitoringService : IClimateMonitoringService
             .Select(dayOffset => selectedWorkDate.AddDays(-dayOffset))
             .Select(workDate => new OwnerClimateHistoryDay(
                 workDate,
-                SelectSlot(rangeReadings, blocksByTask, workDate, TaskDayBlock.Opening),
+                SelectSlot(rangeReadings, blocksByTask, workDate, TaskDayBlock.Morning),
                 SelectSlot(rangeReadings, blocksByTask, workDate, TaskDayBlock.Closing)))
             .ToList();
     }

@@ -16,9 +16,9 @@ namespace ZALDEREL.Checklist.Application.Services;
 /// </summary>
 public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOperations
 {
-    private const int TaskDefinitionEntityType = 5;
-    private const int TaskExecutionEntityType = 7;
-    private const int ClimateReadingEntityType = 8;
+    private const int TaskDefinitionEntityType = (int)ServerSyncEntityType.TaskDefinition;
+    private const int TaskExecutionEntityType = (int)ServerSyncEntityType.TaskExecution;
+    private const int ClimateReadingEntityType = (int)ServerSyncEntityType.TemperatureHumidityReading;
     private readonly IOnlineSessionContext _sessions;
     private readonly IOwnerDelegatedEmployeeModeContext _mode;
     private readonly IStoreSyncGateway _gateway;
@@ -89,7 +89,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
                 TaskExecutionEntityType, executionId, locationId, cancellationToken);
             var completion = new StoreSyncPushItemDto(
                 Guid.NewGuid(),
-                StoreSyncMutationType.RecordTaskCompletion,
+                StoreSyncMutationType.SetTaskCompletion,
                 executionId,
                 executionBaseline,
                 JsonSerializer.Serialize(new TaskCompletionMutationDto(
@@ -113,7 +113,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
             // strictly later than the completion time.
             var markDone = new StoreSyncPushItemDto(
                 Guid.NewGuid(),
-                StoreSyncMutationType.ArchiveOneTimeTask,
+                StoreSyncMutationType.UpsertTaskDefinition,
                 task.Id,
                 definitionBaseline,
                 JsonSerializer.Serialize(new TaskDefinitionMutationDto(
@@ -176,7 +176,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
             var offsetMinutes = StoreLocalTimestamp.GetOffsetMinutes(recordedAt);
             var climate = new StoreSyncPushItemDto(
                 Guid.NewGuid(),
-                StoreSyncMutationType.RecordTemperatureHumidity,
+                StoreSyncMutationType.SaveTemperatureHumidity,
                 readingId,
                 readingBaseline,
                 JsonSerializer.Serialize(new TemperatureHumidityMutationDto(
@@ -204,7 +204,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
                 TaskDefinitionEntityType, task.Id, locationId, cancellationToken);
             var markDone = new StoreSyncPushItemDto(
                 Guid.NewGuid(),
-                StoreSyncMutationType.ArchiveOneTimeTask,
+                StoreSyncMutationType.UpsertTaskDefinition,
                 task.Id,
                 definitionBaseline,
                 JsonSerializer.Serialize(new TaskDefinitionMutationDto(
@@ -279,7 +279,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
                 TaskExecutionEntityType, executionId, locationId, cancellationToken);
             var metric = new StoreSyncPushItemDto(
                 Guid.NewGuid(),
-                StoreSyncMutationType.RecordMetricAnswer,
+                StoreSyncMutationType.SaveMetricAnswer,
                 executionId,
                 executionBaseline,
                 JsonSerializer.Serialize(new MetricAnswerMutationDto(
@@ -300,7 +300,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
                 TaskDefinitionEntityType, task.Id, locationId, cancellationToken);
             var archive = new StoreSyncPushItemDto(
                 Guid.NewGuid(),
-                StoreSyncMutationType.ArchiveOneTimeTask,
+                StoreSyncMutationType.UpsertTaskDefinition,
                 task.Id,
                 definitionBaseline,
                 JsonSerializer.Serialize(new TaskDefinitionMutationDto(
@@ -384,7 +384,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
         if (!_mode.IsActive || _mode.StoreLocationId is not { } locationId)
             return false;
         var result = await _bootstrap.BootstrapAsync(locationId, cancellationToken);
-        var online = result.Status is StoreBootstrapStatus.Synchronized or StoreBootstrapStatus.Offline;
+        var online = result.Status is StoreBootstrapStatus.Success or StoreBootstrapStatus.SuccessWithProtectedLocalChanges;
         SetOnline(online);
         return online;
     }
@@ -397,7 +397,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
         CancellationToken cancellationToken)
     {
         var response = await _gateway.PushAsync(locationId, items, cancellationToken);
-        if (response.Status != StoreSyncGatewayStatus.Completed || response.Items is null)
+        if (response.Status != StoreSyncGatewayStatus.Success || response.Items is null)
         {
             // Only ServerUnavailable marks the state offline. Other failures leave the
             // connectivity state as it is.
@@ -445,7 +445,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
         // Успешные и идемпотентно сохранённые результаты считаются принятыми
         // сервером. Любой иной конфликт или ошибка прерывают действие.
         var accepted = response.Items.All(item =>
-            item.Status is StoreSyncItemResultStatus.Accepted
+            item.Status is StoreSyncItemResultStatus.Applied
                 or StoreSyncItemResultStatus.AlreadyApplied
             || (allowClimateConflict && item.Status == StoreSyncItemResultStatus.Conflict
                 && item.ErrorCode == "ClimatePeriodAlreadyRecorded"));
@@ -469,10 +469,10 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
     private Guid RequiredLocation()
     {
         var session = _sessions.Session;
-        // Sending requires an active delegation, a Staff employee session, and a selected location
+        // Sending requires an active delegation, the owner's own session, and a selected location
         // equal to the delegated one.
         if (!_mode.IsActive || _mode.StoreLocationId is not { } locationId
-            || session is not { PrincipalType: OnlinePrincipalType.Employee, EmployeeRole: EmployeeRole.Staff }
+            || session is not { PrincipalType: RuntimePrincipalType.UserAccount, EmployeeRole: EmployeeRole.Owner }
             || session.SelectedStoreLocationId != locationId)
         {
             throw new ChecklistValidationException(

@@ -19,13 +19,13 @@ public static class OwnerPinAccess
 
         var session = context.Session;
         if (session is null
-            || session.PrincipalType != OperatorPrincipalType.Staff
-            || session.EmployeeRole != EmployeeRole.Administrator)
+            || session.PrincipalType != RuntimePrincipalType.UserAccount
+            || session.EmployeeRole != EmployeeRole.Owner)
         {
             return false;
         }
 
-        // A missing entitlement does not block an administrator.
+        // A missing entitlement does not block the owner.
         return session.Entitlement?.OwnerMutationAllowed ?? true;
     }
 

@@ -105,7 +105,8 @@ public sealed class OwnerPinService : IOwnerPinService
                 cancellationToken);
             return new OwnerPinState(
                 organização.Metadata?.IsConfigured == true,
-                IsAdministrativeSessionUnlocked);
+                IsAdministrativeSessionUnlocked,
+                null);
         }
 
         if (IsStoreDevice && _verifierStore is not null)
@@ -135,7 +136,8 @@ public sealed class OwnerPinService : IOwnerPinService
             {
                 return new OwnerPinState(
                     IsConfigured: true,
-                    IsAdministrativeSessionUnlocked: false);
+                    IsAdministrativeSessionUnlocked: false,
+                    RetryAfter: null);
             }
         }
 
@@ -235,7 +237,7 @@ public sealed class OwnerPinService : IOwnerPinService
             var result = await _organizationGateway.VerifyAsync(
                 pin,
                 cancellationToken);
-            if (result.Status == OrganizationOwnerPinGatewayStatus.Verified)
+            if (result.Status == OrganizationOwnerPinGatewayStatus.Success)
             {
                 StartAdministrativeSession();
                 return OwnerPinResult.Success();
@@ -457,7 +459,7 @@ public sealed class OwnerPinService : IOwnerPinService
             return true;
         }
 
-        if (read.Status != OrganizationOwnerPinGatewayStatus.Verified)
+        if (read.Status != OrganizationOwnerPinGatewayStatus.Success)
         {
             return false;
         }
@@ -495,7 +497,7 @@ public sealed class OwnerPinService : IOwnerPinService
     }
 
     private bool IsAuthenticatedOwner =>
-        _sessionContext?.Session is { PrincipalType: RuntimePrincipalType.Account, EmployeeRole: Domain.Enums.EmployeeRole.Owner };
+        _sessionContext?.Session is { PrincipalType: RuntimePrincipalType.UserAccount, EmployeeRole: Domain.Enums.EmployeeRole.Owner };
 
     private bool IsStoreDevice =>
         _sessionContext?.Session is { PrincipalType: RuntimePrincipalType.StoreDevice, StoreDeviceId: not null };
@@ -527,7 +529,7 @@ public sealed class OwnerPinService : IOwnerPinService
         var result = await _organizationGateway!.SetAsync(
             pin,
             cancellationToken);
-        return result.Status == OrganizationOwnerPinGatewayStatus.Verified
+        return result.Status == OrganizationOwnerPinGatewayStatus.Success
             ? OwnerPinResult.Success()
             : OwnerPinResult.Failure(
                 "Не удалось сохранить PIN организации. Проверьте подключение.");
@@ -550,7 +552,7 @@ public sealed class OwnerPinService : IOwnerPinService
             var online = await _organizationGateway.VerifyAsync(
                 pin,
                 cancellationToken);
-            if (online.Status == OrganizationOwnerPinGatewayStatus.Verified)
+            if (online.Status == OrganizationOwnerPinGatewayStatus.Success)
             {
                 StartAdministrativeSession();
                 return OwnerPinResult.Success();

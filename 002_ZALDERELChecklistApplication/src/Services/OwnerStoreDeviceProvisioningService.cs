@@ -27,7 +27,7 @@ public sealed class OwnerStoreDeviceProvisioningService : IOwnerStoreDeviceProvi
         var session = _sessionContext.Session;
         if (session is not
             {
-                PrincipalType: RuntimePrincipalType.Employee,
+                PrincipalType: RuntimePrincipalType.UserAccount,
                 EmployeeRole: EmployeeRole.Owner
             })
             return new(StoreDeviceActivationCodeCreationStatus.Unauthorized, null);
@@ -113,7 +113,7 @@ public sealed class OwnerStoreDeviceProvisioningService : IOwnerStoreDeviceProvi
         var session = _sessionContext.Session;
         if (session is not
             {
-                PrincipalType: RuntimePrincipalType.Employee,
+                PrincipalType: RuntimePrincipalType.UserAccount,
                 EmployeeRole: EmployeeRole.Owner,
                 SelectedStoreLocationId: { } locationId
             }
@@ -129,7 +129,7 @@ public sealed class OwnerStoreDeviceProvisioningService : IOwnerStoreDeviceProvi
     {
         var session = _sessionContext.Session;
         return session is not null
-            && session.PrincipalType == RuntimePrincipalType.Employee
+            && session.PrincipalType == RuntimePrincipalType.UserAccount
             && session.EmployeeRole == EmployeeRole.Owner;
     }
 

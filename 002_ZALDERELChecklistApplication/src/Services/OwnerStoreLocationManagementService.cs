@@ -20,7 +20,7 @@ public sealed class OwnerStoreLocationManagementService(
         var session = sessionContext.Session;
         if (session is not
             {
-                PrincipalType: RuntimePrincipalType.Employee,
+                PrincipalType: RuntimePrincipalType.UserAccount,
                 EmployeeRole: EmployeeRole.Owner
             })
         {
@@ -84,7 +84,7 @@ public sealed class OwnerStoreLocationManagementService(
     {
         var session = sessionContext.Session;
         return session is not null
-            && session.PrincipalType == RuntimePrincipalType.Employee
+            && session.PrincipalType == RuntimePrincipalType.UserAccount
             && session.EmployeeRole == EmployeeRole.Owner;
     }
 

@@ -69,7 +69,7 @@ public sealed class OwnerStoreMonitoringService : IOwnerStoreMonitoringService
         var session = _sessionContext.Session;
         if (session is not
             {
-                PrincipalType: RuntimePrincipalType.Employee,
+                PrincipalType: RuntimePrincipalType.UserAccount,
                 EmployeeRole: Domain.Enums.EmployeeRole.Owner,
                 SelectedStoreLocationId: not null
             })

@@ -21,7 +21,7 @@ public static class RuleReadConfirmationAccess
         // Outside delegated mode only owner sessions are denied. A null context or null session is
         // allowed.
         var session = onlineSessionContext?.Session;
-        return !(session?.PrincipalType == RuntimePrincipalType.Employee
+        return !(session?.PrincipalType == RuntimePrincipalType.UserAccount
             && session.EmployeeRole == EmployeeRole.Owner);
     }
 }

@@ -22,7 +22,7 @@ public sealed class StoreBootstrapService(
     /// This is a label for the diagnostic log only. Any other principal type, or no session, is
     /// logged as "unknown".
     /// </summary>
-    private string Principal => sessionContext?.Session?.PrincipalType is RuntimePrincipalType.StoreDevice ? "store-device" : sessionContext?.Session?.PrincipalType is RuntimePrincipalType.OwnerUser ? "owner-user" : "unknown";
+    private string Principal => sessionContext?.Session?.PrincipalType is RuntimePrincipalType.StoreDevice ? "store-device" : sessionContext?.Session?.PrincipalType is RuntimePrincipalType.UserAccount ? "owner-user" : "unknown";
 
     public Task<StoreBootstrapResult> BootstrapAsync(Guid storeLocationId, CancellationToken cancellationToken = default)
         => BootstrapAsync(storeLocationId, null, cancellationToken);
@@ -171,7 +171,7 @@ public sealed class StoreBootstrapService(
         // A missing sink, a missing brand or an invalid brand skips branding without any report.
         if (brandProfileSink is null || data.Brand is null
             || !ZALDEREL.Checklist.Application.Branding.BrandProfileValidator.Validate(
-                data.Brand, "mirinor-dark").IsValid)
+                data.Brand, ["mirinor-dark"]).IsValid)
         {
             return;
         }

@@ -128,10 +128,10 @@ public sealed class StoreDeviceAuthenticationService : IStoreDeviceAuthenticatio
         }
 
         // A grant that fails validation still opens the workspace. The entitlement is forced to
-        // AccessExpired on both statuses, so data changes are blocked.
+        // Suspended on both statuses, with no mutation allowed, so data changes are blocked.
         if (!OfflineEntitlementGrantVerifier.TryValidate(binding.OfflineGrant, snapshot.OrganizationId, snapshot.StoreDeviceId, _timeProvider.GetUtcNow(), out var entitlement))
         {
-            var restricted = snapshot with { Entitlement = new OrganizationEntitlement(OrganizationEntitlementStatus.AccessExpired, OrganizationEntitlementStatus.AccessExpired) };
+            var restricted = snapshot with { Entitlement = new OrganizationEntitlement(OrganizationEntitlementStatus.Suspended, OrganizationEntitlementStatus.Suspended, null, null, null, false, false) };
             SetDeviceSession(restricted);
             return new StoreDeviceResult(StoreDeviceStatus.RestrictedOffline, restricted, "Не удалось обновить право доступа. Изменение данных временно недоступно.");
         }
@@ -381,7 +381,7 @@ public sealed class StoreDeviceAuthenticationService : IStoreDeviceAuthenticatio
         }
         _sessionContext.SetSession(new OnlineSession(
             null, null, device.StoreDeviceId, RuntimePrincipalType.StoreDevice, device.StoreLocationName,
-            device.OrganizationId, device.OrganizationName, null, PlatformRole.User, [new OnlineStoreLocation(device.StoreLocationId, device.StoreLocationName)],
+            device.OrganizationId, device.OrganizationName, null, PlatformRole.None, [new OnlineStoreLocation(device.StoreLocationId, device.StoreLocationName)],
             device.StoreLocationId, Entitlement: device.Entitlement));
     }
 

@@ -14,8 +14,8 @@ public static class StoreModuleAvailability
         TodayTaskState task,
         StoreSettings settings)
     {
-        // The internal check runs first, so an internal measurement list follows the
-        // internal-tasks module rather than the climate module.
+        // The internal check runs first, so an internal measurement follows the internal-tasks
+        // module rather than the climate module.
         if (IsInternalTask(
             task.ExecutionType,
             task.DayBlock,
@@ -24,7 +24,7 @@ public static class StoreModuleAvailability
             return settings.InternalTasksModuleEnabled;
         }
 
-        return task.ExecutionType == TaskExecutionType.MeasurementList
+        return task.ExecutionType == TaskExecutionType.TemperatureHumidity
             ? settings.ClimateModuleEnabled
             : settings.DailyTasksModuleEnabled;
     }
@@ -41,7 +41,7 @@ public static class StoreModuleAvailability
             return settings.InternalTasksModuleEnabled;
         }
 
-        return task.ExecutionType == TaskExecutionType.MeasurementList
+        return task.ExecutionType == TaskExecutionType.TemperatureHumidity
             ? settings.ClimateModuleEnabled
             : settings.DailyTasksModuleEnabled;
     }
@@ -51,11 +51,7 @@ public static class StoreModuleAvailability
         TaskDayBlock dayBlock,
         TaskScheduleType scheduleType)
     {
-        // Any single condition makes a task internal, so every one-time task counts whatever its
-        // block or type.
-        return executionType is TaskExecutionType.GuestCounters or
-                TaskExecutionType.StoreControlSection ||
-            dayBlock == TaskDayBlock.Control ||
-            scheduleType == TaskScheduleType.OneTime;
+        // Every one-time task counts as internal, whatever its block or type.
+        return scheduleType == TaskScheduleType.OneTime;
     }
 }

@@ -116,11 +116,11 @@ public sealed class TaskHistoryService(
             .ToDictionary(group => group.Key, group => group.First());
         var plannedTaskIds = scheduledTasks.Select(task => task.Id).ToHashSet();
         // A task counts as having a fact if its execution is completed, or it has any execution
-        // and its snapshot is ConfirmedClimate, or it has at least one reading.
+        // and its snapshot is a climate measurement, or it has at least one reading.
         var factTaskIds = executionRows
             .Where(execution => execution.Completed
                 || snapshotsByTask.TryGetValue(execution.TaskDefinitionId, out TaskHistorySnapshot? historySnapshot)
-                    && historySnapshot.ScheduleType == TaskScheduleType.ConfirmedClimate)
+                    && historySnapshot.ExecutionType == TaskExecutionType.TemperatureHumidity)
             .Select(execution => execution.TaskDefinitionId)
             .Concat(
                 readingsByTask
@@ -161,7 +161,7 @@ public sealed class TaskHistoryService(
             // Inactive definitions are included. A fact whose definition is not returned here
             // produces no record.
             IReadOnlyList<TaskDefinition> definitions = await taskDefinitions.GetAllAsync(
-                includeInactive: true,
+                includeArchived: true,
                 cancellationToken);
             result.AddRange(definitions
                 .Where(task => factsMissingSnapshots.Contains(task.Id))
@@ -187,14 +187,14 @@ public sealed class TaskHistoryService(
         // definition even when the definition itself changed later.
         if (execution?.Completed == true
             && snapshot is not null
-            && snapshot.ExecutionType is TaskExecutionType.NumberInput or TaskExecutionType.TextInput)
+            && snapshot.ExecutionType is TaskExecutionType.Number or TaskExecutionType.Text)
         {
             return CreateRecord(snapshot, executions, readings);
         }
 
         // For climate tasks, completion is derived from readings rather than the execution flag.
         // One reading is enough.
-        bool climateReadings = task.ExecutionType == TaskExecutionType.ClimateReadings;
+        bool climateReadings = task.ExecutionType == TaskExecutionType.TemperatureHumidity;
         bool isCompleted = climateReadings
             ? taskReadings.Count > 0
             : execution?.Completed == true;
@@ -240,7 +240,7 @@ public sealed class TaskHistoryService(
         executions.TryGetValue(snapshot.TaskDefinitionId, out TaskExecution? execution);
         readings.TryGetValue(snapshot.TaskDefinitionId, out IReadOnlyList<TemperatureHumidityReading>? taskReadings);
         taskReadings ??= [];
-        bool climateReadings = snapshot.ExecutionType == TaskExecutionType.ClimateReadings;
+        bool climateReadings = snapshot.ExecutionType == TaskExecutionType.TemperatureHumidity;
         bool isCompleted = climateReadings
             ? taskReadings.Count > 0
             : execution?.Completed == true;

@@ -247,7 +247,7 @@ public sealed class TaskManagementService : ITaskManagementService
         }
 
         if (draft.ExecutionType == TaskExecutionType.TemperatureHumidity &&
-            draft.DayBlock is not (TaskDayBlock.Morning or TaskDayBlock.BeforeClosing))
+            draft.DayBlock is not (TaskDayBlock.Morning or TaskDayBlock.Closing))
         {
             throw new ChecklistValidationException(
                 "Замер температуры и влажности можно разместить только в блоках «Утро» или «Перед закрытием».");
@@ -291,7 +291,7 @@ public sealed class TaskManagementService : ITaskManagementService
 
                 monthlyWindowDays = draft.MonthlyWindowDays;
                 break;
-            case TaskScheduleType.Once:
+            case TaskScheduleType.OneTime:
                 oneTimeDate = draft.OneTimeDate ??
                     throw new ChecklistValidationException("Выберите дату разовой задачи.");
                 break;

@@ -29,7 +29,7 @@ public sealed class TimedTaskStateService : ITimedTaskStateService
     {
         // A one-time task with a date counts as timed even without a time. It then falls due at
         // the very end of its own date, not of workDate.
-        var isOneTime = task.ScheduleType == TaskScheduleType.Once && task.OneTimeDate.HasValue;
+        var isOneTime = task.ScheduleType == TaskScheduleType.OneTime && task.OneTimeDate.HasValue;
         if (task.ScheduledTime is null && !isOneTime) return TimedTaskState.NotTimed;
         var date = isOneTime ? task.OneTimeDate!.Value : workDate;
         var scheduledAt = CreateLocalDateTime(date, task.ScheduledTime ?? TimeOnly.MaxValue);
