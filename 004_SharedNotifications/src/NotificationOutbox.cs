@@ -385,7 +385,7 @@ JOIN deliveries d ON d.id=a.delivery_id WHERE d.scope=$scope ORDER BY a.seq;
             // A token is reserved only when ownership of this exact delivery is acquired.
             Reserve(db, tx, channelBucket, now.AddSeconds(1));
             // Telegram documents roughly 20/min and 30/s per group chat.
-            Reserve(db, tx, recipientBucket, now.AddMilliseconds(sub.Channel == NotificationChannelKind.Telegram ? 3_100 : 550));
+            Reserve(db, tx, recipientBucket, now.AddMilliseconds(sub.Channel == DeliveryChannel.Telegram ? 3_100 : 550));
             string claim = Guid.NewGuid().ToString("N");
             var claimed = d with
             {

@@ -26,7 +26,7 @@ public sealed record NotificationSubscription(
             || Policy.MaxAttempts is < 1 or > 8 || Policy.BaseRetrySeconds is < 1 or > 3600
             || Policy.MaxRetrySeconds < Policy.BaseRetrySeconds
             || Policy.MaxRetrySeconds is > 86400 || Policy.ExpiryMinutes is < 1 or > 1440
-            || (Policy.Kind is NotificationKind.DailyReport or NotificationKind.SecurityReport
+            || (Policy.Kind is NotificationKind.DailySummary or NotificationKind.SecurityReport
                 && Policy.LocalSendTime is null)
             || (Policy.Quiet is not null && Policy.Quiet.Start == Policy.Quiet.End))
             throw new ArgumentException("Invalid notification subscription.");

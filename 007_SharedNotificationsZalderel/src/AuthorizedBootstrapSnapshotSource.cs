@@ -116,7 +116,7 @@ public sealed class AuthorizedBootstrapSnapshotSource : IScopedChecklistSnapshot
                 task.ExecutionType,
                 task.ScheduleType,
                 task.ScheduledTime,
-                task.ExecutionType == TaskExecutionType.Climate ? temperature is not null : execution?.Completed == true,
+                task.ExecutionType == TaskExecutionType.TemperatureHumidity ? temperature is not null : execution?.Completed == true,
                 execution?.CompletedAtUtc,
                 TemperatureC: temperature?.TemperatureC,
                 HumidityPercent: temperature?.HumidityPercent,
@@ -200,7 +200,7 @@ public sealed class AuthorizedBootstrapSnapshotSource : IScopedChecklistSnapshot
     {
         // A null session fails. The caller must be an admin employee of the scope's organization
         // with the scope's store selected and listed. A session with no product id is accepted.
-        if (session is { PrincipalType: RuntimePrincipalType.Employee, EmployeeRole: EmployeeRole.Admin } &&
+        if (session is { PrincipalType: RuntimePrincipalType.UserAccount, EmployeeRole: EmployeeRole.Administrator } &&
             productId == "zalderel-checklist" &&
             scope.ProductId == productId &&
             session.OrganizationId == scope.OrganizationId &&

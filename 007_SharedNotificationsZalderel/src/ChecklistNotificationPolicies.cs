@@ -26,21 +26,21 @@ public sealed class ChecklistNotificationPolicies(TimeProvider clock)
             // An event is produced only inside its window [due, due + ExpiryMinutes): with 30
             // minutes and due 10:00, from 10:00 until just before 10:30.
             if(due>now||expire<=now)return;
-            events.Add(new NotificationEvent(snapshot.Scope,NotificationSource.Checklist,key,policy.Kind,due,due,expire,text));
+            events.Add(new NotificationEvent(snapshot.Scope,NotificationSource.ChecklistSnapshot,key,policy.Kind,due,due,expire,text));
         }
         switch(policy.Kind)
         {
             case NotificationKind.TimedTaskDue:case NotificationKind.RequiredMeasurementMissing:
-                // Manual metric tasks join only for the measurement kind and only when production
-                // info is present.
-                foreach(var task in snapshot.Checklist.Tasks.Where(t=>settings.MandatoryTaskIds.Contains(t.Id)||snapshot.ProductionInfo!=null&&policy.Kind==NotificationKind.RequiredMeasurementMissing&&t.ExecutionType==TaskExecutionType.ProductionManualMetric))
+                // Climate measurement tasks join only for the measurement kind and only when
+                // production info is present.
+                foreach(var task in snapshot.Checklist.Tasks.Where(t=>settings.MandatoryTaskIds.Contains(t.Id)||snapshot.ProductionInfo!=null&&policy.Kind==NotificationKind.RequiredMeasurementMissing&&t.ExecutionType==TaskExecutionType.TemperatureHumidity))
                 {
                     var state=timedService.GetState(task,snapshot.Checklist.WorkDate);
                     var due=state.DueAt; if(due is null)continue;
                     var overdue=policy.Kind==NotificationKind.RequiredMeasurementMissing;
-                    // For the measurement kind only an unrecorded manual metric counts as pending;
-                    // otherwise an incomplete task does.
-                    var pending=overdue?task.ExecutionType==TaskExecutionType.ProductionManualMetric&&task.RecordedAtUtc is null:!task.IsCompleted;
+                    // For the measurement kind only an unrecorded climate measurement counts as
+                    // pending; otherwise an incomplete task does.
+                    var pending=overdue?task.ExecutionType==TaskExecutionType.TemperatureHumidity&&task.RecordedAtUtc is null:!task.IsCompleted;
                     // The key carries the due ticks, so a moved deadline yields a new event;
                     // overdue-task alerts are scheduled one minute after the deadline.
                     if(pending&&(overdue?now>=due.Value:state.Status==TimedTaskStatus.Overdue))Add($"task/{task.Id:N}/due/{due.Value.UtcTicks}",overdue?due.Value:due.Value.AddMinutes(1),$"ZALDEREL · {(overdue?"Нет подтверждения обязательного климатического замера":"Просрочена обязательная задача")}. Срок: {TimeZoneInfo.ConvertTime(due.Value,zone):dd.MM.yyyy HH:mm}."+(snapshot.ProductionInfo?.SyncMayBePending==true?" Данные торговой точки могут ожидать синхронизации.":""));

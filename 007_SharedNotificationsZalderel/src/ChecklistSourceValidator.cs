@@ -4,7 +4,7 @@ public sealed class ChecklistSourceValidator(IScopedChecklistSnapshotSource sour
     public async Task<bool> IsCurrentAsync(NotificationEvent notification,NotificationSubscription subscription,CancellationToken cancellationToken)
     {
         // A queued event stays current only if a fresh evaluation yields an identical event.
-        if(notification.Source!=NotificationSource.Checklist||subscription.Scope!=notification.Scope)return false;
+        if(notification.Source!=NotificationSource.ChecklistSnapshot||subscription.Scope!=notification.Scope)return false;
         var zone=TimeZoneInfo.FindSystemTimeZoneById(subscription.TimeZoneId);
         var date=DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(clock.GetUtcNow(),zone).DateTime);
         var snapshot=await source.ReadAsync(notification.Scope,date,cancellationToken);

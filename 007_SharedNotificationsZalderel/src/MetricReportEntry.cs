@@ -10,12 +10,12 @@ public sealed record MetricReportEntry(
     /// <summary>
     /// Number tasks count as answered only with a value; every other type needs non-blank text.
     /// </summary>
-    public bool HasAnswer => ExecutionType == TaskExecutionType.NumberInput ? NumberAnswer.HasValue : !string.IsNullOrWhiteSpace(TextAnswer);
+    public bool HasAnswer => ExecutionType == TaskExecutionType.Number ? NumberAnswer.HasValue : !string.IsNullOrWhiteSpace(TextAnswer);
 
     public static IReadOnlyList<MetricReportEntry> FromSnapshot(ScopedChecklistSnapshot snapshot)
     {
         snapshot.Scope.Validate();
-        var metrics = snapshot.Checklist.Tasks.Where(t => t.ExecutionType is TaskExecutionType.NumberInput or TaskExecutionType.TextInput).ToArray();
+        var metrics = snapshot.Checklist.Tasks.Where(t => t.ExecutionType is TaskExecutionType.Number or TaskExecutionType.Text).ToArray();
 
         // Each metric task id must occur once; a repeated id fails the whole report rather than
         // producing two entries.

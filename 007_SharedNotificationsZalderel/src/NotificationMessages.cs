@@ -1,4 +1,3 @@
-using ZALDEREL.Checklist.Application.Finance;
 using Shared.Notifications;
 
 namespace Shared.Notifications.Zalderel;

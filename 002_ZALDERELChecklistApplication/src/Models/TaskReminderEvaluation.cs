@@ -4,6 +4,6 @@ namespace ZALDEREL.Checklist.Application.Models;
 /// Pairs the reminder outcome with an optional task id to close and a work-date-changed flag.
 /// </summary>
 public sealed record TaskReminderEvaluation(
-    TaskReminderNotification Notification,
+    TaskReminderNotification? Notification,
     Guid? TaskToClose,
     bool WorkDateChanged);

@@ -13,13 +13,12 @@ public static class OwnerPinAccess
 
     public static bool IsAllowed(IOnlineSessionContext? context)
     {
-        // Without an online session context, PIN setup is allowed.
-        if (context is null)
+        // Without an online session (the offline client has none), PIN setup is allowed.
+        var session = context?.Session;
+        if (session is null)
             return true;
 
-        var session = context.Session;
-        if (session is null
-            || session.PrincipalType != RuntimePrincipalType.UserAccount
+        if (session.PrincipalType != RuntimePrincipalType.UserAccount
             || session.EmployeeRole != EmployeeRole.Owner)
         {
             return false;

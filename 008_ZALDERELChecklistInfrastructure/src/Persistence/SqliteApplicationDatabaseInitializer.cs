@@ -44,10 +44,10 @@ public sealed class SqliteApplicationDatabaseInitializer : IApplicationDatabaseI
         }
 
         // Steps are listed in version order, one per step. Adding a step means raising
-        // latestVersion to its target.
+        // targetVersion to its target.
         await new SqliteDatabaseMigrator(
             _database.DatabasePath,
-            latestVersion: 9,
+            targetVersion: 9,
             [
                 Migration_0_to_1.Definition,
                 Migration_1_to_2.Definition,

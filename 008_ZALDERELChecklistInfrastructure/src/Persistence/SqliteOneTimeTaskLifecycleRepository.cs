@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Domain.Entities;
+using ZALDEREL.Checklist.Domain.Enums;
 using ZALDEREL.Checklist.Infrastructure.Persistence.Sync;
 
 namespace ZALDEREL.Checklist.Infrastructure.Persistence;
@@ -38,7 +39,7 @@ public sealed class SqliteOneTimeTaskLifecycleRepository : IOneTimeTaskLifecycle
         var tasks = await db.TaskDefinitions
             .Where(task =>
                 task.StoreLocationId == locationId &&
-                task.ScheduleType == TaskRecurrenceType.OnceOnDate &&
+                task.ScheduleType == TaskScheduleType.OneTime &&
                 task.IsActive &&
                 !task.IsDeleted &&
                 task.OneTimeDate != null &&

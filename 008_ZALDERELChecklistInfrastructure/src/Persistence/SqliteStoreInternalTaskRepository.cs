@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Domain.Entities;
+using ZALDEREL.Checklist.Domain.Enums;
 using ZALDEREL.Checklist.Infrastructure.Persistence.Sync;
 
 namespace ZALDEREL.Checklist.Infrastructure.Persistence;
@@ -30,7 +31,7 @@ public sealed class SqliteStoreInternalTaskRepository : IStoreInternalTaskReposi
         // Overwrites any store id set by the caller.
         task.StoreLocationId = currentLocation.LocationId;
         var maxOrder = await db.TaskDefinitions
-            .Where(item => item.StoreLocationId == currentLocation.LocationId && !item.IsDeleted && item.DayBlock == DayBlock.Internal)
+            .Where(item => item.StoreLocationId == currentLocation.LocationId && !item.IsDeleted && item.DayBlock == TaskDayBlock.Scheduled)
             .Select(item => (int?)item.DisplayOrder)
             .MaxAsync(cancellationToken);
         // Places the task after this store's last non-deleted internal task, in steps of 10: a

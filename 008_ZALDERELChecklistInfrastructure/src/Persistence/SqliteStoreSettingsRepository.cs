@@ -1,7 +1,7 @@
 using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Domain.Entities;
 using ZALDEREL.Checklist.Domain;
-using ZALDEREL.Checklist.Domain.ProductProfiles;
+using ZALDEREL.Checklist.Domain.Enums;
 using ZALDEREL.Checklist.Domain.Templates;
 using Microsoft.EntityFrameworkCore;
 
@@ -66,10 +66,10 @@ public sealed class SqliteStoreSettingsRepository : IStoreSettingsRepository
         await Sync.SqliteStoreSyncOutboxSupport.EnqueueStoreSettingsAsync(db, _session, stored, ct);
 
         if (stored.ClimateModuleEnabled
-            && string.Equals(ProductProfile.Current.Id, "mirinor", StringComparison.Ordinal))
+            && string.Equals(ProductProfiles.Current.Id, "mirinor", StringComparison.Ordinal))
         {
             var existing = await db.TaskDefinitions
-                .Where(x => x.StoreLocationId == stored.StoreLocationId && x.ExecutionType == (int)TaskExecutionType.Climate)
+                .Where(x => x.StoreLocationId == stored.StoreLocationId && x.ExecutionType == TaskExecutionType.TemperatureHumidity)
                 .ToListAsync(ct);
 
             foreach (var seed in ClimateTaskDefaults.Create(stored.StoreLocationId, now))

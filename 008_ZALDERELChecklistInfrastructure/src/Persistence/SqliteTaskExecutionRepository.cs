@@ -99,14 +99,14 @@ public sealed class SqliteTaskExecutionRepository(
         // A result is treated as a metric if the task type, an answer already stored, or a
         // metric-typed snapshot for that day says so. A task whose type changed after an answer
         // was taken therefore still cannot be toggled here.
-        var isMetric = task.ExecutionType is TaskExecutionType.Metric or TaskExecutionType.TextMetric ||
+        var isMetric = task.ExecutionType is TaskExecutionType.Number or TaskExecutionType.Text ||
                        execution.NumberAnswer is not null ||
                        execution.TextAnswer is not null ||
                        await db.TaskHistorySnapshots.AnyAsync(
                            item => item.TaskDefinitionId == taskDefinitionId &&
                                    item.WorkDate == workDate &&
-                                   (item.ExecutionType == TaskExecutionType.Metric ||
-                                    item.ExecutionType == TaskExecutionType.TextMetric),
+                                   (item.ExecutionType == TaskExecutionType.Number ||
+                                    item.ExecutionType == TaskExecutionType.Text),
                            cancellationToken);
         if (isMetric)
             throw new InvalidOperationException("Показатель нельзя изменить обычной отметкой выполнения.");
@@ -177,11 +177,11 @@ public sealed class SqliteTaskExecutionRepository(
         var executionType = snapshot?.ExecutionType ?? task.ExecutionType;
         // The snapshot's type and the current definition's type must both be the same metric type.
         // A task retyped since the day's snapshot is rejected.
-        if (executionType is not (TaskExecutionType.Metric or TaskExecutionType.TextMetric) || task.ExecutionType != executionType)
+        if (executionType is not (TaskExecutionType.Number or TaskExecutionType.Text) || task.ExecutionType != executionType)
         {
             throw new InvalidOperationException("Тип задачи не поддерживает этот показатель.");
         }
-        if (executionType == TaskExecutionType.TextMetric)
+        if (executionType == TaskExecutionType.Text)
         {
             // Whitespace-only text becomes null and other text is trimmed before the comparison
             // with the stored answer below.
@@ -222,7 +222,7 @@ public sealed class SqliteTaskExecutionRepository(
         var minimum = snapshot is null ? task.NumberMinimum : snapshot.NumberMinimum;
         var maximum = snapshot is null ? task.NumberMaximum : snapshot.NumberMaximum;
         var maxLength = snapshot?.TextMaxLength ?? task.TextMaxLength;
-        if (executionType == TaskExecutionType.Metric)
+        if (executionType == TaskExecutionType.Number)
         {
             if (textAnswer is not null || (required && numberAnswer is null))
             {

@@ -14,9 +14,9 @@ internal static class Migration_1_to_2
     /// FromVersion and ToVersion identify this step. ApplyAsync performs the upgrade.
     /// </summary>
     public static SqliteSchemaMigration Definition { get; } = new(
-        FromVersion: 1,
-        ToVersion: 2,
-        ApplyAsync: ApplyAsync);
+        fromVersion: 1,
+        toVersion: 2,
+        applyAsync: ApplyAsync);
 
     private static async Task ApplyAsync(
         ChecklistDbContext db,

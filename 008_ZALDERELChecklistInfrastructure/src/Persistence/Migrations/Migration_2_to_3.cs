@@ -10,9 +10,9 @@ internal static class Migration_2_to_3
     /// version 3.
     /// </summary>
     public static SqliteSchemaMigration Definition { get; } = new(
-        FromVersion: 2,
-        ToVersion: 3,
-        ApplyAsync: ApplyAsync);
+        fromVersion: 2,
+        toVersion: 3,
+        applyAsync: ApplyAsync);
 
     /// <summary>
     /// Every statement is guarded by IF NOT EXISTS or a column check, so running the step again

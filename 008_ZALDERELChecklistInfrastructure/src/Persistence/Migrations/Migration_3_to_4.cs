@@ -10,9 +10,9 @@ internal static class Migration_3_to_4
     /// Applied to a version-3 database, this step leaves it at version 4.
     /// </summary>
     public static SqliteSchemaMigration Definition { get; } = new(
-        FromVersion: 3,
-        ToVersion: 4,
-        ApplyAsync: ApplyAsync);
+        fromVersion: 3,
+        toVersion: 4,
+        applyAsync: ApplyAsync);
 
     private static async Task ApplyAsync(ChecklistDbContext db, CancellationToken cancellationToken)
     {

@@ -6,9 +6,9 @@ namespace ZALDEREL.Checklist.Infrastructure.Persistence.Migrations;
 internal static class Migration_4_to_5
 {
     public static SqliteSchemaMigration Definition { get; } = new(
-        FromVersion: 4,
-        ToVersion: 5,
-        ApplyAsync: ApplyAsync);
+        fromVersion: 4,
+        toVersion: 5,
+        applyAsync: ApplyAsync);
 
     private static async Task ApplyAsync(ChecklistDbContext db, CancellationToken cancellationToken)
     {

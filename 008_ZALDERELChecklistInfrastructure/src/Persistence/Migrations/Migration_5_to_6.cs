@@ -7,9 +7,9 @@ namespace ZALDEREL.Checklist.Infrastructure.Persistence.Migrations;
 internal static class Migration_5_to_6
 {
     public static SqliteSchemaMigration Definition { get; } = new(
-        FromVersion: 5,
-        ToVersion: 6,
-        ApplyAsync: ApplyAsync);
+        fromVersion: 5,
+        toVersion: 6,
+        applyAsync: ApplyAsync);
 
     private static async Task ApplyAsync(ChecklistDbContext db, CancellationToken cancellationToken)
     {

@@ -7,9 +7,9 @@ namespace ZALDEREL.Checklist.Infrastructure.Persistence.Migrations;
 internal static class Migration_6_to_7
 {
     public static SqliteSchemaMigration Definition { get; } = new(
-        FromVersion: 6,
-        ToVersion: 7,
-        ApplyAsync: ApplyAsync);
+        fromVersion: 6,
+        toVersion: 7,
+        applyAsync: ApplyAsync);
 
     private static async Task ApplyAsync(ChecklistDbContext db, CancellationToken cancellationToken)
     {

@@ -10,9 +10,9 @@ namespace ZALDEREL.Checklist.Infrastructure.Persistence.Migrations;
 internal static class Migration_7_to_8
 {
     public static SqliteSchemaMigration Definition { get; } = new(
-        FromVersion: 7,
-        ToVersion: 8,
-        ApplyAsync: ApplyAsync);
+        fromVersion: 7,
+        toVersion: 8,
+        applyAsync: ApplyAsync);
 
     private static async Task ApplyAsync(ChecklistDbContext db, CancellationToken cancellationToken)
     {

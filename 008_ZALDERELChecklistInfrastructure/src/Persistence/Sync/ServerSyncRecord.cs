@@ -1,3 +1,5 @@
+using ZALDEREL.Checklist.Application.Models;
+
 namespace ZALDEREL.Checklist.Infrastructure.Persistence.Sync;
 
 /// <summary>

@@ -36,8 +36,8 @@ public sealed class SqliteStoreBootstrapApplier : ILocalStoreBootstrapApplier
         // Rejects the whole snapshot unless every outbox entry for this store is a metric answer
         // upsert that has already failed or conflicted. Any other mutation type, or any entry
         // still waiting, blocks it. An empty outbox passes.
-        if (pending.Any(x => x.MutationType != StoreSyncMutationType.MetricAnswerUpsert
-            || x.Status is not (StoreSyncOutboxStatus.Failed or StoreSyncOutboxStatus.Conflict)))
+        if (pending.Any(x => x.MutationType != StoreSyncMutationType.SaveMetricAnswer
+            || x.Status is not (StoreSyncOutboxStatus.PermanentFailure or StoreSyncOutboxStatus.Conflict)))
         {
             await transaction.RollbackAsync(cancellationToken);
             return new LocalStoreBootstrapResult(
@@ -180,7 +180,7 @@ public sealed class SqliteStoreBootstrapApplier : ILocalStoreBootstrapApplier
         // Nothing is committed before this point. An exception disposes the transaction
         // uncommitted, and the rejections above roll back explicitly.
         await transaction.CommitAsync(cancellationToken);
-        return conflicts == 0 ? new(LocalStoreBootstrapStatus.Applied, 0) : new(LocalStoreBootstrapStatus.AppliedWithConflicts, conflicts);
+        return conflicts == 0 ? new(LocalStoreBootstrapStatus.Applied, 0) : new(LocalStoreBootstrapStatus.AppliedWithProtectedLocalChanges, conflicts);
     }
 
     /// <summary>

@@ -24,7 +24,7 @@ public sealed class SqliteStoreSyncOutboxRepository(SqliteChecklistDatabase data
   // Task definition edits for an internal task whose creation is still pending are held back until
   // the creation is applied and RebaseFollowingAsync gives them a base revision.
   return candidates
-    .Where(item=>item.MutationType!=StoreSyncMutationType.TaskDefinitionMutation||!pendingInternalTaskIds.Contains(item.EntityId))
+    .Where(item=>item.MutationType!=StoreSyncMutationType.UpsertTaskDefinition||!pendingInternalTaskIds.Contains(item.EntityId))
     .Where(item=>!excludedOperationIds.Contains(item.OperationId)).Take(Math.Clamp(limit,1,50)).Select(Map).ToArray();
  }
  public async Task ApplyResultsAsync(Guid storeDeviceId,Guid storeLocationId,IReadOnlyList<StoreSyncPushItemResultDto> results,DateTime attemptedAtUtc,CancellationToken cancellationToken=default){
@@ -41,18 +41,18 @@ public sealed class SqliteStoreSyncOutboxRepository(SqliteChecklistDatabase data
    // Sync records and follower rebasing use this item's payload and operation id, so both run
    // before the item is removed. The attempt count is still bumped, but the row is deleted at
    // save.
-   if(result.Status is StoreSyncItemResultStatus.Applied or StoreSyncItemResultStatus.Duplicate){await UpdateSyncMetadataAsync(db,item,result,attemptedAtUtc,cancellationToken);await RebaseFollowingAsync(db,item,result,cancellationToken);db.StoreSyncOutbox.Remove(item);continue;}
+   if(result.Status is StoreSyncItemResultStatus.Applied or StoreSyncItemResultStatus.AlreadyApplied){await UpdateSyncMetadataAsync(db,item,result,attemptedAtUtc,cancellationToken);await RebaseFollowingAsync(db,item,result,cancellationToken);db.StoreSyncOutbox.Remove(item);continue;}
    if(result.Status==StoreSyncItemResultStatus.Conflict){
     // A climate reading for a period the server already has is undone locally and dropped rather
     // than kept as a conflict. Any other conflict stays in the queue with Conflict status.
-    if(item.MutationType==StoreSyncMutationType.TemperatureHumidityReading&&result.ErrorCode=="ClimatePeriodAlreadyRecorded"){
+    if(item.MutationType==StoreSyncMutationType.SaveTemperatureHumidity&&result.ErrorCode=="ClimatePeriodAlreadyRecorded"){
      await RollBackRejectedClimateAsync(db,item,cancellationToken);
      db.StoreSyncOutbox.Remove(item);continue;}
     item.Status=StoreSyncOutboxStatus.Conflict;continue;
    }
    // Any status not handled above leaves the item Pending, with its attempt and error code
    // recorded, so it is offered again.
-   if(result.Status==StoreSyncItemResultStatus.ValidationRejected) item.Status=StoreSyncOutboxStatus.DeadLetter;
+   if(result.Status==StoreSyncItemResultStatus.Rejected) item.Status=StoreSyncOutboxStatus.PermanentFailure;
   }
   await db.SaveChangesAsync(cancellationToken);
   await transaction.CommitAsync(cancellationToken);
@@ -81,7 +81,7 @@ public sealed class SqliteStoreSyncOutboxRepository(SqliteChecklistDatabase data
   await using var db=database.CreateContext();
   var counts=await db.StoreSyncOutbox.AsNoTracking().Where(x=>x.StoreDeviceId==storeDeviceId&&x.StoreLocationId==storeLocationId).GroupBy(x=>x.Status).Select(group=>new { Status=group.Key,Count=group.Count() }).ToDictionaryAsync(x=>x.Status,x=>x.Count,cancellationToken);
   // Statuses with no rows count as 0.
-  return new(counts.GetValueOrDefault(StoreSyncOutboxStatus.Pending),counts.GetValueOrDefault(StoreSyncOutboxStatus.Conflict),counts.GetValueOrDefault(StoreSyncOutboxStatus.DeadLetter),false);
+  return new(counts.GetValueOrDefault(StoreSyncOutboxStatus.Pending),counts.GetValueOrDefault(StoreSyncOutboxStatus.Conflict),counts.GetValueOrDefault(StoreSyncOutboxStatus.PermanentFailure),false);
  }
  public async Task<(int Count,DateTimeOffset? OldestCreatedAtUtc)> ReadPendingAsync(Guid storeDeviceId,Guid storeLocationId,CancellationToken cancellationToken){
   await using var db=database.CreateContext();
@@ -94,24 +94,24 @@ public sealed class SqliteStoreSyncOutboxRepository(SqliteChecklistDatabase data
   return(count,oldest is null?null:new DateTimeOffset(DateTime.SpecifyKind(oldest.Value,DateTimeKind.Utc)));
  }
  private static async Task UpdateSyncMetadataAsync(ChecklistDbContext db,StoreSyncOutboxEntity item,StoreSyncPushItemResultDto result,DateTime now,CancellationToken cancellationToken){
-  if(item.MutationType==StoreSyncMutationType.TaskCompletionMutation){
+  if(item.MutationType==StoreSyncMutationType.SetTaskCompletion){
    // The hash is built from the same model shape with revision fixed at 0, so a new server
    // revision alone does not change the hash.
    var payload=JsonSerializer.Deserialize<TaskCompletionMutationDto>(item.Payload)!;await SetSyncAsync(db,ServerSyncEntityType.TaskExecution,payload.TaskExecutionId,item.StoreLocationId,result.EntityRevision,Hash(new Application.Models.BootstrapTaskExecution(payload.TaskExecutionId,payload.TaskDefinitionId,null,payload.WorkDate,payload.Completed,payload.CompletedAtUtc,0,payload.CreatedAtUtc,payload.UpdatedAtUtc,payload.CompletedAtUtcOffsetMinutes)),now,cancellationToken);
   }
-  else if(item.MutationType==StoreSyncMutationType.MetricAnswerMutation){
+  else if(item.MutationType==StoreSyncMutationType.SaveMetricAnswer){
    var payload=JsonSerializer.Deserialize<MetricAnswerMutationDto>(item.Payload)!;await SetSyncAsync(db,ServerSyncEntityType.TaskExecution,payload.TaskExecutionId,item.StoreLocationId,result.EntityRevision,Hash(new Application.Models.BootstrapTaskExecution(payload.TaskExecutionId,payload.TaskDefinitionId,null,payload.WorkDate,true,payload.CompletedAtUtc,0,payload.CreatedAtUtc,payload.UpdatedAtUtc,payload.CompletedAtUtcOffsetMinutes,payload.NumberAnswer,payload.TextAnswer)),now,cancellationToken);
   }
   else if(item.MutationType==StoreSyncMutationType.CreateInternalTask){
-   var payload=JsonSerializer.Deserialize<CreateInternalTaskMutationDto>(item.Payload)!;await SetSyncAsync(db,ServerSyncEntityType.TaskDefinition,payload.Id,item.StoreLocationId,result.EntityRevision,Hash(new Application.Models.BootstrapTaskDefinition(payload.Id,null,payload.Name,payload.Description,true,payload.DisplayOrder,TaskDayBlock.Internal,TaskExecutionType.Boolean,TaskScheduleType.Daily,payload.ScheduledTime,null,null,payload.WorkDate,false,null,0,payload.CreatedAtUtc,payload.UpdatedAtUtc,1,null,true,null,null,true,2000)),now,cancellationToken);
+   var payload=JsonSerializer.Deserialize<CreateInternalTaskMutationDto>(item.Payload)!;await SetSyncAsync(db,ServerSyncEntityType.TaskDefinition,payload.Id,item.StoreLocationId,result.EntityRevision,Hash(new Application.Models.BootstrapTaskDefinition(payload.Id,null,payload.Name,payload.Description,true,payload.DisplayOrder,TaskDayBlock.Scheduled,TaskExecutionType.Checkbox,TaskScheduleType.OneTime,payload.ScheduledTime,null,null,payload.WorkDate,false,null,0,payload.CreatedAtUtc,payload.UpdatedAtUtc,1,null,true,null,null,true,2000)),now,cancellationToken);
   }
-  else if(item.MutationType==StoreSyncMutationType.TaskDefinitionMutation){
+  else if(item.MutationType==StoreSyncMutationType.UpsertTaskDefinition){
    var payload=JsonSerializer.Deserialize<TaskDefinitionMutationDto>(item.Payload)!;await SetSyncAsync(db,ServerSyncEntityType.TaskDefinition,payload.Id,item.StoreLocationId,result.EntityRevision,Hash(new Application.Models.BootstrapTaskDefinition(payload.Id,payload.AssignedEmployeeId,payload.Name,payload.Description,payload.IsActive,payload.DisplayOrder,(TaskDayBlock)payload.DayBlock,(TaskExecutionType)payload.ExecutionType,(TaskScheduleType)payload.ScheduleType,payload.ScheduledTime,payload.ScheduledDayOfWeek is { } on?(DayOfWeek)on:null,payload.ScheduledDayOfMonth,payload.OneTimeDate,payload.IsDeleted,payload.ArchivedAtUtc,0,payload.CreatedAtUtc,payload.UpdatedAtUtc,payload.MonthlyWindowDays,payload.MetricUnit,payload.NumberAllowsFraction,payload.NumberMinimum,payload.NumberMaximum,payload.AnswerRequired,payload.TextMaxLength)),now,cancellationToken);
   }
-  else if(item.MutationType==StoreSyncMutationType.DailyRuleMutation){
+  else if(item.MutationType==StoreSyncMutationType.UpsertDailyRule){
    var payload=JsonSerializer.Deserialize<DailyRuleMutationDto>(item.Payload)!;await SetSyncAsync(db,ServerSyncEntityType.DailyRule,payload.Id,item.StoreLocationId,result.EntityRevision,Hash(new Application.Models.BootstrapDailyRule(payload.Id,payload.DisplayOrder,payload.Title,payload.Body,payload.IsActive,payload.IsDeleted,payload.ArchivedAtUtc,0,payload.CreatedAtUtc,payload.UpdatedAtUtc)),now,cancellationToken);
   }
-  else if(item.MutationType==StoreSyncMutationType.StoreSettingsMutation){
+  else if(item.MutationType==StoreSyncMutationType.UpsertStoreSettings){
    var payload=JsonSerializer.Deserialize<StoreSettingsMutationDto>(item.Payload)!;await SetSyncAsync(db,ServerSyncEntityType.StoreSettings,payload.StoreLocationId,item.StoreLocationId,result.EntityRevision,Hash(new Application.Models.BootstrapStoreSettings(payload.StoreLocationId,payload.AutostartEnabled,payload.TrayEnabled,payload.ForbidPreviousDayCompletion,payload.DailyTasksModuleEnabled,payload.ClimateModuleEnabled,payload.InternalTasksModuleEnabled,0,payload.CreatedAtUtc,payload.UpdatedAtUtc)),now,cancellationToken);
   }
   else{
@@ -121,7 +121,7 @@ public sealed class SqliteStoreSyncOutboxRepository(SqliteChecklistDatabase data
  }
  private static async Task RebaseFollowingAsync(ChecklistDbContext db,StoreSyncOutboxEntity applied,StoreSyncPushItemResultDto result,CancellationToken cancellationToken){
   if(applied.MutationType==StoreSyncMutationType.CreateInternalTask){
-   foreach(var pending in await db.StoreSyncOutbox.Where(x=>x.OperationId!=applied.OperationId&&x.StoreDeviceId==applied.StoreDeviceId&&x.StoreLocationId==applied.StoreLocationId&&x.EntityId==applied.EntityId&&x.MutationType==StoreSyncMutationType.TaskDefinitionMutation&&x.Status==StoreSyncOutboxStatus.Pending).ToListAsync(cancellationToken))
+   foreach(var pending in await db.StoreSyncOutbox.Where(x=>x.OperationId!=applied.OperationId&&x.StoreDeviceId==applied.StoreDeviceId&&x.StoreLocationId==applied.StoreLocationId&&x.EntityId==applied.EntityId&&x.MutationType==StoreSyncMutationType.UpsertTaskDefinition&&x.Status==StoreSyncOutboxStatus.Pending).ToListAsync(cancellationToken))
     pending.BaseServerRevision=result.EntityRevision;
    return;
   }
@@ -129,10 +129,10 @@ public sealed class SqliteStoreSyncOutboxRepository(SqliteChecklistDatabase data
   var following=await db.StoreSyncOutbox.Where(x=>x.OperationId!=applied.OperationId&&x.StoreDeviceId==applied.StoreDeviceId&&x.StoreLocationId==applied.StoreLocationId&&x.MutationType==applied.MutationType&&x.Status==StoreSyncOutboxStatus.Pending).ToListAsync(cancellationToken);
   // Climate readings are matched by execution id inside the payload, not by entity id, so all
   // pending readings are loaded here.
-  if(applied.MutationType!=StoreSyncMutationType.TemperatureHumidityReading)following=following.Where(x=>x.EntityId==applied.EntityId).ToList();
-  var reading=applied.MutationType==StoreSyncMutationType.TemperatureHumidityReading?JsonSerializer.Deserialize<TemperatureHumidityMutationDto>(applied.Payload):null;
+  if(applied.MutationType!=StoreSyncMutationType.SaveTemperatureHumidity)following=following.Where(x=>x.EntityId==applied.EntityId).ToList();
+  var reading=applied.MutationType==StoreSyncMutationType.SaveTemperatureHumidity?JsonSerializer.Deserialize<TemperatureHumidityMutationDto>(applied.Payload):null;
   foreach(var pending in following)
-   if(pending.MutationType==StoreSyncMutationType.TemperatureHumidityReading){
+   if(pending.MutationType==StoreSyncMutationType.SaveTemperatureHumidity){
     // Readings sharing the applied execution get a new BaseExecutionRevision in their payload.
     // Their BaseServerRevision is left unchanged.
     var payload=JsonSerializer.Deserialize<TemperatureHumidityMutationDto>(pending.Payload)!;if(payload.TaskExecutionId==reading?.TaskExecutionId)pending.Payload=JsonSerializer.Serialize(payload with {BaseExecutionRevision=result.RelatedEntityRevision});
