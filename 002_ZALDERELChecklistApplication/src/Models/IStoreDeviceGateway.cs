@@ -4,7 +4,12 @@ namespace ZALDEREL.Checklist.Application.Models;
 
 public sealed record SecureStoreDeviceBindingReadResult(
     SecureStoreDeviceBindingReadStatus Status,
-    StoreDeviceBinding? Binding = null);
+    StoreDeviceBinding? Binding = null)
+{
+    public static SecureStoreDeviceBindingReadResult Missing { get; } = new(SecureStoreDeviceBindingReadStatus.NotFound);
+
+    public static SecureStoreDeviceBindingReadResult Corrupted { get; } = new(SecureStoreDeviceBindingReadStatus.Corrupt);
+}
 
 public sealed record StoreDeviceIdentity(
     Guid StoreDeviceId,

@@ -77,7 +77,7 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
                 if (!documentsResponse.IsSuccessStatusCode)
                 {
                     return new ClientOwnerRegistrationGatewayResult(
-                        ClientOwnerRegistrationGatewayStatus.LegalVersionChanged,
+                        ClientOwnerRegistrationGatewayStatus.LegalDocumentsChanged,
                         null);
                 }
 
@@ -93,7 +93,7 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
                         x.Version == "pd-policy-2026-10-11-v4") != true)
                 {
                     return new ClientOwnerRegistrationGatewayResult(
-                        ClientOwnerRegistrationGatewayStatus.LegalVersionChanged,
+                        ClientOwnerRegistrationGatewayStatus.LegalDocumentsChanged,
                         null);
                 }
             }
@@ -114,14 +114,14 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
             if (response.StatusCode == HttpStatusCode.Conflict)
             {
                 // A 409 whose body is not JSON ends in the outer JsonException handler as
-                // InvalidResponse. A missing or unknown code becomes Rejected.
+                // MalformedResponse. A missing or unknown code becomes DuplicateAccount.
                 var error = await response.Content.ReadFromJsonAsync<OwnerRegistrationErrorResponse>(
                     timeoutSource.Token);
                 var status = error?.Code switch
                 {
                     "duplicate_email" => ClientOwnerRegistrationGatewayStatus.DuplicateEmail,
                     "duplicate_login" => ClientOwnerRegistrationGatewayStatus.DuplicateLogin,
-                    _ => ClientOwnerRegistrationGatewayStatus.Rejected
+                    _ => ClientOwnerRegistrationGatewayStatus.DuplicateAccount
                 };
                 return new ClientOwnerRegistrationGatewayResult(status, null);
             }
@@ -130,7 +130,7 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
             {
                 OwnerRegistrationErrorResponse? error = null;
                 // Unlike the 409 branch, a 400 with an unreadable body is swallowed here. It
-                // becomes ValidationFailed because the code is then null.
+                // becomes InvalidRequest because the code is then null.
                 try
                 {
                     error = await response.Content.ReadFromJsonAsync<OwnerRegistrationErrorResponse>(
@@ -142,8 +142,8 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
 
                 return new ClientOwnerRegistrationGatewayResult(
                     error?.Code == "legal_version_changed"
-                        ? ClientOwnerRegistrationGatewayStatus.LegalVersionChanged
-                        : ClientOwnerRegistrationGatewayStatus.ValidationFailed,
+                        ? ClientOwnerRegistrationGatewayStatus.LegalDocumentsChanged
+                        : ClientOwnerRegistrationGatewayStatus.InvalidRequest,
                     null);
             }
 
@@ -158,7 +158,7 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
                 timeoutSource.Token);
             // A success response counts only when the token type is Bearer (any case), both tokens
             // are non-blank, and neither has already expired against the local clock. A response
-            // that is already stale becomes InvalidResponse.
+            // that is already stale becomes MalformedResponse.
             if (token is null ||
                 !string.Equals(token.TokenType, "Bearer", StringComparison.OrdinalIgnoreCase) ||
                 string.IsNullOrWhiteSpace(token.AccessToken) ||
@@ -167,7 +167,7 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
                 token.RefreshTokenExpiresAtUtc <= DateTimeOffset.UtcNow)
             {
                 return new ClientOwnerRegistrationGatewayResult(
-                    ClientOwnerRegistrationGatewayStatus.InvalidResponse,
+                    ClientOwnerRegistrationGatewayStatus.MalformedResponse,
                     null);
             }
 
@@ -194,7 +194,7 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
         catch (JsonException)
         {
             return new ClientOwnerRegistrationGatewayResult(
-                ClientOwnerRegistrationGatewayStatus.InvalidResponse,
+                ClientOwnerRegistrationGatewayStatus.MalformedResponse,
                 null);
         }
     }
@@ -221,7 +221,7 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
         return SendTokenRequestAsync(
             "/api/auth/refresh",
             new RefreshRequest(refreshToken),
-            ClientAuthenticationGatewayStatus.SessionRevoked,
+            ClientAuthenticationGatewayStatus.InvalidSession,
             cancellationToken);
     }
 
@@ -244,18 +244,18 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
                 timeoutSource.Token);
 
             // Only 401 means the session is gone. Every other non-success code, 403 included, is
-            // reported as BackendUnavailable.
+            // reported as ServerUnavailable.
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 return new ClientAuthenticationGatewayResult<ClientSessionIdentity>(
-                    ClientAuthenticationGatewayStatus.SessionRevoked,
+                    ClientAuthenticationGatewayStatus.InvalidSession,
                     null);
             }
 
             if (!response.IsSuccessStatusCode)
             {
                 return new ClientAuthenticationGatewayResult<ClientSessionIdentity>(
-                    ClientAuthenticationGatewayStatus.BackendUnavailable,
+                    ClientAuthenticationGatewayStatus.ServerUnavailable,
                     null);
             }
 
@@ -297,13 +297,13 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return new ClientAuthenticationGatewayResult<ClientSessionIdentity>(
-                ClientAuthenticationGatewayStatus.BackendUnavailable,
+                ClientAuthenticationGatewayStatus.ServerUnavailable,
                 null);
         }
         catch (HttpRequestException)
         {
             return new ClientAuthenticationGatewayResult<ClientSessionIdentity>(
-                ClientAuthenticationGatewayStatus.BackendUnavailable,
+                ClientAuthenticationGatewayStatus.ServerUnavailable,
                 null);
         }
         catch (JsonException)
@@ -409,7 +409,7 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
             if (!response.IsSuccessStatusCode)
             {
                 return new ClientAuthenticationGatewayResult<ClientTokenSet>(
-                    ClientAuthenticationGatewayStatus.BackendUnavailable,
+                    ClientAuthenticationGatewayStatus.ServerUnavailable,
                     null);
             }
 
@@ -438,13 +438,13 @@ public sealed class HttpClientAuthenticationGateway : IClientAuthenticationGatew
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return new ClientAuthenticationGatewayResult<ClientTokenSet>(
-                ClientAuthenticationGatewayStatus.BackendUnavailable,
+                ClientAuthenticationGatewayStatus.ServerUnavailable,
                 null);
         }
         catch (HttpRequestException)
         {
             return new ClientAuthenticationGatewayResult<ClientTokenSet>(
-                ClientAuthenticationGatewayStatus.BackendUnavailable,
+                ClientAuthenticationGatewayStatus.ServerUnavailable,
                 null);
         }
         catch (JsonException)

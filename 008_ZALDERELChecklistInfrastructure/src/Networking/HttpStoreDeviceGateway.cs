@@ -29,11 +29,11 @@ public sealed class HttpStoreDeviceGateway(
         };
 
         // Only 400 means the activation code was refused; any other non-success status is reported
-        // as ConnectivityFailure.
+        // as ServerUnavailable.
         return await SendAsync<StoreDeviceActivationResponse, StoreDeviceActivationCredentials>(
             request,
             HttpStatusCode.BadRequest,
-            StoreDeviceGatewayStatus.Invalid,
+            StoreDeviceGatewayStatus.InvalidCode,
             response => new StoreDeviceActivationCredentials(
                 response.StoreDeviceId,
                 response.StoreLocationId,
@@ -56,7 +56,7 @@ public sealed class HttpStoreDeviceGateway(
         return await SendAsync<StoreDeviceSessionResponse, StoreDeviceAccessToken>(
             request,
             HttpStatusCode.Unauthorized,
-            StoreDeviceGatewayStatus.Unauthorized,
+            StoreDeviceGatewayStatus.InvalidDevice,
             response => new StoreDeviceAccessToken(
                 response.AccessToken,
                 response.AccessTokenExpiresAtUtc,
@@ -105,7 +105,7 @@ public sealed class HttpStoreDeviceGateway(
         return await SendAsync<CurrentStoreDeviceResponse, StoreDeviceIdentity>(
             request,
             HttpStatusCode.Unauthorized,
-            StoreDeviceGatewayStatus.Unauthorized,
+            StoreDeviceGatewayStatus.InvalidDevice,
             response => new StoreDeviceIdentity(
                 response.StoreDeviceId,
                 response.OrganizationId,
@@ -142,7 +142,7 @@ public sealed class HttpStoreDeviceGateway(
                 HttpCompletionOption.ResponseHeadersRead,
                 timeout.Token);
             // This branch must stay ahead of the IsSuccessStatusCode check, because the invalid
-            // status is itself a non-success code and would otherwise be reported as connectivity.
+            // status is itself a non-success code and would otherwise be reported as unavailable.
             if (response.StatusCode == invalidStatus)
             {
                 diagnostic.Record("rejected", (int)response.StatusCode);
@@ -151,7 +151,7 @@ public sealed class HttpStoreDeviceGateway(
             if (!response.IsSuccessStatusCode)
             {
                 diagnostic.Record("http-failure", (int)response.StatusCode);
-                return new StoreDeviceGatewayResult<TTarget>(StoreDeviceGatewayStatus.ConnectivityFailure);
+                return new StoreDeviceGatewayResult<TTarget>(StoreDeviceGatewayStatus.ServerUnavailable);
             }
 
             // A body that is the JSON literal null yields null here. An empty or malformed body
@@ -160,7 +160,7 @@ public sealed class HttpStoreDeviceGateway(
             if (dto is null)
             {
                 diagnostic.Record("empty-response", (int)response.StatusCode);
-                return new StoreDeviceGatewayResult<TTarget>(StoreDeviceGatewayStatus.InvalidResponse);
+                return new StoreDeviceGatewayResult<TTarget>(StoreDeviceGatewayStatus.MalformedResponse);
             }
 
             // An ArgumentException raised while mapping is reported as a malformed response by the
@@ -174,7 +174,7 @@ public sealed class HttpStoreDeviceGateway(
             // Reached only when the caller did not cancel, so the linked timeout or HttpClient's
             // own timeout fired. A caller-requested cancellation is rethrown.
             diagnostic.Record("timeout", null, "RequestTimeout");
-            return new StoreDeviceGatewayResult<TTarget>(StoreDeviceGatewayStatus.ConnectivityFailure);
+            return new StoreDeviceGatewayResult<TTarget>(StoreDeviceGatewayStatus.ServerUnavailable);
         }
         catch (HttpRequestException exception) when (
             exception.HttpRequestError == HttpRequestError.SecureConnectionError ||
@@ -183,19 +183,19 @@ public sealed class HttpStoreDeviceGateway(
             // This filter must precede the general HttpRequestException catch, since catch clauses
             // are tried in order.
             diagnostic.Record("certificate-failure", null, NetworkRequestDiagnostic.Category(exception));
-            return new StoreDeviceGatewayResult<TTarget>(StoreDeviceGatewayStatus.CertificateRejected);
+            return new StoreDeviceGatewayResult<TTarget>(StoreDeviceGatewayStatus.CertificateFailure);
         }
         catch (HttpRequestException exception)
         {
             diagnostic.Record("transport-failure", null, NetworkRequestDiagnostic.Category(exception));
-            return new StoreDeviceGatewayResult<TTarget>(StoreDeviceGatewayStatus.ConnectivityFailure);
+            return new StoreDeviceGatewayResult<TTarget>(StoreDeviceGatewayStatus.ServerUnavailable);
         }
         catch (Exception exception) when (exception is JsonException or ArgumentException)
         {
             diagnostic.Record("malformed-response", null, exception is JsonException
                 ? nameof(JsonException)
                 : nameof(ArgumentException));
-            return new StoreDeviceGatewayResult<TTarget>(StoreDeviceGatewayStatus.InvalidResponse);
+            return new StoreDeviceGatewayResult<TTarget>(StoreDeviceGatewayStatus.MalformedResponse);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace ZALDEREL.Checklist.Infrastructure.Networking;
 
 /// <summary>
 /// Owner-side device management. Each call needs a bearer token from the provider and maps 401 to
-/// SessionRequired and 403 to Forbidden.
+/// Unauthorized and 403 to Forbidden.
 /// </summary>
 public sealed class HttpStoreDeviceProvisioningGateway(
     HttpClient httpClient,
@@ -23,12 +23,12 @@ public sealed class HttpStoreDeviceProvisioningGateway(
         Guid storeLocationId,
         CancellationToken cancellationToken = default)
     {
-        // A null, empty or whitespace token returns SessionRequired without sending any request.
+        // A null, empty or whitespace token returns Unauthorized without sending any request.
         string? accessToken = await accessTokenProvider.GetAccessTokenAsync(cancellationToken);
         if (string.IsNullOrWhiteSpace(accessToken))
         {
             return new StoreDeviceActivationCodeCreationResult(
-                StoreDeviceActivationCodeCreationStatus.SessionRequired,
+                StoreDeviceActivationCodeCreationStatus.Unauthorized,
                 null);
         }
 
@@ -49,7 +49,7 @@ public sealed class HttpStoreDeviceProvisioningGateway(
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 return new StoreDeviceActivationCodeCreationResult(
-                    StoreDeviceActivationCodeCreationStatus.SessionRequired,
+                    StoreDeviceActivationCodeCreationStatus.Unauthorized,
                     null);
             }
 
@@ -63,7 +63,7 @@ public sealed class HttpStoreDeviceProvisioningGateway(
             if (!response.IsSuccessStatusCode)
             {
                 return new StoreDeviceActivationCodeCreationResult(
-                    StoreDeviceActivationCodeCreationStatus.ConnectivityFailure,
+                    StoreDeviceActivationCodeCreationStatus.ServerUnavailable,
                     null);
             }
 
@@ -76,7 +76,7 @@ public sealed class HttpStoreDeviceProvisioningGateway(
                 || resultDto.ExpiresAtUtc <= timeProvider.GetUtcNow())
             {
                 return new StoreDeviceActivationCodeCreationResult(
-                    StoreDeviceActivationCodeCreationStatus.InvalidResponse,
+                    StoreDeviceActivationCodeCreationStatus.MalformedResponse,
                     null);
             }
 
@@ -87,21 +87,21 @@ public sealed class HttpStoreDeviceProvisioningGateway(
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return new StoreDeviceActivationCodeCreationResult(
-                StoreDeviceActivationCodeCreationStatus.ConnectivityFailure,
+                StoreDeviceActivationCodeCreationStatus.ServerUnavailable,
                 null);
         }
         catch (HttpRequestException)
         {
             return new StoreDeviceActivationCodeCreationResult(
-                StoreDeviceActivationCodeCreationStatus.ConnectivityFailure,
+                StoreDeviceActivationCodeCreationStatus.ServerUnavailable,
                 null);
         }
         catch (JsonException)
         {
-            // Only JsonException maps to InvalidResponse here. Other read exceptions are not
+            // Only JsonException maps to MalformedResponse here. Other read exceptions are not
             // caught by this method.
             return new StoreDeviceActivationCodeCreationResult(
-                StoreDeviceActivationCodeCreationStatus.InvalidResponse,
+                StoreDeviceActivationCodeCreationStatus.MalformedResponse,
                 null);
         }
     }
@@ -113,7 +113,7 @@ public sealed class HttpStoreDeviceProvisioningGateway(
         string? accessToken = await accessTokenProvider.GetAccessTokenAsync(cancellationToken);
         if (string.IsNullOrWhiteSpace(accessToken))
         {
-            return new StoreDeviceListResult(StoreDeviceManagementStatus.SessionRequired, null);
+            return new StoreDeviceListResult(StoreDeviceManagementStatus.Unauthorized, null);
         }
 
         using HttpRequestMessage request = new(HttpMethod.Get, ApiRoutes.StoreDevices(storeLocationId));
@@ -128,7 +128,7 @@ public sealed class HttpStoreDeviceProvisioningGateway(
                 timeout.Token);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
-                return new StoreDeviceListResult(StoreDeviceManagementStatus.SessionRequired, null);
+                return new StoreDeviceListResult(StoreDeviceManagementStatus.Unauthorized, null);
             }
 
             if (response.StatusCode == HttpStatusCode.Forbidden)
@@ -138,7 +138,7 @@ public sealed class HttpStoreDeviceProvisioningGateway(
 
             if (!response.IsSuccessStatusCode)
             {
-                return new StoreDeviceListResult(StoreDeviceManagementStatus.ConnectivityFailure, null);
+                return new StoreDeviceListResult(StoreDeviceManagementStatus.ServerUnavailable, null);
             }
 
             OwnerStoreDeviceListResponse? resultDto = await response.Content.ReadFromJsonAsync<OwnerStoreDeviceListResponse>(timeout.Token);
@@ -152,7 +152,7 @@ public sealed class HttpStoreDeviceProvisioningGateway(
                     || device.UpdatedAtUtc == default)
                 || resultDto.Devices.Select(device => device.StoreDeviceId).Distinct().Count() != resultDto.Devices.Count)
             {
-                return new StoreDeviceListResult(StoreDeviceManagementStatus.InvalidResponse, null);
+                return new StoreDeviceListResult(StoreDeviceManagementStatus.MalformedResponse, null);
             }
 
             // ToArray copies the mapped devices so the result does not depend on the DTO list.
@@ -166,15 +166,15 @@ public sealed class HttpStoreDeviceProvisioningGateway(
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            return new StoreDeviceListResult(StoreDeviceManagementStatus.ConnectivityFailure, null);
+            return new StoreDeviceListResult(StoreDeviceManagementStatus.ServerUnavailable, null);
         }
         catch (HttpRequestException)
         {
-            return new StoreDeviceListResult(StoreDeviceManagementStatus.ConnectivityFailure, null);
+            return new StoreDeviceListResult(StoreDeviceManagementStatus.ServerUnavailable, null);
         }
         catch (JsonException)
         {
-            return new StoreDeviceListResult(StoreDeviceManagementStatus.InvalidResponse, null);
+            return new StoreDeviceListResult(StoreDeviceManagementStatus.MalformedResponse, null);
         }
     }
 
@@ -185,7 +185,7 @@ public sealed class HttpStoreDeviceProvisioningGateway(
         string? accessToken = await accessTokenProvider.GetAccessTokenAsync(cancellationToken);
         if (string.IsNullOrWhiteSpace(accessToken))
         {
-            return new StoreDeviceRevokeResult(StoreDeviceManagementStatus.SessionRequired);
+            return new StoreDeviceRevokeResult(StoreDeviceManagementStatus.Unauthorized);
         }
 
         using HttpRequestMessage request = new(HttpMethod.Post, ApiRoutes.RevokeStoreDevice(storeDeviceId));
@@ -199,24 +199,24 @@ public sealed class HttpStoreDeviceProvisioningGateway(
                 HttpCompletionOption.ResponseHeadersRead,
                 timeout.Token);
             // Only 204 counts as a successful revoke. A 200 or any other unlisted code, including
-            // other 2xx codes, is reported as ConnectivityFailure. The body is never read.
+            // other 2xx codes, is reported as ServerUnavailable. The body is never read.
             return response.StatusCode switch
             {
                 HttpStatusCode.NoContent => new StoreDeviceRevokeResult(StoreDeviceManagementStatus.Success),
-                HttpStatusCode.Unauthorized => new StoreDeviceRevokeResult(StoreDeviceManagementStatus.SessionRequired),
+                HttpStatusCode.Unauthorized => new StoreDeviceRevokeResult(StoreDeviceManagementStatus.Unauthorized),
                 HttpStatusCode.Forbidden => new StoreDeviceRevokeResult(StoreDeviceManagementStatus.Forbidden),
                 HttpStatusCode.NotFound => new StoreDeviceRevokeResult(StoreDeviceManagementStatus.NotFound),
-                _ => new StoreDeviceRevokeResult(StoreDeviceManagementStatus.ConnectivityFailure),
+                _ => new StoreDeviceRevokeResult(StoreDeviceManagementStatus.ServerUnavailable),
             };
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             // Reached only on timeout; cancellation requested by the caller is rethrown.
-            return new StoreDeviceRevokeResult(StoreDeviceManagementStatus.ConnectivityFailure);
+            return new StoreDeviceRevokeResult(StoreDeviceManagementStatus.ServerUnavailable);
         }
         catch (HttpRequestException)
         {
-            return new StoreDeviceRevokeResult(StoreDeviceManagementStatus.ConnectivityFailure);
+            return new StoreDeviceRevokeResult(StoreDeviceManagementStatus.ServerUnavailable);
         }
     }
 }

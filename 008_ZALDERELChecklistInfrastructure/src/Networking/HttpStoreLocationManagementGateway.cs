@@ -27,7 +27,7 @@ public sealed class HttpStoreLocationManagementGateway : IStoreLocationManagemen
         // Without a token, no request is sent.
         string? token = await tokens.GetAccessTokenAsync(cancellationToken);
         if (string.IsNullOrWhiteSpace(token))
-            return new StoreLocationCreationResult(StoreLocationCreationStatus.NotSignedIn, null);
+            return new StoreLocationCreationResult(StoreLocationCreationStatus.Unauthorized, null);
 
         using HttpRequestMessage request = new(HttpMethod.Post, "/api/store-locations")
         {
@@ -38,7 +38,7 @@ public sealed class HttpStoreLocationManagementGateway : IStoreLocationManagemen
         // One deadline covers sending, reading the error body and reading the success body.
         timeout.CancelAfter(options.RequestTimeout);
 
-        // Only a timeout becomes BackendUnavailable. A cancellation requested by the caller's
+        // Only a timeout becomes NetworkError. A cancellation requested by the caller's
         // token is not caught and propagates.
         try
         {
@@ -48,44 +48,44 @@ public sealed class HttpStoreLocationManagementGateway : IStoreLocationManagemen
                 string? code = await ReadErrorCodeAsync(response, timeout.Token);
                 // Arm order matters: the license arm binds its when-clause to both 403 and 409, so
                 // it must precede the plain 403 arm. A 409 with any other non-null code skips both
-                // 409 arms and ends as Failed.
+                // 409 arms and ends as BusinessRejected.
                 StoreLocationCreationStatus status = response.StatusCode switch
                 {
-                    HttpStatusCode.Unauthorized => StoreLocationCreationStatus.NotSignedIn,
+                    HttpStatusCode.Unauthorized => StoreLocationCreationStatus.Unauthorized,
                     HttpStatusCode.Forbidden or HttpStatusCode.Conflict when code == "license_limit_reached" => StoreLocationCreationStatus.LicenseLimitReached,
-                    HttpStatusCode.Forbidden => StoreLocationCreationStatus.NoAccess,
+                    HttpStatusCode.Forbidden => StoreLocationCreationStatus.Forbidden,
                     HttpStatusCode.Conflict when code is null => StoreLocationCreationStatus.DuplicateName,
-                    HttpStatusCode.BadRequest => StoreLocationCreationStatus.ValidationFailed,
-                    >= HttpStatusCode.InternalServerError => StoreLocationCreationStatus.ServerError,
-                    _ => StoreLocationCreationStatus.Failed
+                    HttpStatusCode.BadRequest => StoreLocationCreationStatus.InvalidName,
+                    >= HttpStatusCode.InternalServerError => StoreLocationCreationStatus.ServerUnavailable,
+                    _ => StoreLocationCreationStatus.BusinessRejected
                 };
                 return new StoreLocationCreationResult(status, null);
             }
 
             CreateStoreLocationResponse? dto = await response.Content.ReadFromJsonAsync<CreateStoreLocationResponse>(timeout.Token);
-            // An empty Id, a blank name or a name over 200 characters yields InvalidResponse, as
+            // An empty Id, a blank name or a name over 200 characters yields MalformedResponse, as
             // does a JSON null body.
             return dto is not null && dto.Id != Guid.Empty && !string.IsNullOrWhiteSpace(dto.Name) && dto.Name.Length <= 200
-                ? new StoreLocationCreationResult(StoreLocationCreationStatus.Created, new CreatedStoreLocation(dto.Id, dto.Name))
-                : new StoreLocationCreationResult(StoreLocationCreationStatus.InvalidResponse, null);
+                ? new StoreLocationCreationResult(StoreLocationCreationStatus.Success, new CreatedStoreLocation(dto.Id, dto.Name))
+                : new StoreLocationCreationResult(StoreLocationCreationStatus.MalformedResponse, null);
         }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { return new(StoreLocationCreationStatus.BackendUnavailable, null); }
-        catch (HttpRequestException) { return new(StoreLocationCreationStatus.BackendUnavailable, null); }
-        catch (JsonException) { return new(StoreLocationCreationStatus.InvalidResponse, null); }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { return new(StoreLocationCreationStatus.NetworkError, null); }
+        catch (HttpRequestException) { return new(StoreLocationCreationStatus.NetworkError, null); }
+        catch (JsonException) { return new(StoreLocationCreationStatus.MalformedResponse, null); }
     }
 
     public async Task<ArchivedStoreLocationListResult> ListArchivedAsync(CancellationToken cancellationToken = default)
     {
         string? token = await tokens.GetAccessTokenAsync(cancellationToken);
         if (string.IsNullOrWhiteSpace(token))
-            return new(StoreLocationArchiveStatus.NotSignedIn, null);
+            return new(StoreLocationArchiveStatus.Unauthorized, null);
 
         using CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         timeout.CancelAfter(options.RequestTimeout);
         try
         {
             using HttpResponseMessage response = await SendArchivedReadAsync(token, timeout.Token);
-            // A 401 still present after the retry attempt maps to NotSignedIn.
+            // A 401 still present after the retry attempt maps to Unauthorized.
             StoreLocationArchiveStatus? failure = MapArchiveFailure(response.StatusCode);
             if (failure is not null)
                 return new(failure.Value, null);
@@ -93,13 +93,13 @@ public sealed class HttpStoreLocationManagementGateway : IStoreLocationManagemen
             IReadOnlyList<ArchivedStoreLocationResponse>? rows = await response.Content.ReadFromJsonAsync<IReadOnlyList<ArchivedStoreLocationResponse>>(timeout.Token);
             // One bad row rejects the whole list. An empty array is still a success.
             if (rows is null || rows.Any(value => value.Id == Guid.Empty || string.IsNullOrWhiteSpace(value.Name) || value.Name.Length > 200))
-                return new(StoreLocationArchiveStatus.InvalidResponse, null);
+                return new(StoreLocationArchiveStatus.MalformedResponse, null);
 
-            return new(StoreLocationArchiveStatus.Succeeded, rows.Select(value => new ArchivedStoreLocation(value.Id, value.Name)).ToList());
+            return new(StoreLocationArchiveStatus.Success, rows.Select(value => new ArchivedStoreLocation(value.Id, value.Name)).ToList());
         }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { return new(StoreLocationArchiveStatus.BackendUnavailable, null); }
-        catch (HttpRequestException) { return new(StoreLocationArchiveStatus.BackendUnavailable, null); }
-        catch (JsonException) { return new(StoreLocationArchiveStatus.InvalidResponse, null); }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { return new(StoreLocationArchiveStatus.NetworkError, null); }
+        catch (HttpRequestException) { return new(StoreLocationArchiveStatus.NetworkError, null); }
+        catch (JsonException) { return new(StoreLocationArchiveStatus.MalformedResponse, null); }
     }
 
     // List reads retry once with a refreshed token after a 401 response.
@@ -115,7 +115,7 @@ public sealed class HttpStoreLocationManagementGateway : IStoreLocationManagemen
         {
             string? refreshed = await tokens.GetAccessTokenAsync(cancellationToken);
             // The retry is skipped when no new token is available or the refreshed token is the
-            // one just rejected. The original 401 is then returned and maps to NotSignedIn.
+            // one just rejected. The original 401 is then returned and maps to Unauthorized.
             if (string.IsNullOrWhiteSpace(refreshed) || string.Equals(refreshed, token, StringComparison.Ordinal))
                 return response;
             // The first response is released before the retry because only the returned response
@@ -147,7 +147,7 @@ public sealed class HttpStoreLocationManagementGateway : IStoreLocationManagemen
     {
         string? token = await tokens.GetAccessTokenAsync(cancellationToken);
         if (string.IsNullOrWhiteSpace(token))
-            return StoreLocationArchiveStatus.NotSignedIn;
+            return StoreLocationArchiveStatus.Unauthorized;
 
         using HttpRequestMessage request = new(HttpMethod.Post, route);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
@@ -164,13 +164,13 @@ public sealed class HttpStoreLocationManagementGateway : IStoreLocationManagemen
             // code.
             if (isLicenseRejection)
                 isLicenseRejection = await ReadErrorCodeAsync(response, timeout.Token) == "license_limit_reached";
-            // Any 2xx is Succeeded. A 409 without the license code maps to Failed.
+            // Any 2xx is Success. A 409 without the license code maps to BusinessRejected.
             return isLicenseRejection
                 ? StoreLocationArchiveStatus.LicenseLimitReached
-                : MapArchiveFailure(response.StatusCode) ?? StoreLocationArchiveStatus.Succeeded;
+                : MapArchiveFailure(response.StatusCode) ?? StoreLocationArchiveStatus.Success;
         }
-        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { return StoreLocationArchiveStatus.BackendUnavailable; }
-        catch (HttpRequestException) { return StoreLocationArchiveStatus.BackendUnavailable; }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested) { return StoreLocationArchiveStatus.NetworkError; }
+        catch (HttpRequestException) { return StoreLocationArchiveStatus.NetworkError; }
     }
 
     /// <summary>
@@ -186,14 +186,14 @@ public sealed class HttpStoreLocationManagementGateway : IStoreLocationManagemen
 
     /// <summary>
     /// Null means success, which covers the whole 2xx range. Redirects and unlisted 4xx codes,
-    /// including 409, map to Failed.
+    /// including 409, map to BusinessRejected.
     /// </summary>
     private static StoreLocationArchiveStatus? MapArchiveFailure(HttpStatusCode statusCode) => statusCode switch
     {
         >= HttpStatusCode.OK and < HttpStatusCode.MultipleChoices => null,
-        HttpStatusCode.Unauthorized => StoreLocationArchiveStatus.NotSignedIn,
-        HttpStatusCode.Forbidden => StoreLocationArchiveStatus.NoAccess,
-        >= HttpStatusCode.InternalServerError => StoreLocationArchiveStatus.ServerError,
-        _ => StoreLocationArchiveStatus.Failed,
+        HttpStatusCode.Unauthorized => StoreLocationArchiveStatus.Unauthorized,
+        HttpStatusCode.Forbidden => StoreLocationArchiveStatus.Forbidden,
+        >= HttpStatusCode.InternalServerError => StoreLocationArchiveStatus.ServerUnavailable,
+        _ => StoreLocationArchiveStatus.BusinessRejected,
     };
 }

@@ -41,9 +41,9 @@ public sealed class DpapiSecureRefreshSessionStore:ISecureRefreshSessionStore
 
     public async Task<SecureSessionReadResult>ReadAsync(CancellationToken cancellationToken=default)
     {
-        // Missing is kept separate from Invalid so callers can tell "never signed in" apart from a
+        // NotFound is kept separate from Corrupt so callers can tell "never signed in" apart from a
         // damaged or foreign file.
-        if(!File.Exists(SessionFilePath))return new SecureSessionReadResult(SecureSessionReadStatus.Missing);
+        if(!File.Exists(SessionFilePath))return new SecureSessionReadResult(SecureSessionReadStatus.NotFound);
 
         try
         {
@@ -60,7 +60,7 @@ public sealed class DpapiSecureRefreshSessionStore:ISecureRefreshSessionStore
                    || payload.UserAccountId==Guid.Empty
                    || string.IsNullOrWhiteSpace(payload.RefreshToken))
                 {
-                    return new SecureSessionReadResult(SecureSessionReadStatus.Invalid);
+                    return new SecureSessionReadResult(SecureSessionReadStatus.Corrupt);
                 }
 
                 var session=new StoredRefreshSession(
@@ -69,7 +69,7 @@ public sealed class DpapiSecureRefreshSessionStore:ISecureRefreshSessionStore
                                         payload.RefreshTokenExpiresAtUtc,
                                         payload.PreferredStoreLocationId);
 
-                return new SecureSessionReadResult(SecureSessionReadStatus.Available,session);
+                return new SecureSessionReadResult(SecureSessionReadStatus.Success,session);
             }
             finally
             {
@@ -78,7 +78,7 @@ public sealed class DpapiSecureRefreshSessionStore:ISecureRefreshSessionStore
         }
         catch(Exception exception) when(exception is CryptographicException or JsonException or IOException or UnauthorizedAccessException)
         {
-            return new SecureSessionReadResult(SecureSessionReadStatus.Invalid);
+            return new SecureSessionReadResult(SecureSessionReadStatus.Corrupt);
         }
     }
 

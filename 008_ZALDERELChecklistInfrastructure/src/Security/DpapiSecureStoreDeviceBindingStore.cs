@@ -73,12 +73,13 @@ public sealed class DpapiSecureStoreDeviceBindingStore : ISecureStoreDeviceBindi
 
                 var binding = new StoreDeviceBinding(restoredPayload.StoreDeviceId, restoredPayload.StoreLocationId, restoredPayload.DeviceSecret)
                 {
+                    IsRevoked = restoredPayload.IsRevoked,
                     OfflineGrant = restoredPayload.OfflineGrantToken is null || restoredPayload.OfflineGrantPublicKey is null || restoredPayload.OfflineGrantExpiresAtUtc is null
                         ? null
-                        : new StoreOfflineGrantSnapshot(restoredPayload.OfflineGrantToken, restoredPayload.OfflineGrantPublicKey, restoredPayload.OfflineGrantExpiresAtUtc.Value)
+                        : new OfflineEntitlementGrant(restoredPayload.OfflineGrantToken, restoredPayload.OfflineGrantPublicKey, restoredPayload.OfflineGrantExpiresAtUtc.Value)
                 };
 
-                return new SecureStoreDeviceBindingReadResult(binding, restoredPayload.IsRevoked);
+                return new SecureStoreDeviceBindingReadResult(SecureStoreDeviceBindingReadStatus.Success, binding);
             }
             finally
             {
