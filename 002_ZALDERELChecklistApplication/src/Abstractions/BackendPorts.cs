@@ -2,6 +2,7 @@ using ZALDEREL.Checklist.Application.Models;
 using ZALDEREL.Checklist.Contracts.Billing;
 using ZALDEREL.Checklist.Contracts.Branding;
 using ZALDEREL.Checklist.Contracts.Platform;
+using ZALDEREL.Checklist.Contracts.Support;
 using ZALDEREL.Checklist.Contracts.Sync;
 
 namespace ZALDEREL.Checklist.Application.Abstractions;
@@ -88,6 +89,19 @@ public interface ICustomerBillingGateway
     Task<BillingPriceQuote> QuoteAsync(BillingQuoteRequest request, CancellationToken ct = default);
     Task<BillingCheckoutResponse> CheckoutAsync(BillingCheckoutRequest request, CancellationToken ct = default);
     Task<BillingCustomerSummary> SummaryAsync(CancellationToken ct = default);
+}
+
+public interface IClientSupportGateway
+{
+    Task<ClientSupportAvailability> GetAvailabilityAsync(CancellationToken cancellationToken = default);
+    Task<ClientSupportSession> CreateSessionAsync(CreateSupportSessionRequest request, CancellationToken cancellationToken = default);
+}
+
+public interface ICommercialOnboardingGateway
+{
+    Task<CommercialOnboardingGatewayResult> GetStateAsync(CancellationToken cancellationToken = default);
+    Task<CommercialOnboardingGatewayResult> CreateOrganizationAsync(string name, CancellationToken cancellationToken = default);
+    Task<CommercialOnboardingGatewayResult> CreateStoreLocationAsync(string name, CancellationToken cancellationToken = default);
 }
 
 public interface IInstallationTelemetryTransport
