@@ -91,7 +91,7 @@ internal class Program { private static async Task<int> Main(string[] args) => a
         }
 
         var signatureProof = await new WindowsUpdateSignatureVerifier(loaded.Environment)
-            .VerifyAsync(installerPath);
+            .VerifyAsync(installerPath, CancellationToken.None);
         var targetVersion = Version.Parse(verified.Manifest.PublicVersion);
         var expectedVersion = new Version(targetVersion.Major, targetVersion.Minor, Math.Max(0, targetVersion.Build), verified.Manifest.BuildRevision);
         if (!signatureProof.Matches(verified.Manifest, loaded))
