@@ -1,3 +1,4 @@
+using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Application.Models;
 using ZALDEREL.Checklist.Application.Services;
 using ZALDEREL.Checklist.Domain;
@@ -7,11 +8,12 @@ namespace ZALDEREL.Checklist.Tests;
 
 /// <summary>
 /// The offline client as ClientServiceRegistration wires it with no backend address: one SQLite
-/// file in a temp folder, the default store fixed as the current location, no employee.
+/// file in a temp folder, the default store fixed as the current location, no employee; or, online,
+/// the location and employee of the signed-in session.
 /// </summary>
 internal sealed class LocalClient : IDisposable
 {
-    public LocalClient(DateTimeOffset now)
+    public LocalClient(DateTimeOffset now, bool online = false)
     {
         Folder = Directory.CreateTempSubdirectory("zalderel-tests-").FullName;
         Clock = new FixedClock(now);
@@ -19,8 +21,9 @@ internal sealed class LocalClient : IDisposable
         DelegatedMode = new OwnerDelegatedEmployeeModeContext(Sessions);
         Time = new OwnerDelegatedStoreTimeProvider(Clock, DelegatedMode);
         Database = new SqliteChecklistDatabase(Path.Combine(Folder, "zalderel-checklist.db"), Time);
-        var location = new FixedCurrentLocationContext(DefaultOrganizationScope.DefaultNovorossiyskLocationId);
-        var employee = new FixedCurrentEmployeeContext(null);
+        // With a backend the location and employee follow the session, as ClientServiceRegistration wires them.
+        ICurrentLocationContext location = online ? Sessions : new FixedCurrentLocationContext(DefaultOrganizationScope.DefaultNovorossiyskLocationId);
+        ICurrentEmployeeContext employee = online ? Sessions : new FixedCurrentEmployeeContext(null);
         Tasks = new SqliteTaskDefinitionRepository(Database, location, Sessions);
         Executions = new SqliteTaskExecutionRepository(Database, location, employee, Sessions);
         Readings = new SqliteTemperatureHumidityReadingRepository(Database, location, employee, Sessions);
@@ -28,7 +31,7 @@ internal sealed class LocalClient : IDisposable
         Rules = new SqliteDailyRuleRepository(Database, location, Sessions);
         Settings = new SqliteStoreSettingsRepository(Database, location, Sessions);
         Pin = new OwnerPinService(new SqliteSecuritySettingsRepository(Database, location), Time, Sessions);
-        Initializer = new SqliteApplicationDatabaseInitializer(Database, Snapshots, location, new ClientRuntimeOptions(false));
+        Initializer = new SqliteApplicationDatabaseInitializer(Database, Snapshots, location, new ClientRuntimeOptions(online));
         Backups = new SqliteDatabaseBackupService(Database.DatabasePath, timeProvider: Time);
         var policy = new StoreTaskCompletionPolicy(Settings, Sessions, Pin, Time, DelegatedMode);
         Today = new TodayChecklistService(Tasks, Executions, Readings, Rules, policy, Sessions, location, Time,
@@ -70,9 +73,9 @@ internal sealed class LocalClient : IDisposable
 
     public DateOnly Date => DateOnly.FromDateTime(Time.GetLocalNow().DateTime);
 
-    public static async Task<LocalClient> StartAsync(DateTimeOffset? now = null)
+    public static async Task<LocalClient> StartAsync(DateTimeOffset? now = null, bool online = false)
     {
-        var client = new LocalClient(now ?? new DateTimeOffset(2026, 12, 14, 9, 0, 0, TimeSpan.Zero));
+        var client = new LocalClient(now ?? new DateTimeOffset(2026, 12, 14, 9, 0, 0, TimeSpan.Zero), online);
         await client.Initializer.InitializeAsync();
         return client;
     }

@@ -1,0 +1,253 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using ZALDEREL.Checklist.Application.Models;
+using ZALDEREL.Checklist.Application.Services;
+using ZALDEREL.Checklist.Contracts.Authentication;
+using ZALDEREL.Checklist.Contracts.Bootstrap;
+using ZALDEREL.Checklist.Contracts.Billing;
+using ZALDEREL.Checklist.Contracts.DeviceProvisioning;
+using ZALDEREL.Checklist.Contracts.Onboarding;
+using ZALDEREL.Checklist.Contracts.OwnerPin;
+using ZALDEREL.Checklist.Contracts.Support;
+using ZALDEREL.Checklist.Contracts.Sync;
+using ZALDEREL.Checklist.Contracts.System;
+using ZALDEREL.Checklist.Domain.Enums;
+using ZALDEREL.Checklist.Infrastructure.Networking;
+using ZALDEREL.Checklist.Infrastructure.Persistence;
+using ZALDEREL.Checklist.Infrastructure.Persistence.Sync;
+
+namespace ZALDEREL.Checklist.Tests;
+
+/// <summary>
+/// The online jobs with the gateways and services joined as ClientServiceRegistration joins them,
+/// and a FakeBackend standing for the server.
+/// </summary>
+public sealed class OnlineServicesTests
+{
+    private static readonly Guid Organization = Guid.NewGuid();
+    private static readonly Guid Store = Guid.NewGuid();
+    private static readonly Guid DeviceId = Guid.NewGuid();
+    private static readonly DateTimeOffset Expires = DateTimeOffset.UtcNow.AddDays(3);
+
+    [Fact]
+    public async Task LoginRestoreAndLogout()
+    {
+        using var online = await Online.StartAsync();
+        online.Backend.Json("POST", ApiRoutes.Login, null, HttpStatusCode.Unauthorized);
+        Assert.Equal(ClientAuthenticationStatus.InvalidCredentials, (await online.Auth.LoginAsync("owner", "wrong")).Status);
+
+        online.OwnerServer();
+        var login = await online.Auth.LoginAsync("owner", "right-password");
+        Assert.True(login.IsAuthenticated);
+        Assert.Equal(Store, online.Local.Sessions.Session!.SelectedStoreLocationId);
+        Assert.Contains("\"login\":\"owner\"", online.Backend.BodiesOf("POST " + ApiRoutes.Login).Last(), StringComparison.OrdinalIgnoreCase);
+
+        var restored = await online.NewAuth().RestoreSessionAsync();
+        Assert.Equal(ClientAuthenticationStatus.Authenticated, restored.Status);
+
+        await online.Auth.LogoutAsync();
+        Assert.Null(online.Local.Sessions.Session);
+        Assert.Null(online.SessionStore.Stored);
+        Assert.Contains(online.Backend.Requests, r => r.Route == "POST " + ApiRoutes.Logout && r.Token == "access");
+    }
+
+    [Fact]
+    public async Task OwnerAccountFlowsReachTheirResults()
+    {
+        using var online = await Online.StartAsync();
+        online.OwnerServer();
+        online.Backend.Json("POST", ApiRoutes.OwnerRegistration, Token());
+        var registered = await online.Auth.RegisterOwnerAsync(new ClientOwnerRegistrationInput(
+            "Музыка", "owner", "owner@example.test", "long-password-1", "long-password-1", "zalderel-checklist"));
+        Assert.True(registered.Succeeded);
+
+        var security = new ClientOwnerAccountSecurityService(new HttpClientOwnerAccountSecurityGateway(online.Backend.Client, online.Backend.Options, online.Tokens), online.Local.Sessions);
+        online.Backend.Json("POST", ApiRoutes.RequestEmailVerification, new EmailVerificationRequestResponse("sent", "Код отправлен", Expires))
+            .Json("POST", ApiRoutes.ConfirmEmailVerification, new ConfirmEmailVerificationResponse("verified", "Готово", DateTimeOffset.UtcNow))
+            .Json("POST", ApiRoutes.RequestPasswordRecovery, new PasswordRecoveryRequestResponse("Инструкции отправлены"))
+            .Json("POST", ApiRoutes.ResetPassword, new PasswordResetResponse("updated", "Пароль изменён"));
+        Assert.Equal(ClientEmailVerificationRequestStatus.Sent, (await security.RequestEmailVerificationAsync()).Status);
+        Assert.Equal(ClientEmailVerificationStatus.Verified, (await security.ConfirmEmailVerificationAsync("123456")).Status);
+        Assert.Equal(ClientPasswordRecoveryRequestStatus.Accepted, (await security.RequestPasswordRecoveryAsync("owner@example.test")).Status);
+        Assert.Equal(ClientPasswordResetStatus.PasswordUpdated, (await security.ResetPasswordAsync("owner@example.test", "123456", "new-password-12", "new-password-12")).Status);
+
+        var setup = new HttpInitialOwnerSetupService(online.Backend.Client, online.Backend.Options);
+        online.Backend.Json("GET", ApiRoutes.InitialOwnerSetup, new InitialOwnerSetupStatusResponse(true, true))
+            .Json("POST", ApiRoutes.InitialOwnerSetup, null, HttpStatusCode.NoContent);
+        Assert.True((await setup.GetAvailabilityAsync()) is { Status: InitialOwnerSetupAvailabilityStatus.Available, IsRequired: true });
+        Assert.Equal(InitialOwnerSetupCreationStatus.Created, (await setup.CreateAsync("code", "Музыка", "Анапа", "owner", "long-password-1")).Status);
+
+        var onboarding = new HttpCommercialOnboardingGateway(online.Backend.Client, online.Backend.Options, online.Tokens);
+        online.Backend.Json("GET", ApiRoutes.OnboardingState, new CommercialOnboardingStateResponse("mirinor", "owner@example.test", true, false, null, false, null, null, false, null, 1, false))
+            .Json("POST", ApiRoutes.OnboardingOrganization, new CommercialOnboardingErrorResponse("invalid_name", "Название занято"), HttpStatusCode.BadRequest);
+        Assert.True((await onboarding.GetStateAsync()) is { Status: CommercialOnboardingGatewayStatus.Success, State.EmailVerified: true });
+        Assert.Equal((CommercialOnboardingGatewayStatus.InvalidName, "Название занято"),
+            await onboarding.CreateOrganizationAsync("X") is var refused ? (refused.Status, refused.Message) : default);
+    }
+
+    [Fact]
+    public async Task DeviceActivatesLoadsItsStoreAndPushesLocalChanges()
+    {
+        using var online = await Online.StartAsync();
+        online.DeviceServer();
+        var activated = await online.Device.ActivateAsync("ABCD-1234");
+        Assert.Equal(StoreDeviceStatus.Authenticated, activated.Status);
+        Assert.Equal(RuntimePrincipalType.StoreDevice, online.Local.Sessions.Session!.PrincipalType);
+
+        Assert.True((await online.Bootstrap.BootstrapAsync(Store)).Succeeded);
+        var today = await online.Local.Today.GetForDateAsync(online.Local.Date);
+        var task = Assert.Single(today.Tasks);
+        Assert.Equal("Открыть смену", task.Name);
+        Assert.Equal("Правило", Assert.Single(await online.Local.DailyRules.GetActiveRulesAsync()).Title);
+        Assert.False((await online.Local.StoreSettings.GetAsync()).TrayEnabled);
+
+        online.SyncAnswers(StoreSyncItemResultStatus.Applied);
+        await online.Local.Today.SetCheckboxCompletionAsync(task.Id, online.Local.Date, true);
+        Assert.Equal(1, (await online.Summary()).Pending);
+        var pushed = await online.Connectivity.PushPendingAsync();
+        Assert.Equal((1, 1), (pushed.Submitted, pushed.Applied));
+        Assert.Equal(0, (await online.Summary()).Pending);
+        Assert.Equal(StoreConnectivityStatus.Online, online.Connectivity.Current.Status);
+
+        online.SyncAnswers(StoreSyncItemResultStatus.Rejected);
+        await online.Local.Today.SetCheckboxCompletionAsync(task.Id, online.Local.Date, false);
+        await online.Connectivity.PushPendingAsync();
+        Assert.Equal((0, 1), await online.Summary() is var kept ? (kept.Pending, kept.PermanentFailures) : default);
+        Assert.Equal(StoreConnectivityStatus.SyncProblem, online.Connectivity.Current.Status);
+    }
+
+    [Fact]
+    public async Task OwnerManagesDevicesStoresBillingSupportAndThePinVerifier()
+    {
+        using var online = await Online.StartAsync();
+        online.OwnerServer();
+        await online.Auth.LoginAsync("owner", "right-password");
+
+        var devices = new OwnerStoreDeviceProvisioningService(online.Local.Sessions, new HttpStoreDeviceProvisioningGateway(online.Backend.Client, online.Backend.Options, online.Tokens, online.Local.Time));
+        online.Backend.Json("POST", ApiRoutes.CreateDeviceActivationCode(Store), new StoreDeviceActivationCodeResponse("ABCD-1234", Expires))
+            .Json("GET", ApiRoutes.StoreDevices(Store), new OwnerStoreDeviceListResponse([new OwnerStoreDeviceResponse(DeviceId, true, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow)]))
+            .Json("POST", ApiRoutes.RevokeStoreDevice(DeviceId), null, HttpStatusCode.NoContent);
+        Assert.Equal("ABCD-1234", (await devices.CreateForCurrentStoreAsync()).ActivationCode!.Value);
+        Assert.Equal(DeviceId, Assert.Single((await devices.ListForCurrentStoreAsync()).Devices!).StoreDeviceId);
+        Assert.Equal(StoreDeviceManagementStatus.Success, (await devices.RevokeForCurrentStoreAsync(DeviceId)).Status);
+
+        var stores = new OwnerStoreLocationManagementService(online.Local.Sessions, new HttpStoreLocationManagementGateway(online.Backend.Client, online.Backend.Options, online.Tokens));
+        online.Backend.Json("POST", ApiRoutes.StoreLocations, new { code = "license_limit_reached" }, HttpStatusCode.Conflict);
+        Assert.Equal(StoreLocationCreationStatus.LicenseLimitReached, (await stores.CreateAsync("Анапа-2")).Status);
+        online.Backend.Json("POST", ApiRoutes.StoreLocations, new { id = Guid.NewGuid(), name = "Анапа-2" }, HttpStatusCode.Created)
+            .Json("POST", ApiRoutes.ArchiveStoreLocation(Store), null, HttpStatusCode.NoContent)
+            .Json("POST", ApiRoutes.RestoreStoreLocation(Store), null, HttpStatusCode.NoContent);
+        Assert.Equal(StoreLocationCreationStatus.Success, (await stores.CreateAsync("Анапа-2")).Status);
+        Assert.Equal(StoreLocationArchiveStatus.Success, await stores.ArchiveAsync(Store));
+        Assert.Equal(StoreLocationArchiveStatus.Success, await stores.RestoreAsync(Store));
+
+        online.Backend.Json("GET", "/api/billing/history", new BillingCustomerSummary("Active", Expires, 2, false, null, null, null, false, false, [], 1));
+        Assert.Equal(2, (await new HttpCustomerBillingGateway(online.Backend.Client, online.Backend.Options, online.Tokens).SummaryAsync()).LicensedStoreLocationCount);
+
+        var support = new HttpClientSupportGateway(online.Backend.Client, online.Backend.Options, online.Tokens);
+        online.Backend.Json("GET", ApiRoutes.SupportAvailability, new SupportAvailabilityResponse(true, "https://t.me/support_bot", true))
+            .Json("POST", ApiRoutes.SupportSession, new SupportSessionResponse("https://t.me/support_bot?start=abc", "https://t.me/support_bot", Expires));
+        Assert.Equal(ClientSupportStatus.Available, (await support.GetAvailabilityAsync()).Status);
+        Assert.EndsWith("start=abc", (await support.CreateSessionAsync(new CreateSupportSessionRequest("zalderel-checklist", "1.0", false))).DeepLink);
+
+        online.DeviceServer();
+        await online.Device.ActivateAsync("ABCD-1234");
+        var verifiers = new MemoryVerifierStore();
+        var pin = new OwnerPinService(new SqliteSecuritySettingsRepository(online.Local.Database, online.Local.Sessions), online.Local.Time, online.Local.Sessions,
+            new HttpOrganizationOwnerPinGateway(online.Backend.Client, online.Backend.Options, online.Tokens), verifiers);
+        online.Backend.Json("GET", ApiRoutes.DeviceOwnerPinVerifier, new OrganizationOwnerPinVerifierResponse(
+            Organization, true, 1, DateTimeOffset.UtcNow, Convert.ToBase64String(new byte[32]), Convert.ToBase64String(new byte[16]), 600_000));
+        Assert.True(await pin.RefreshOrganizationVerifierAsync());
+        Assert.Equal(DeviceId, verifiers.Stored!.StoreDeviceId);
+        Assert.True((await pin.GetStateAsync()).IsConfigured);
+    }
+
+    [Fact]
+    public async Task BootstrapGatewayReportsRateLimitWithItsRetryAfter()
+    {
+        using var online = await Online.StartAsync();
+        online.OwnerServer();
+        await online.Auth.LoginAsync("owner", "right-password");
+        online.Backend.On("GET", ApiRoutes.StoreBootstrap(Store), _ =>
+            new HttpResponseMessage(HttpStatusCode.TooManyRequests) { Headers = { RetryAfter = new(TimeSpan.FromSeconds(7)) } });
+
+        var result = await new HttpStoreBootstrapGateway(online.Backend.Client, online.Tokens).FetchAsync(Store);
+
+        Assert.Equal((StoreBootstrapGatewayStatus.RateLimited, TimeSpan.FromSeconds(7), 429), (result.Status, result.RetryAfter, result.HttpStatusCode));
+    }
+
+    private static AuthenticationTokenResponse Token() => new("Bearer", "access", Expires, "refresh", Expires);
+
+    private sealed class Online : IDisposable
+    {
+        private Online(LocalClient local)
+        {
+            Local = local;
+            Availability = new HttpBackendAvailabilityService(Backend.Client, Backend.Options);
+            Auth = NewAuth();
+            Device = new StoreDeviceAuthenticationService(Availability, new HttpStoreDeviceGateway(Backend.Client, Backend.Options), Bindings,
+                new SqliteLocalStoreDeviceIdentityProvider(local.Database), local.Sessions, local.Time, new RevokedStoreDeviceWorkspace(local.Database));
+            Tokens = new RuntimeAccessTokenProvider(local.Sessions, Auth, Device);
+            Bootstrap = new StoreBootstrapService(new HttpStoreBootstrapGateway(Backend.Client, Tokens), new SqliteStoreBootstrapApplier(local.Database, local.Time),
+                timeProvider: local.Time, sessionContext: local.Sessions);
+            Outbox = new SqliteStoreSyncOutboxRepository(local.Database);
+            Connectivity = new StoreDeviceConnectivityCoordinator(
+                new StoreDeviceSyncService(local.Sessions, Outbox, new HttpStoreSyncGateway(Backend.Client, Backend.Options, Tokens), local.Time),
+                local.Sessions, Outbox, Availability, Bootstrap, new SqliteLocalStoreDeviceIdentityProvider(local.Database), local.Time);
+            Backend.Json("GET", ApiRoutes.SystemInfo, new SystemInfoResponse("ready", 1, "1.0", DateTimeOffset.UtcNow));
+        }
+
+        public LocalClient Local { get; }
+        public FakeBackend Backend { get; } = new();
+        public MemorySessionStore SessionStore { get; } = new();
+        public MemoryBindingStore Bindings { get; } = new();
+        public HttpBackendAvailabilityService Availability { get; }
+        public ClientAuthenticationService Auth { get; }
+        public StoreDeviceAuthenticationService Device { get; }
+        public RuntimeAccessTokenProvider Tokens { get; }
+        public StoreBootstrapService Bootstrap { get; }
+        public SqliteStoreSyncOutboxRepository Outbox { get; }
+        public StoreDeviceConnectivityCoordinator Connectivity { get; }
+
+        public static async Task<Online> StartAsync() => new(await LocalClient.StartAsync(online: true));
+
+        public ClientAuthenticationService NewAuth() =>
+            new(Availability, new HttpClientAuthenticationGateway(Backend.Client, Backend.Options), SessionStore, Local.Sessions, Local.Time);
+
+        public Task<StoreSyncOutboxSummary> Summary() => Outbox.GetSummaryAsync(DeviceId, Store);
+
+        public void OwnerServer() => Backend.Json("POST", ApiRoutes.Login, Token())
+            .Json("POST", ApiRoutes.Refresh, Token())
+            .Json("POST", ApiRoutes.Logout, null, HttpStatusCode.NoContent)
+            .Json("GET", ApiRoutes.CurrentSession, new CurrentSessionResponse(Guid.NewGuid(), Guid.NewGuid(), "Владелец", Organization, "Музыка",
+                "Owner", "None", [new StoreLocationAccessResponse(Store, "Анапа")], "owner@example.test", DateTimeOffset.UtcNow, null, "zalderel-checklist"));
+
+        public void DeviceServer()
+        {
+            var at = DateTime.UtcNow.AddDays(-1);
+            Backend.Json("POST", ApiRoutes.ActivateDevice, new StoreDeviceActivationResponse(DeviceId, Store, "secret"))
+                .Json("POST", ApiRoutes.DeviceSession, new StoreDeviceSessionResponse("Bearer", "device", Expires))
+                .Json("GET", ApiRoutes.CurrentDevice, new CurrentStoreDeviceResponse(DeviceId, Organization, "Музыка", Store, "Анапа", true))
+                .Json("GET", ApiRoutes.StoreBootstrap(Store), new StoreBootstrapResponse(Organization, "Музыка", 1,
+                    new StoreLocationBootstrapDto(Store, "Анапа", true, 10, 1, at, at), DateOnly.FromDateTime(at), DateTimeOffset.UtcNow, [], [],
+                    [new TaskDefinitionBootstrapDto(Guid.NewGuid(), null, "Открыть смену", "", true, 10, 1, 1, 1, null, null, null, null, false, null, 1, at, at)],
+                    [new DailyRuleBootstrapDto(Guid.NewGuid(), 10, "Правило", "Текст", true, false, null, 1, at, at)],
+                    new StoreSettingsBootstrapDto(Store, true, false, true, true, true, true, 1, at, at), [], [], []));
+        }
+
+        /// <summary>
+        /// Every pushed operation gets the same answer.
+        /// </summary>
+        public void SyncAnswers(StoreSyncItemResultStatus status) => Backend.On("POST", ApiRoutes.StoreSyncPush(Store), request =>
+        {
+            var pushed = JsonSerializer.Deserialize<StoreSyncPushRequest>(request.Content!.ReadAsStringAsync().Result, JsonSerializerOptions.Web)!;
+            return new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = JsonContent.Create(new StoreSyncPushResponse(pushed.Items.Select(item => new StoreSyncPushItemResultDto(item.OperationId, status, 2)).ToList()))
+            };
+        });
+
+        public void Dispose() => Local.Dispose();
+    }
+}
