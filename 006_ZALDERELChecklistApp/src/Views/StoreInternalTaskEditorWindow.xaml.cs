@@ -5,7 +5,7 @@ namespace ZALDEREL.Checklist.App.Views;
 public partial class StoreInternalTaskEditorWindow : Window
 {
     /// <summary>
-    /// Only loads the markup; the list binds to InternalChecks on the DataContext.
+    /// Only loads the markup; the form binds to the StoreInternalTaskEditorViewModel on the DataContext.
     /// </summary>
     public StoreInternalTaskEditorWindow()
     {
