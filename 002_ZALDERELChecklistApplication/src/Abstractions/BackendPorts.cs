@@ -88,7 +88,15 @@ public interface ICustomerBillingGateway
     Task<IReadOnlyList<BillingPlanOffer>> PlansAsync(CancellationToken ct = default);
     Task<BillingPriceQuote> QuoteAsync(BillingQuoteRequest request, CancellationToken ct = default);
     Task<BillingCheckoutResponse> CheckoutAsync(BillingCheckoutRequest request, CancellationToken ct = default);
+    /// <summary>
+    /// Null when the server knows no such checkout.
+    /// </summary>
+    Task<BillingCheckoutDetails?> CheckoutAsync(Guid id, CancellationToken ct = default);
     Task<BillingCustomerSummary> SummaryAsync(CancellationToken ct = default);
+    /// <summary>
+    /// The development backend's completion of a checkout paid on its loopback page.
+    /// </summary>
+    Task<BillingCheckoutDetails> CompleteDevelopmentAsync(Guid id, bool succeeded, CancellationToken ct = default);
 }
 
 public interface IClientSupportGateway
