@@ -1,0 +1,11 @@
+namespace ZALDEREL.Checklist.App.Services;
+
+/// <summary>
+/// Written by name into the diagnostic log.
+/// </summary>
+public enum ClientLifecycleEvent
+{
+    Startup,
+    Exit,
+    ClientReady
+}

@@ -1,0 +1,8 @@
+namespace ZALDEREL.Checklist.App.Services;
+
+public interface IOwnerAccountSecurityDialogService
+{
+    Task ShowEmailVerificationAsync();
+
+    Task ShowPasswordRecoveryAsync();
+}

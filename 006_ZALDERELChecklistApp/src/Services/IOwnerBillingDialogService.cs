@@ -1,0 +1,6 @@
+namespace ZALDEREL.Checklist.App.Services;
+
+public interface IOwnerBillingDialogService
+{
+    void Show();
+}
