@@ -11,9 +11,7 @@ using ZALDEREL.Checklist.App.Services;
 using ZALDEREL.Checklist.App.ViewModels;
 using ZALDEREL.Checklist.App.Views;
 using ZALDEREL.Checklist.Application.Services;
-using ZALDEREL.Checklist.App.Infrastructure.Monitoring;
 using ZALDEREL.Checklist.Application.Diagnostics;
-using ZALDEREL.Checklist.Application.Logging;
 using ZALDEREL.Checklist.Infrastructure.Diagnostics;
 using ZALDEREL.Checklist.Infrastructure.Networking;
 using ZALDEREL.Checklist.Infrastructure.Updates;
@@ -175,7 +173,7 @@ public partial class App : System.Windows.Application
                 mainViewModel.Today.TotalCount,
                 mainViewModel.Today.CompletedCount,
                 mainViewModel.CurrentPage == mainViewModel.Today &&
-                    services.GetRequiredService<IOnlineSessionContext>().Session?.PrincipalType == RuntimePrincipalType.User,
+                    services.GetRequiredService<IOnlineSessionContext>().Session?.PrincipalType == RuntimePrincipalType.UserAccount,
                 mainWindow.IsVisible);
             mainWindow.Show();
             _ownerModeInactivityCoordinator = services.GetRequiredService<OwnerModeInactivityCoordinator>();

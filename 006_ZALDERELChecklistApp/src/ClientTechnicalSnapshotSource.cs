@@ -6,9 +6,9 @@ public sealed class ClientTechnicalSnapshotSource(IOnlineSessionContext sessions
 /// is still built. Cancellation is rethrown only when the caller's token asked for it.
 /// </summary>
 public async Task<ClientTechnicalSnapshot> BuildAsync(CancellationToken cancellationToken){DateTimeOffset now=timeProvider.GetUtcNow();StoreConnectivitySnapshot state=connectivityCoordinator.Current; OnlineSession? session=sessionContext.Session; int pending=Math.Max(0,state.PendingCount);DateTimeOffset? oldest=null; if(session?.StoreDeviceId is Guid dev && session.SelectedStoreLocationId is Guid loc)try{var pair=await syncSource.ReadPendingAsync(dev,loc,cancellationToken).ConfigureAwait(false);pending=Math.Max(pending,pair.Item1);oldest=pair.Item2;}catch(OperationCanceledException) when(cancellationToken.IsCancellationRequested){throw;}catch{diagnosticQueue.Record(new TechnicalDiagnosticEvent("DB_LOCAL_ERROR","sync","read-outbox",now,"warning",true,null));}
-// Only a Reader principal gets a binding state. Every other principal, or no session at all,
+// Only a store-device principal gets a binding state. Every other principal, or no session at all,
 // reports NotApplicable.
-DateTimeOffset? readerContact; lock(gate)readerContact=lastApiContact;var actor=session; string reader=actor?.PrincipalType==RuntimePrincipalType.Reader?(state.BindingInvalid?"Unknown":"Bound"):"NotApplicable";
+DateTimeOffset? readerContact; lock(gate)readerContact=lastApiContact;var actor=session; string reader=actor?.PrincipalType==RuntimePrincipalType.StoreDevice?(state.BindingInvalid?"Unknown":"Bound"):"NotApplicable";
 // Backlog age is in whole seconds, floored at 0 so an oldest time in the future gives 0. For
 // example, an oldest item 90.7 s old gives 90.
 return new ClientTechnicalSnapshot(now,ApplicationVersionInfo.PublicReleaseVersion,ApplicationVersionInfo.BuildRevision,"Running",reader,state.LastSuccessfulBootstrapAtUtc,readerContact,state.LastSuccessfulSyncAtUtc,pending,oldest is null?null:Math.Max(0,(long)(now-oldest.Value).TotalSeconds),Sync(state),"1",actor is null?"Unknown":"Compatible",updateState.Current,diagnosticQueue.Summarize(now));}
@@ -18,7 +18,7 @@ return new ClientTechnicalSnapshot(now,ApplicationVersionInfo.PublicReleaseVersi
 /// </summary>
 public void MarkApiContactSucceeded(DateTimeOffset atUtc){lock(gate)if(lastApiContact is null||atUtc>lastApiContact)lastApiContact=atUtc;}public void MarkSnapshotDelivered(DateTimeOffset throughUtc)=>diagnosticQueue.Acknowledge(throughUtc);
 /// <summary>
-/// A Failed sync that needs an access refresh is reported as AuthRequired rather than SyncFailed.
+/// A sync problem that needs an access refresh is reported as AuthRequired rather than SyncFailed.
 /// </summary>
-static string Sync(StoreConnectivitySnapshot state)=>state.Status switch{StoreConnectivityStatus.Connecting=>"Connecting",StoreConnectivityStatus.Synced=>"SyncSucceeded",StoreConnectivityStatus.Offline=>"Offline",StoreConnectivityStatus.Syncing=>"Syncing",StoreConnectivityStatus.Pending=>"SyncPending",StoreConnectivityStatus.Failed=>state.AccessRefreshRequired?"AuthRequired":"SyncFailed",StoreConnectivityStatus.Blocked=>"EntitlementBlocked",_=>"Unknown"};
+static string Sync(StoreConnectivitySnapshot state)=>state.Status switch{StoreConnectivityStatus.Starting=>"Connecting",StoreConnectivityStatus.Online=>"SyncSucceeded",StoreConnectivityStatus.Offline=>"Offline",StoreConnectivityStatus.Syncing=>"Syncing",StoreConnectivityStatus.PendingChanges=>"SyncPending",StoreConnectivityStatus.SyncProblem=>state.AccessRefreshRequired?"AuthRequired":"SyncFailed",StoreConnectivityStatus.Restricted=>"EntitlementBlocked",_=>"Unknown"};
 }

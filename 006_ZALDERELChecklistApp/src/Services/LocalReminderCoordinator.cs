@@ -20,7 +20,6 @@ public sealed class LocalReminderCoordinator : IDisposable
     private readonly TodayViewModel _todayViewModel;
     private readonly IReminderChecklistNavigator _navigator;
     private readonly IStoreSettingsService _storeSettingsService;
-    private readonly IOnlineSessionContext _sessionContext;
     private readonly TimeProvider _timeProvider;
     private readonly DispatcherTimer _timer;
     private bool _isChecking;
@@ -33,7 +32,6 @@ public sealed class LocalReminderCoordinator : IDisposable
         TodayViewModel todayViewModel,
         IReminderChecklistNavigator navigator,
         IStoreSettingsService storeSettingsService,
-        IOnlineSessionContext sessionContext,
         TimeProvider? timeProvider = null,
         TimeSpan? checkInterval = null)
     {
@@ -43,7 +41,6 @@ public sealed class LocalReminderCoordinator : IDisposable
         _todayViewModel = todayViewModel;
         _navigator = navigator;
         _storeSettingsService = storeSettingsService;
-        _sessionContext = sessionContext;
         _timeProvider = timeProvider ?? TimeProvider.System;
         // A DispatcherTimer ticks on the dispatcher of the thread that created it, so construction
         // must happen on the UI thread.
@@ -61,14 +58,6 @@ public sealed class LocalReminderCoordinator : IDisposable
         if (_isDisposed)
         {
             throw new ObjectDisposedException(nameof(LocalReminderCoordinator));
-        }
-
-        // Event-host employees get no reminders. In that case Start acts like Stop, closing any
-        // open dialog and resetting the scheduler.
-        if (!EmployeeRemindersAreAllowed())
-        {
-            Stop();
-            return;
         }
 
         _timer.Start();
@@ -125,12 +114,6 @@ public sealed class LocalReminderCoordinator : IDisposable
             return;
         }
 
-        // Checked again on every run because the session can change after Start.
-        if (!EmployeeRemindersAreAllowed())
-        {
-            return;
-        }
-
         _isChecking = true;
         try
         {
@@ -142,7 +125,7 @@ public sealed class LocalReminderCoordinator : IDisposable
             }
             _todayViewModel.RefreshTimedStates();
 
-            TodayChecklistSnapshot snapshot = await _checklistService.GetTodayAsync(today);
+            TodayChecklistSnapshot snapshot = await _checklistService.GetForDateAsync(today);
             StoreSettings storeSettings = await _storeSettingsService.GetAsync();
             // Tasks from modules unavailable under the store settings are filtered out, so the
             // scheduler never sees them.
@@ -183,15 +166,6 @@ public sealed class LocalReminderCoordinator : IDisposable
     internal Task CheckNowAsync()
     {
         return CheckAsync();
-    }
-
-    private bool EmployeeRemindersAreAllowed()
-    {
-        OnlineSession? session = _sessionContext.Session;
-        // Only employees with the EventHost role are excluded. A missing session, owners and other
-        // roles all get reminders.
-        return !(session?.PrincipalType == RuntimePrincipalType.Employee
-                 && session.EmployeeRole == EmployeeRole.EventHost);
     }
 
     private void HandleReminderAction(Guid taskDefinitionId, TaskReminderAction action)

@@ -45,7 +45,7 @@ public sealed class LoginDialogService : ILoginDialogService
             await _initialOwnerSetupService.GetAvailabilityAsync();
         // Setup takes over only when the availability check succeeded and reports setup as
         // required. A failed check falls through to normal login.
-        if (setup.Status == InitialOwnerSetupAvailabilityStatus.Success
+        if (setup.Status == InitialOwnerSetupAvailabilityStatus.Available
             && setup.IsRequired)
         {
             // Setup is required but not yet enabled on the server. The user is told, and null is

@@ -74,7 +74,7 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
         var session = _sessionContext.Session;
         // Only a human owner session is kept. Any other signed-in principal is logged out and the
         // call reports false.
-        if (session is { PrincipalType: RuntimePrincipalType.Human, EmployeeRole: EmployeeRole.Owner })
+        if (session is { PrincipalType: RuntimePrincipalType.UserAccount, EmployeeRole: EmployeeRole.Owner })
             return true;
 
         await _authenticationService.LogoutAsync(cancellationToken);
@@ -91,25 +91,25 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
             return result;
 
         // Silent restore: showFailure is false, so no message box appears. A failed completion is
-        // reported as Unavailable for the same device.
+        // reported as LocalWorkspaceUnavailable for the same device.
         return await CompleteStoreDeviceRestoreAsync(result, false, cancellationToken)
             ? result
-            : new StoreDeviceResult(StoreDeviceStatus.Unavailable, result.Device, "Не удалось открыть данные подключённой торговой точки.");
+            : new StoreDeviceResult(StoreDeviceStatus.LocalWorkspaceUnavailable, result.Device, "Не удалось открыть данные подключённой торговой точки.");
     }
 
     private async Task<bool> EnsureStoreDeviceAuthenticatedAsync(StoreDeviceResult initialResult, CancellationToken cancellationToken)
     {
         var result = initialResult;
 
-        // Only ServerUpgradeRequired repeats the loop, and only after the user confirms the
-        // upgrade dialog. Each pass restores the device again.
+        // Only an incompatible server response (MalformedResponse) repeats the loop, and only after
+        // the user confirms the upgrade dialog. Each pass restores the device again.
         while (true)
         {
             if (result.IsAuthenticated)
                 return await CompleteStoreDeviceRestoreAsync(result, true, cancellationToken);
 
             // Network problems end the attempt here, before the activation dialog is offered.
-            if (result.Status is StoreDeviceStatus.NoNetwork or StoreDeviceStatus.Unavailable)
+            if (result.Status is StoreDeviceStatus.FirstConnectionRequiresInternet or StoreDeviceStatus.ServerUnavailable)
             {
                 ClientMessageBox.Show(result.Message ?? "Для первого подключения требуется интернет.", ProductProfiles.Current.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;
@@ -117,7 +117,7 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
 
             // Every other unauthenticated status leaves the loop and goes on to the activation
             // dialog.
-            if (result.Status != StoreDeviceStatus.ServerUpgradeRequired)
+            if (result.Status != StoreDeviceStatus.MalformedResponse)
                 break;
 
             var upgradeDialog = new ServerUnavailableWindow(_supportService);
@@ -128,7 +128,7 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
         }
 
         // The warning needs a running WPF application. The activation dialog follows either way.
-        if (result.Status is StoreDeviceStatus.BindingInvalid or StoreDeviceStatus.Revoked or StoreDeviceStatus.Deactivated
+        if (result.Status is StoreDeviceStatus.InvalidBinding
             && System.Windows.Application.Current is not null)
         {
             ClientMessageBox.Show(
@@ -173,12 +173,12 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
         bool showFailure,
         CancellationToken cancellationToken)
     {
-        // OnlineReady is accepted as is, with no push or store bootstrap. DeviceOfflineReady is
-        // never accepted.
-        if (result.Status == StoreDeviceStatus.OnlineReady)
+        // An online session is accepted as is, with no push or store bootstrap. A restricted offline
+        // session, whose offline access is not confirmed, is never accepted.
+        if (result.Status == StoreDeviceStatus.Authenticated)
             return true;
 
-        if (result.Status == StoreDeviceStatus.DeviceOfflineReady)
+        if (result.Status == StoreDeviceStatus.RestrictedOffline)
         {
             if (showFailure)
                 ClientMessageBox.Show(result.Message ?? "Право offline-доступа не подтверждено.", ProductProfiles.Current.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -198,10 +198,10 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
             return await _bootstrapWorkflow.EnsureCurrentStoreAsync(cancellationToken);
 
         var snapshot = _storeSync.Current;
-        // Rejected-only state: nothing left pending, at least one item rejected, an earlier
+        // Sync-problem state: nothing left pending, at least one item rejected, an earlier
         // successful bootstrap, offline fallback allowed and no blocking flag. The workspace then
         // opens on cached data.
-        if (snapshot is { Status: StoreConnectivityStatus.Rejected, PendingCount: 0, RejectedCount: > 0 }
+        if (snapshot is { Status: StoreConnectivityStatus.SyncProblem, PendingCount: 0, RejectedCount: > 0 }
             && snapshot.LastSuccessfulBootstrapAtUtc is not null
             && snapshot.OfflineFallbackAllowed
             && !snapshot.BindingInvalid && !snapshot.AccessRefreshRequired && !snapshot.ServerUpgradeRequired)
@@ -221,10 +221,10 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
 
         if (showFailure)
         {
-            // A paused entitlement gets its own message. Every other failure is reported as
+            // A suspended entitlement gets its own message. Every other failure is reported as
             // needing internet.
             ClientMessageBox.Show(
-                session?.Entitlement?.EffectiveStatus == OrganizationEntitlementStatus.Paused
+                session?.Entitlement?.EffectiveStatus == OrganizationEntitlementStatus.Suspended
                     ? ProductTerminology.Current(
                         "Доступ к магазину приостановлен. Подписка организации приостановлена.",
                         "Доступ к точке приостановлен. Подписка организации приостановлена.")
@@ -249,7 +249,7 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
 
         while (true)
         {
-            if (result is null || result.Status is ClientAuthenticationStatus.NotAuthenticated or ClientAuthenticationStatus.PasswordResetRequired)
+            if (result is null || result.Status is ClientAuthenticationStatus.NoStoredSession)
             {
                 result = showRegistration
                     ? await _loginDialogService.ShowRegistrationAsync()
@@ -268,7 +268,7 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
 
             switch (result.Status)
             {
-                case ClientAuthenticationStatus.EmailVerificationRequired:
+                case ClientAuthenticationStatus.PendingEmailVerification:
                     // Without an onboarding dialog, email verification cannot be completed, so the
                     // session is dropped.
                     if (_commercialOnboarding is null)
@@ -303,7 +303,7 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
 
                     return await EnsureOwnerPinConfiguredAsync();
 
-                case ClientAuthenticationStatus.LocationRequired:
+                case ClientAuthenticationStatus.LocationSelectionRequired:
                     // Without a session there are no locations to pick, so the user is sent back
                     // to login.
                     if (result.Session is null)
@@ -327,7 +327,7 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
                     result = await _authenticationService.SelectLocationAsync(selectedLocation.Value, cancellationToken);
                     continue;
 
-                case ClientAuthenticationStatus.ServerUpgradeRequired:
+                case ClientAuthenticationStatus.IncompatibleProtocol:
                     var upgradeDialog = new ServerUnavailableWindow(_supportService);
                     if (upgradeDialog.ShowDialog() != true)
                         return false;
@@ -337,7 +337,7 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
                     result = await _authenticationService.RestoreSessionAsync(cancellationToken);
                     continue;
 
-                case ClientAuthenticationStatus.PlatformAdministratorNotImplemented:
+                case ClientAuthenticationStatus.PlatformAdministratorWithoutStore:
                     ClientMessageBox.Show(
                         "Администрирование платформы будет доступно в отдельном интерфейсе",
                         ProductProfiles.Current.Name,
@@ -349,7 +349,7 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
                     result = null;
                     continue;
 
-                case ClientAuthenticationStatus.LocationOwnerRequired:
+                case ClientAuthenticationStatus.NoAvailableStoreLocations:
                     ClientMessageBox.Show(
                         "Для пользователя нет доступных торговых точек.",
                         ProductProfiles.Current.Name,
@@ -359,9 +359,10 @@ public sealed partial class OnlineAuthenticationWorkflow : IOnlineAuthentication
                     result = null;
                     continue;
 
-                case ClientAuthenticationStatus.Failed:
-                case ClientAuthenticationStatus.NetworkUnavailable:
-                case ClientAuthenticationStatus.SessionExpired:
+                case ClientAuthenticationStatus.MalformedResponse:
+                case ClientAuthenticationStatus.SecureStorageFailure:
+                case ClientAuthenticationStatus.ServerUnavailable:
+                case ClientAuthenticationStatus.InvalidSession:
                     ClientMessageBox.Show(result.Message ?? "Не удалось восстановить online-сессию.", ProductProfiles.Current.Name, MessageBoxButton.OK, MessageBoxImage.Error);
                     await _authenticationService.LogoutAsync(cancellationToken);
                     result = null;

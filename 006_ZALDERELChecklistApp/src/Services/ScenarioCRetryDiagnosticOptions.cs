@@ -22,11 +22,11 @@ internal static class ScenarioCRetryDiagnosticOptions
            captureEnabled == "1" &&
            longWaitEnabled == "1"
             ? new StoreBootstrapRetryOptions(
-                RetryCount: 1,
-                Interval: TimeSpan.FromMinutes(15),
-                Ceiling: TimeSpan.FromMinutes(16),
-                FirstDelay: TimeSpan.Zero,
-                Step: TimeSpan.Zero,
-                MaximumDelay: TimeSpan.Zero)
+                MaximumAttempts: 1,
+                AttemptTimeout: TimeSpan.FromMinutes(15),
+                TotalBudget: TimeSpan.FromMinutes(16),
+                SecondAttemptDelay: TimeSpan.Zero,
+                ThirdAttemptDelay: TimeSpan.Zero,
+                MaximumJitter: TimeSpan.Zero)
             : StoreBootstrapRetryOptions.Default;
 }

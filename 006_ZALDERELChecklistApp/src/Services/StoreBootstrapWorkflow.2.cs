@@ -113,8 +113,8 @@ public sealed class StoreBootstrapWorkflow : IStoreBootstrapWorkflow
             }
 
             // Offline use is offered only when the platform is unreachable or unavailable.
-            var isRecommendableOutage = result.Status is StoreBootstrapStatus.PlatformUnreachable
-                or StoreBootstrapStatus.PlatformUnavailable;
+            var isRecommendableOutage = result.Status is StoreBootstrapStatus.BudgetExceeded
+                or StoreBootstrapStatus.ServerUnavailable;
 
             // The offline check uses the caller's token, because the attempt's source is disposed
             // at the end of the iteration.

@@ -1,3 +1,4 @@
+using ZALDEREL.Checklist.App.ViewModels;
 using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Application.Models;
 using ZALDEREL.Checklist.Application.Services;
@@ -154,42 +155,43 @@ public sealed class StoreDeviceModeCoordinator
         {
             var binding = await _bindingStore.ReadAsync();
             // With no binding on this device, the owner's store is loaded and delegated employee
-            // mode is entered. Enter runs only if the bootstrap is Ready or Offline.
-            if (binding.Status == SecureStoreDeviceBindingReadStatus.MissingForDevice)
+            // mode is entered. Enter runs only if the bootstrap succeeded, with or without protected
+                // local changes.
+            if (binding.Status == SecureStoreDeviceBindingReadStatus.NotFound)
             {
                 var bootstrap = await _bootstrap.BootstrapAsync(selectedLocationId);
-                if (bootstrap.Status is StoreBootstrapStatus.Ready
-                    or StoreBootstrapStatus.Offline
+                if (bootstrap.Status is StoreBootstrapStatus.Success
+                    or StoreBootstrapStatus.SuccessWithProtectedLocalChanges
                     && _delegatedMode.Enter(selectedLocationId))
                 {
                     _ownerPinService.Lock();
                     return new ClientModeSwitchResult(
                         ClientModeSwitchStatus.Success,
-                        storeLocationId: selectedLocationId,
-                        storeLocationName: ownerSession.SelectedStoreLocation?.Name,
-                        storeStateChanged: true);
+                        PreviousOwnerLocationId: selectedLocationId,
+                        PreviousOwnerLocationName: ownerSession.SelectedStoreLocation?.Name,
+                        EnteredDelegatedEmployeeMode: true);
                 }
                 return new ClientModeSwitchResult(
                     ClientModeSwitchStatus.DelegatedStoreUnavailable,
-                    storeLocationId: selectedLocationId,
-                    storeLocationName: ownerSession.SelectedStoreLocation?.Name);
+                    PreviousOwnerLocationId: selectedLocationId,
+                    PreviousOwnerLocationName: ownerSession.SelectedStoreLocation?.Name);
             }
-            // Any other non-Loaded binding status fails without touching the session.
-            if (binding.Status != SecureStoreDeviceBindingReadStatus.Loaded)
+            // Any other unsuccessful binding read fails without touching the session.
+            if (binding.Status != SecureStoreDeviceBindingReadStatus.Success)
             {
                 return new ClientModeSwitchResult(
                     ClientModeSwitchStatus.StoreDeviceUnavailable);
             }
         }
-        // If the restore fails, the owner session is set back as current. NotProvisioned and
-        // DeviceUnknown ask for activation; anything else reports the device as unavailable.
+        // If the restore fails, the owner session is set back as current. NoBinding and
+        // InvalidBinding ask for activation; anything else reports the device as unavailable.
         var restore = await _authenticationWorkflow.RestoreStoreDeviceAsync();
         if (!restore.IsAuthenticated)
         {
             _sessionContext.SetSession(ownerSession);
             _ownerPinService.Lock();
-            var requiresActivation = restore.Status is StoreDeviceStatus.NotProvisioned
-                or StoreDeviceStatus.DeviceUnknown;
+            var requiresActivation = restore.Status is StoreDeviceStatus.NoBinding
+                or StoreDeviceStatus.InvalidBinding;
             return new ClientModeSwitchResult(
                 requiresActivation
                     ? ClientModeSwitchStatus.RequiresStoreDeviceActivation
@@ -231,7 +233,7 @@ public sealed class StoreDeviceModeCoordinator
     private OnlineSession CurrentOnlineOwner()
     {
         var session = _sessionContext.Session;
-        return session?.PrincipalType == RuntimePrincipalType.Employee
+        return session?.PrincipalType == RuntimePrincipalType.UserAccount
             && session.EmployeeRole == EmployeeRole.Owner
                 ? session
                 : null;

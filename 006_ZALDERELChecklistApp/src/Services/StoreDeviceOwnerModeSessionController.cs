@@ -43,7 +43,7 @@ internal sealed class StoreDeviceOwnerModeSessionController : IOwnerModeSessionC
             }
 
             var session = _sessionContext.Session;
-            if (session?.PrincipalType == RuntimePrincipalType.Employee
+            if (session?.PrincipalType == RuntimePrincipalType.UserAccount
                 && session.EmployeeRole == EmployeeRole.Owner)
             {
                 return OwnerModeKind.OnlineOwner;
@@ -71,7 +71,7 @@ internal sealed class StoreDeviceOwnerModeSessionController : IOwnerModeSessionC
         // and location IDs.
         var secureBinding = await _bindingStore.ReadAsync(cancellationToken);
         return secureBinding is not null
-               && secureBinding.Status == SecureStoreDeviceBindingReadStatus.Loaded
+               && secureBinding.Status == SecureStoreDeviceBindingReadStatus.Success
                && secureBinding.Binding is not null
                && secureBinding.Binding.StoreDeviceId != Guid.Empty
                && secureBinding.Binding.StoreLocationId != Guid.Empty;

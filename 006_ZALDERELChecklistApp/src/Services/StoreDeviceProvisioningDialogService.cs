@@ -60,13 +60,13 @@ public sealed class StoreDeviceProvisioningDialogService : IStoreDeviceProvision
         // Any status not listed here falls back to the generic connection message.
         var message = status switch
         {
-            StoreDeviceActivationCodeCreationStatus.SessionExpired => "Сессия владельца завершена. Войдите в аккаунт снова.",
-            StoreDeviceActivationCodeCreationStatus.AccessDenied => "Нет доступа к подключению компьютера для этой торговой точки.",
-            StoreDeviceActivationCodeCreationStatus.StoreLocationMissing => "Сначала выберите торговую точку.",
+            StoreDeviceActivationCodeCreationStatus.Unauthorized => "Сессия владельца завершена. Войдите в аккаунт снова.",
+            StoreDeviceActivationCodeCreationStatus.Forbidden => "Нет доступа к подключению компьютера для этой торговой точки.",
+            StoreDeviceActivationCodeCreationStatus.NoStoreLocationSelected => "Сначала выберите торговую точку.",
             StoreDeviceActivationCodeCreationStatus.StoreLocationChanged => ProductTerminology.Current(
                 "Торговая точка изменилась. Запросите код для выбранного магазина.",
                 "Точка изменилась. Запросите код для выбранной точки."),
-            StoreDeviceActivationCodeCreationStatus.InvalidResponse => "Сервер вернул некорректный код подключения. Попробуйте ещё раз.",
+            StoreDeviceActivationCodeCreationStatus.MalformedResponse => "Сервер вернул некорректный код подключения. Попробуйте ещё раз.",
             _ => "Не удалось получить код подключения. Проверьте соединение и попробуйте ещё раз.",
         };
         ClientMessageBox.Show(

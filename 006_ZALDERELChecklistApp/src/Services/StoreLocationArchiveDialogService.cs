@@ -53,7 +53,7 @@ public sealed class StoreLocationArchiveDialogService : IStoreLocationArchiveDia
     public void ShowError(StoreLocationArchiveStatus status)
     {
         // A limit status opens the limit dialog with no summary instead of a message box.
-        if (status == StoreLocationArchiveStatus.LimitReached)
+        if (status == StoreLocationArchiveStatus.LicenseLimitReached)
         {
             _limitDialog.Show();
             return;
@@ -63,17 +63,17 @@ public sealed class StoreLocationArchiveDialogService : IStoreLocationArchiveDia
     }
 
     /// <summary>
-    /// Unlisted statuses get the generic rejection text. That includes LimitReached when this
+    /// Unlisted statuses get the generic rejection text. That includes LicenseLimitReached when this
     /// method is called directly.
     /// </summary>
     public static string ErrorMessage(StoreLocationArchiveStatus status) => status switch
     {
-        StoreLocationArchiveStatus.SessionExpired => "Сессия владельца завершена. Войдите в аккаунт снова.",
-        StoreLocationArchiveStatus.AccessDenied => "Нет доступа к этой торговой точке.",
-        StoreLocationArchiveStatus.StoreLocationMissing => "Выберите торговую точку.",
-        StoreLocationArchiveStatus.InvalidResponse => "Сервер вернул некорректные данные.",
-        StoreLocationArchiveStatus.ConnectionTimedOut => "Не удалось связаться с сервером. Проверьте соединение и повторите действие.",
-        StoreLocationArchiveStatus.Unavailable => "Сервер временно недоступен. Повторите действие позже.",
+        StoreLocationArchiveStatus.Unauthorized => "Сессия владельца завершена. Войдите в аккаунт снова.",
+        StoreLocationArchiveStatus.Forbidden => "Нет доступа к этой торговой точке.",
+        StoreLocationArchiveStatus.InvalidStoreLocation => "Выберите торговую точку.",
+        StoreLocationArchiveStatus.MalformedResponse => "Сервер вернул некорректные данные.",
+        StoreLocationArchiveStatus.NetworkError => "Не удалось связаться с сервером. Проверьте соединение и повторите действие.",
+        StoreLocationArchiveStatus.ServerUnavailable => "Сервер временно недоступен. Повторите действие позже.",
         _ => "Сервер отклонил изменение архива. Обновите список торговых точек и повторите действие.",
     };
 }

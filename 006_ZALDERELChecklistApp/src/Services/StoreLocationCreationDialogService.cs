@@ -41,8 +41,8 @@ public sealed class StoreLocationCreationDialogService : IStoreLocationCreationD
 
     public void ShowError(StoreLocationCreationStatus status)
     {
-        // LimitReached goes to the limit dialog instead of a message box.
-        if (status == StoreLocationCreationStatus.LimitReached)
+        // LicenseLimitReached goes to the limit dialog instead of a message box.
+        if (status == StoreLocationCreationStatus.LicenseLimitReached)
         {
             _limitDialog.Show();
             return;
@@ -56,13 +56,13 @@ public sealed class StoreLocationCreationDialogService : IStoreLocationCreationD
     /// </summary>
     public static string ErrorMessage(StoreLocationCreationStatus status) => status switch
     {
-        StoreLocationCreationStatus.ValidationFailed => "Введите название торговой точки длиной до 200 символов.",
+        StoreLocationCreationStatus.InvalidName => "Введите название торговой точки длиной до 200 символов.",
         StoreLocationCreationStatus.DuplicateName => "Торговая точка с таким названием уже существует.",
-        StoreLocationCreationStatus.SessionExpired => "Сессия владельца завершена. Войдите в аккаунт снова.",
-        StoreLocationCreationStatus.AccessDenied => "У текущего аккаунта нет права создавать торговые точки.",
-        StoreLocationCreationStatus.InvalidResponse => "Сервер вернул некорректные данные новой торговой точки.",
-        StoreLocationCreationStatus.ConnectionTimedOut => "Не удалось связаться с сервером. Проверьте соединение и повторите действие.",
-        StoreLocationCreationStatus.Unavailable => "Сервер временно недоступен. Повторите действие позже.",
+        StoreLocationCreationStatus.Unauthorized => "Сессия владельца завершена. Войдите в аккаунт снова.",
+        StoreLocationCreationStatus.Forbidden => "У текущего аккаунта нет права создавать торговые точки.",
+        StoreLocationCreationStatus.MalformedResponse => "Сервер вернул некорректные данные новой торговой точки.",
+        StoreLocationCreationStatus.NetworkError => "Не удалось связаться с сервером. Проверьте соединение и повторите действие.",
+        StoreLocationCreationStatus.ServerUnavailable => "Сервер временно недоступен. Повторите действие позже.",
         _ => "Сервер отклонил создание торговой точки. Проверьте данные и обновите список точек.",
     };
 }

@@ -5,7 +5,7 @@ using ZALDEREL.Checklist.Application.Models;
 namespace ZALDEREL.Checklist.App.Services;
 
 /// <summary>
-/// Creates a location, selects it and loads its references. The created location is kept across
+/// Creates a location, selects it and loads its data. The created location is kept across
 /// runs, so a retry after a partial failure reuses it instead of creating a duplicate.
 /// </summary>
 public sealed class StoreLocationCreationWorkflow
@@ -18,7 +18,7 @@ public sealed class StoreLocationCreationWorkflow
     /// <summary>
     /// The organization and owner that created the remembered location.
     /// </summary>
-    private (Guid? OrganizationId, Guid? OwnerId)? _scope;
+    private (Guid? OrganizationId, Guid? UserAccountId)? _scope;
 
     public StoreLocationCreationWorkflow(
         IClientAuthenticationService authentication,
@@ -41,10 +41,10 @@ public sealed class StoreLocationCreationWorkflow
         var authenticated = await _authentication.RefreshAsync();
         if (!authenticated.IsAuthenticated || authenticated.Session is null)
         {
-            _dialog.ShowError(StoreLocationCreationStatus.SessionExpired);
+            _dialog.ShowError(StoreLocationCreationStatus.Unauthorized);
             return false;
         }
-        var scope = (authenticated.Session.OrganizationId, authenticated.Session.OwnerId);
+        var scope = (authenticated.Session.OrganizationId, authenticated.Session.UserAccountId);
         // If the account or organization changed, the remembered location is dropped so another
         // account never selects it.
         if (_created is not null && _scope != scope)
@@ -64,15 +64,15 @@ public sealed class StoreLocationCreationWorkflow
             _scope = scope;
         }
 
-        // This selection switches the session to the new location before references load.
-        var deviceSelection = await _authentication.SelectStoreLocationAsync(_created.Id);
+        // This selection switches the session to the new location before its data loads.
+        var deviceSelection = await _authentication.SelectLocationAsync(_created.Id);
         if (!deviceSelection.IsAuthenticated || deviceSelection.Session?.SelectedStoreLocationId != _created.Id)
         {
             _dialog.ShowCreatedRefreshPending();
             return false;
         }
 
-        if (!await _bootstrap.LoadReferencesAsync())
+        if (!await _bootstrap.EnsureCurrentStoreAsync())
         {
             _dialog.ShowCreatedRefreshPending();
             return false;
@@ -80,7 +80,7 @@ public sealed class StoreLocationCreationWorkflow
 
         // Selecting again after loading confirms that the selection held and that the location is
         // in the session list. Any failure keeps the location for a retry.
-        var persistedSelection = await _authentication.SelectStoreLocationAsync(_created.Id);
+        var persistedSelection = await _authentication.SelectLocationAsync(_created.Id);
         if (!persistedSelection.IsAuthenticated
             || persistedSelection.Session?.SelectedStoreLocationId != _created.Id
             || !persistedSelection.Session.StoreLocations.Any(x => x.Id == _created.Id))

@@ -26,12 +26,12 @@ public sealed class StoreRuntimeSettingsApplicator
         get
         {
             var session = _sessionContext.Session;
-            // True only with a selected location and either a device principal or an admin
-            // employee. Other employees and sessions without a location are excluded.
+            // True only with a selected location and either a store device or a signed-in
+            // administrator. Other accounts and sessions without a location are excluded.
             return session?.SelectedStoreLocationId is not null
-                && (session.PrincipalType == Application.Models.RuntimePrincipalType.Device ||
-                    (session?.PrincipalType == Application.Models.RuntimePrincipalType.Employee &&
-                     session.EmployeeRole == EmployeeRole.Admin));
+                && (session.PrincipalType == Application.Models.RuntimePrincipalType.StoreDevice ||
+                    (session?.PrincipalType == Application.Models.RuntimePrincipalType.UserAccount &&
+                     session.EmployeeRole == EmployeeRole.Administrator));
         }
     }
 

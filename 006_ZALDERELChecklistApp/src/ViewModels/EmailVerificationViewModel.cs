@@ -77,7 +77,7 @@ public sealed class EmailVerificationViewModel : ObservableObject
             {
                 VerificationCompleted?.Invoke(this, EventArgs.Empty);
             }
-            else if (result.Status == ClientEmailVerificationRequestStatus.Requested)
+            else if (result.Status == ClientEmailVerificationRequestStatus.Sent)
             {
                 // The expiry is shown in local time. Without it, the wording depends on the
                 // product profile.
@@ -89,8 +89,8 @@ public sealed class EmailVerificationViewModel : ObservableObject
             }
             else
             {
-                // Every status other than SessionExpired is reported as a send failure.
-                ErrorMessage = result.Status == ClientEmailVerificationRequestStatus.SessionExpired
+                // Every status other than AuthenticationFailed is reported as a send failure.
+                ErrorMessage = result.Status == ClientEmailVerificationRequestStatus.AuthenticationFailed
                     ? "Сессия владельца завершена. Войдите снова."
                     : "Не удалось отправить письмо. Проверьте соединение и повторите позже.";
             }
@@ -117,9 +117,9 @@ public sealed class EmailVerificationViewModel : ObservableObject
 
             ErrorMessage = result.Status switch
             {
-                ClientEmailVerificationStatus.RateLimited => "Слишком много неверных попыток. Получите новый код.",
-                ClientEmailVerificationStatus.SessionExpired => "Сессия владельца завершена. Войдите снова.",
-                ClientEmailVerificationStatus.InvalidOrExpired => "Код недействителен или истёк.",
+                ClientEmailVerificationStatus.ServiceUnavailable => "Слишком много неверных попыток. Получите новый код.",
+                ClientEmailVerificationStatus.AuthenticationFailed => "Сессия владельца завершена. Войдите снова.",
+                ClientEmailVerificationStatus.InvalidCode => "Код недействителен или истёк.",
                 _ => ProductProfiles.Current.SelfServiceOnboarding
                     ? "Не удалось подтвердить электронную почту. Повторите позже."
                     : "Не удалось подтвердить e-mail. Повторите позже."

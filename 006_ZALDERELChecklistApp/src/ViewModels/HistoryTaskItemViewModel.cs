@@ -22,25 +22,25 @@ public sealed class HistoryTaskItemViewModel
     {
         Name = task.Name;
         IsCompleted = task.IsCompleted;
-        IsMeasurement = task.ExecutionType == TaskExecutionType.ClimateMeasurement;
-        IsMetric = task.ExecutionType is TaskExecutionType.MetricNumber or TaskExecutionType.MetricText;
+        IsMeasurement = task.ExecutionType == TaskExecutionType.TemperatureHumidity;
+        IsMetric = task.ExecutionType is TaskExecutionType.Number or TaskExecutionType.Text;
         // A unit is appended after a space only when it is not blank. A metric task with no answer
         // reads differently depending on whether it was completed.
         MetricAnswerText = task.ExecutionType switch
         {
-            TaskExecutionType.MetricNumber when task.NumberAnswer is not null =>
+            TaskExecutionType.Number when task.NumberAnswer is not null =>
                 MetricNumberPolicy.FormatAnswer(task.NumberAnswer.Value, task.MetricUnit, RussianCulture)
                 + (string.IsNullOrWhiteSpace(task.MetricUnit) ? string.Empty : $" {task.MetricUnit}"),
-            TaskExecutionType.MetricText when !string.IsNullOrEmpty(task.TextAnswer) => task.TextAnswer!,
-            TaskExecutionType.MetricNumber or TaskExecutionType.MetricText =>
+            TaskExecutionType.Text when !string.IsNullOrEmpty(task.TextAnswer) => task.TextAnswer!,
+            TaskExecutionType.Number or TaskExecutionType.Text =>
                 task.IsCompleted ? "Выполнено без ответа" : "Ответ не указан",
             _ => string.Empty
         };
         BlockText = task.DayBlock switch
         {
             TaskDayBlock.Morning => "Утро",
-            TaskDayBlock.Daytime => "Днём",
-            TaskDayBlock.PreClosing => "Перед закрытием",
+            TaskDayBlock.Day => "Днём",
+            TaskDayBlock.Closing => "Перед закрытием",
             TaskDayBlock.Scheduled => "По графику",
             _ => "Другой блок"
         };

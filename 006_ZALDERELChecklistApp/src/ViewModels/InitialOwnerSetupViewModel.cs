@@ -131,11 +131,11 @@ public sealed class InitialOwnerSetupViewModel : ObservableObject
                 // unavailable.
                 ErrorMessage = setup.Status switch
                 {
-                    InitialOwnerSetupCreationStatus.InvalidSetupCode =>
+                    InitialOwnerSetupCreationStatus.InvalidCode =>
                         "Неверный или недействительный код первоначальной настройки.",
-                    InitialOwnerSetupCreationStatus.AlreadyConfigured =>
+                    InitialOwnerSetupCreationStatus.Busy =>
                         "Владелец уже настроен. Используйте обычный вход.",
-                    InitialOwnerSetupCreationStatus.ValidationFailed =>
+                    InitialOwnerSetupCreationStatus.Rejected =>
                         "Проверьте введённые значения и повторите попытку.",
                     _ => "Сервер временно недоступен.",
                 };
@@ -145,9 +145,9 @@ public sealed class InitialOwnerSetupViewModel : ObservableObject
             // Trimmed the same way as in CreateAsync, so the login matches the one just created.
             var result = await _authenticationService.LoginAsync(Login.Trim(), password);
             Result = result;
-            // Result is stored whatever the status. PendingDevice counts as done, and any other
+            // Result is stored whatever the status. A required location choice counts as done, and any other
             // status keeps the window open with a message.
-            if (result.Status is ClientAuthenticationStatus.Authenticated or ClientAuthenticationStatus.PendingDevice)
+            if (result.Status is ClientAuthenticationStatus.Authenticated or ClientAuthenticationStatus.LocationSelectionRequired)
             {
                 SetupCompleted?.Invoke(this, EventArgs.Empty);
                 return;

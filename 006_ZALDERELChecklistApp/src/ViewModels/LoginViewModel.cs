@@ -90,10 +90,10 @@ public sealed class LoginViewModel : ObservableObject
             // Statuses needing a further step still count as completion. The caller reads Result
             // to decide what comes next.
             if (result.Status is ClientAuthenticationStatus.Authenticated
-                or ClientAuthenticationStatus.DeviceRegistrationRequired
-                or ClientAuthenticationStatus.PendingDevice
-                or ClientAuthenticationStatus.PasswordChangeRequired
-                or ClientAuthenticationStatus.PasswordMigrationRequired)
+                or ClientAuthenticationStatus.PendingEmailVerification
+                or ClientAuthenticationStatus.LocationSelectionRequired
+                or ClientAuthenticationStatus.PlatformAdministratorWithoutStore
+                or ClientAuthenticationStatus.NoAvailableStoreLocations)
             {
                 AuthenticationCompleted?.Invoke(this, EventArgs.Empty);
                 return;
@@ -102,9 +102,9 @@ public sealed class LoginViewModel : ObservableObject
             ErrorMessage = result.Status switch
             {
                 ClientAuthenticationStatus.InvalidCredentials => "Неверные учётные данные",
-                ClientAuthenticationStatus.NetworkFailure => "Сервер временно недоступен",
-                ClientAuthenticationStatus.VersionRejected => "Версия сервера несовместима с приложением.",
-                ClientAuthenticationStatus.SessionStorageFailure => "Не удалось безопасно сохранить сессию.",
+                ClientAuthenticationStatus.ServerUnavailable => "Сервер временно недоступен",
+                ClientAuthenticationStatus.IncompatibleProtocol => "Версия сервера несовместима с приложением.",
+                ClientAuthenticationStatus.SecureStorageFailure => "Не удалось безопасно сохранить сессию.",
                 _ => "Не удалось выполнить вход. Повторите попытку.",
             };
         }

@@ -48,7 +48,7 @@ public sealed class OwnerDevicesViewModel : ObservableObject
         get
         {
             var session = _session.Session;
-            return session is { PrincipalType: RuntimePrincipalType.Employee, EmployeeRole: Domain.Enums.EmployeeRole.Owner, SelectedStoreLocation: not null };
+            return session is { PrincipalType: RuntimePrincipalType.UserAccount, EmployeeRole: Domain.Enums.EmployeeRole.Owner, SelectedStoreLocation: not null };
         }
     }
     public bool CanMutate
@@ -119,7 +119,7 @@ public sealed class OwnerDevicesViewModel : ObservableObject
             if (!IsCurrent(generation, session)) return;
             Devices.Clear();
             SelectedDevice = null;
-            if (result.Status == StoreDeviceManagementStatus.Ok && result.Devices is not null)
+            if (result.Status == StoreDeviceManagementStatus.Success && result.Devices is not null)
             {
                 foreach (var d in result.Devices) Devices.Add(d);
                 Message = Devices.Count == 0 ? "Подключённых устройств пока нет." : string.Empty;
@@ -131,7 +131,7 @@ public sealed class OwnerDevicesViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
-            if (IsCurrent(generation, session)) Message = ErrorText(StoreDeviceManagementStatus.TransportUnavailable);
+            if (IsCurrent(generation, session)) Message = ErrorText(StoreDeviceManagementStatus.ServerUnavailable);
         }
         finally
         {
@@ -153,7 +153,7 @@ public sealed class OwnerDevicesViewModel : ObservableObject
         {
             var result = await _service.CreateForCurrentStoreAsync();
             if (!IsCurrent(generation, session)) return;
-            if (result.Status == StoreDeviceActivationCodeCreationStatus.Ok && result.ActivationCode is not null)
+            if (result.Status == StoreDeviceActivationCodeCreationStatus.Success && result.ActivationCode is not null)
             {
                 _dialogs.ShowCode(result.ActivationCode, storeName);
             }
@@ -164,7 +164,7 @@ public sealed class OwnerDevicesViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
-            if (IsCurrent(generation, session)) Message = ErrorText(StoreDeviceManagementStatus.TransportUnavailable);
+            if (IsCurrent(generation, session)) Message = ErrorText(StoreDeviceManagementStatus.ServerUnavailable);
         }
         finally
         {
@@ -188,12 +188,12 @@ public sealed class OwnerDevicesViewModel : ObservableObject
             if (!_dialogs.ConfirmRevoke(device.MaskedId, StoreName) || !IsCurrent(generation, session)) return;
             var result = await _service.RevokeForCurrentStoreAsync(device.StoreDeviceId);
             if (!IsCurrent(generation, session)) return;
-            refresh = result.Status == StoreDeviceManagementStatus.Ok;
+            refresh = result.Status == StoreDeviceManagementStatus.Success;
             if (!refresh) Message = ErrorText(result.Status);
         }
         catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
         {
-            if (IsCurrent(generation, session)) Message = ErrorText(StoreDeviceManagementStatus.TransportUnavailable);
+            if (IsCurrent(generation, session)) Message = ErrorText(StoreDeviceManagementStatus.ServerUnavailable);
         }
         finally
         {
@@ -217,9 +217,9 @@ public sealed class OwnerDevicesViewModel : ObservableObject
     }
     private static string ErrorText(StoreDeviceManagementStatus status) => status switch
     {
-        StoreDeviceManagementStatus.Unauthenticated => "Сессия владельца завершена. Войдите снова.",
+        StoreDeviceManagementStatus.Unauthorized => "Сессия владельца завершена. Войдите снова.",
         StoreDeviceManagementStatus.Forbidden => "Нет доступа к устройствам этой торговой точки.",
-        StoreDeviceManagementStatus.ContextChanged => "Торговая точка изменилась. Обновите список.",
+        StoreDeviceManagementStatus.StoreLocationChanged => "Торговая точка изменилась. Обновите список.",
         StoreDeviceManagementStatus.NotFound => "Устройство не найдено. Обновите список.",
         _ => "Не удалось обновить данные. Проверьте соединение и повторите действие."
     };

@@ -42,7 +42,7 @@ public sealed class OwnerPinSettingsViewModel : ObservableObject
 
     public bool CanManageOwnerPin => !_delegatedMode.IsActive && _sessionContext.Session is
     {
-        PrincipalType: RuntimePrincipalType.Employee,
+        PrincipalType: RuntimePrincipalType.UserAccount,
         EmployeeRole: EmployeeRole.Owner,
         OrganizationId: not null,
         UserAccountId: not null
@@ -77,7 +77,7 @@ public sealed class OwnerPinSettingsViewModel : ObservableObject
             // text.
             var result = _gateway is null
                 ? new OrganizationOwnerPinGatewayResult(
-                    OrganizationOwnerPinGatewayStatus.TransportUnavailable,
+                    OrganizationOwnerPinGatewayStatus.Unavailable,
                     null,
                     null)
                 : await _gateway.GetMetadataAsync();
@@ -86,7 +86,7 @@ public sealed class OwnerPinSettingsViewModel : ObservableObject
                 return;
             }
 
-            if (result.Status == OrganizationOwnerPinGatewayStatus.Ok && result.Metadata is not null)
+            if (result.Status == OrganizationOwnerPinGatewayStatus.Success && result.Metadata is not null)
             {
                 SetState(
                     result.Metadata.IsConfigured,

@@ -159,11 +159,12 @@ public sealed class OwnerRegistrationViewModel : ObservableObject
             if (result.Succeeded && result.Session is not null)
             {
                 // A commercial account created without an organization is reported as
-                // OnboardingRequired; every other success is Succeeded.
+                // PendingEmailVerification, which leads to onboarding; every other success is
+                // Authenticated.
                 Result = new ClientAuthenticationResult(
                     IsCommercial && !result.Session.OrganizationId.HasValue
-                        ? ClientAuthenticationStatus.OnboardingRequired
-                        : ClientAuthenticationStatus.Succeeded,
+                        ? ClientAuthenticationStatus.PendingEmailVerification
+                        : ClientAuthenticationStatus.Authenticated,
                     result.Session);
                 // Result is set before the event so handlers can read it.
                 RegistrationCompleted?.Invoke(this, EventArgs.Empty);
@@ -175,16 +176,16 @@ public sealed class OwnerRegistrationViewModel : ObservableObject
             {
                 ClientOwnerRegistrationStatus.InvalidOrganizationName => "Введите название организации.",
                 ClientOwnerRegistrationStatus.InvalidLogin => "Введите логин.",
-                ClientOwnerRegistrationStatus.ConsentsOutOfDate => "Версии документов на сервере и в приложении различаются. Обновите приложение или обратитесь в поддержку.",
+                ClientOwnerRegistrationStatus.LegalDocumentsChanged => "Версии документов на сервере и в приложении различаются. Обновите приложение или обратитесь в поддержку.",
                 ClientOwnerRegistrationStatus.InvalidEmail => IsCommercial ? "Введите корректный адрес электронной почты." : "Введите корректный e-mail.",
                 ClientOwnerRegistrationStatus.PasswordMismatch => "Пароли не совпадают.",
-                ClientOwnerRegistrationStatus.WeakPassword => "Пароль должен содержать от 12 до 128 символов.",
-                ClientOwnerRegistrationStatus.LoginAlreadyUsed => "Этот логин уже занят.",
-                ClientOwnerRegistrationStatus.EmailAlreadyUsed => IsCommercial ? "Эта электронная почта уже используется." : "Этот e-mail уже используется.",
-                ClientOwnerRegistrationStatus.AlreadyRegistered => IsCommercial ? "Логин или электронная почта уже используется." : "Логин или e-mail уже используется.",
+                ClientOwnerRegistrationStatus.InvalidPassword => "Пароль должен содержать от 12 до 128 символов.",
+                ClientOwnerRegistrationStatus.DuplicateLogin => "Этот логин уже занят.",
+                ClientOwnerRegistrationStatus.DuplicateEmail => IsCommercial ? "Эта электронная почта уже используется." : "Этот e-mail уже используется.",
+                ClientOwnerRegistrationStatus.DuplicateAccount => IsCommercial ? "Логин или электронная почта уже используется." : "Логин или e-mail уже используется.",
                 ClientOwnerRegistrationStatus.RegistrationDisabled => "Регистрация владельцев сейчас недоступна.",
-                ClientOwnerRegistrationStatus.SessionStorageUnavailable => "Не удалось безопасно сохранить сессию.",
-                ClientOwnerRegistrationStatus.ConsentsRequired => "Примите оферту и подтвердите ознакомление с Политикой обработки персональных данных.",
+                ClientOwnerRegistrationStatus.SecureStorageFailure => "Не удалось безопасно сохранить сессию.",
+                ClientOwnerRegistrationStatus.LegalAcceptanceRequired => "Примите оферту и подтвердите ознакомление с Политикой обработки персональных данных.",
                 _ => "Не удалось завершить регистрацию. Повторите попытку."
             };
         }

@@ -44,7 +44,7 @@ public sealed class OwnerStoreLocationsViewModel : ObservableObject
     public AsyncRelayCommand RefreshCommand { get; }
     public AsyncRelayCommand ArchiveCommand { get; }
     public AsyncRelayCommand RestoreCommand { get; }
-    public bool CanView => _session.Session is { PrincipalType: RuntimePrincipalType.Employee, EmployeeRole: EmployeeRole.LocOwner };
+    public bool CanView => _session.Session is { PrincipalType: RuntimePrincipalType.UserAccount, EmployeeRole: EmployeeRole.Owner };
     public bool CanMutate
     {
         get
@@ -153,7 +153,7 @@ public sealed class OwnerStoreLocationsViewModel : ObservableObject
             StoreLocationArchiveStatus status = archive
                 ? await _service.ArchiveAsync(storeLocationId)
                 : await _service.RestoreAsync(storeLocationId);
-            if (status != StoreLocationArchiveStatus.Succeeded)
+            if (status != StoreLocationArchiveStatus.Success)
             {
                 _dialogs.ShowError(status);
                 return;
@@ -163,7 +163,7 @@ public sealed class OwnerStoreLocationsViewModel : ObservableObject
             // renewal fails, both lists stay as they were.
             if (!(await _authenticationService.RefreshAsync()).IsAuthenticated)
             {
-                _dialogs.ShowError(StoreLocationArchiveStatus.ReauthenticationRequired);
+                _dialogs.ShowError(StoreLocationArchiveStatus.Unauthorized);
                 return;
             }
             ReloadActiveStores();
@@ -178,7 +178,7 @@ public sealed class OwnerStoreLocationsViewModel : ObservableObject
     private async Task LoadArchivedAsync()
     {
         ArchivedStoreLocationListResult result = await _service.ListArchivedAsync();
-        if (result.Status != StoreLocationArchiveStatus.Succeeded || result.StoreLocations is null)
+        if (result.Status != StoreLocationArchiveStatus.Success || result.StoreLocations is null)
         {
             Message = "Не удалось загрузить архивные торговые точки.";
             _dialogs.ShowError(result.Status);

@@ -517,13 +517,13 @@ public sealed class OwnerStoreMonitoringViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Only an employee with the Owner role has a store. Any other session gives null, which
+    /// Only a signed-in owner account has a store. Any other session gives null, which
     /// disables refresh and fails loads.
     /// </summary>
     private Guid? CurrentOwnerStoreLocationId =>
         _sessionContext.Session is
         {
-            PrincipalType: RuntimePrincipalType.Employee,
+            PrincipalType: RuntimePrincipalType.UserAccount,
             EmployeeRole: EmployeeRole.Owner
         } session
             ? session.SelectedStoreLocationId

@@ -90,11 +90,11 @@ public sealed class PasswordRecoveryViewModel : ObservableObject
             var result = await securityService.RequestPasswordRecoveryAsync(Email);
             // Any status other than these two counts as sent. The default text is the same whether
             // or not the account exists.
-            if (result.Status == ClientPasswordRecoveryRequestStatus.InvalidRequest)
+            if (result.Status == ClientPasswordRecoveryRequestStatus.InvalidEmail)
             {
                 ErrorMessage = "Введите корректный e-mail.";
             }
-            else if (result.Status == ClientPasswordRecoveryRequestStatus.Unavailable)
+            else if (result.Status == ClientPasswordRecoveryRequestStatus.CommunicationFailed)
             {
                 ErrorMessage = "Сервис временно недоступен. Повторите позже.";
             }
@@ -133,7 +133,7 @@ public sealed class PasswordRecoveryViewModel : ObservableObject
                 Code,
                 password,
                 passwordConfirmation);
-            if (result.Status == ClientPasswordResetStatus.Succeeded)
+            if (result.Status == ClientPasswordResetStatus.PasswordUpdated)
             {
                 // On success only the event is raised, and the entered e-mail and code stay as
                 // they are.
@@ -146,11 +146,11 @@ public sealed class PasswordRecoveryViewModel : ObservableObject
                 {
                     ClientPasswordResetStatus.InvalidRequest =>
                         "Введите корректный e-mail.",
-                    ClientPasswordResetStatus.PasswordConfirmationMismatch =>
+                    ClientPasswordResetStatus.PasswordMismatch =>
                         "Пароли не совпадают.",
-                    ClientPasswordResetStatus.PasswordPolicyViolation =>
+                    ClientPasswordResetStatus.InvalidPassword =>
                         "Пароль должен содержать от 12 до 128 символов.",
-                    ClientPasswordResetStatus.TooManyAttempts =>
+                    ClientPasswordResetStatus.ServiceUnavailable =>
                         "Слишком много неверных попыток. Запросите новый код.",
                     ClientPasswordResetStatus.InvalidOrExpiredCode =>
                         "Код недействителен или истёк.",

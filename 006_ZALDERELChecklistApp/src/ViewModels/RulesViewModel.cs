@@ -138,12 +138,12 @@ public sealed class RulesViewModel : ObservableObject
     }
 
     /// <summary>
-    /// &amp;&amp; binds tighter than ||. This means an owner employee outside delegated mode
-    /// qualifies, and so does an administrator passing AdministrativeAccess whatever the delegated
-    /// mode.
+    /// &amp;&amp; binds tighter than ||. This means a signed-in owner outside delegated mode
+    /// qualifies, and so does a local PIN session (a store device, or no session at all) passing
+    /// AdministrativeAccess whatever the delegated mode.
     /// </summary>
     private bool IsOnlineOwner => _delegatedMode?.IsActive != true
-        && _onlineSessionContext.Session is { PrincipalType: Application.Models.RuntimePrincipalType.Employee, EmployeeRole: Domain.Enums.EmployeeRole.Owner }
-        || (_onlineSessionContext.Session?.PrincipalType == Application.Models.RuntimePrincipalType.Administrator
+        && _onlineSessionContext.Session is { PrincipalType: Application.Models.RuntimePrincipalType.UserAccount, EmployeeRole: Domain.Enums.EmployeeRole.Owner }
+        || (_onlineSessionContext.Session?.PrincipalType != Application.Models.RuntimePrincipalType.UserAccount
             && AdministrativeAccess.IsAllowed(_ownerPinService, _onlineSessionContext));
 }

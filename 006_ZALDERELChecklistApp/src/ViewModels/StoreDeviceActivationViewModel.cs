@@ -91,8 +91,8 @@ public sealed class StoreDeviceActivationViewModel : ObservableObject
             ErrorMessage = result.Message ?? result.Status switch
             {
                 StoreDeviceStatus.InvalidActivationCode => "Код подключения недействителен или истёк.",
-                StoreDeviceStatus.Unavailable => "Сервер временно недоступен",
-                StoreDeviceStatus.CorruptMaterial => ProductTerminology.Current(
+                StoreDeviceStatus.ServerUnavailable => "Сервер временно недоступен",
+                StoreDeviceStatus.SecureStorageFailure => ProductTerminology.Current(
                     "Не удалось безопасно сохранить привязку магазина.",
                     "Не удалось безопасно сохранить привязку точки."),
                 _ => ProductTerminology.Current("Не удалось подключить магазин.", "Не удалось подключить точку."),

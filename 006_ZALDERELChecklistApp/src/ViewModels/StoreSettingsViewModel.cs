@@ -55,10 +55,10 @@ public sealed class StoreSettingsViewModel : ObservableObject
     public OwnerPinSettingsViewModel OwnerPinSettings { get; }
     /// <summary>
     /// False whenever delegated employee mode is active. Otherwise true for a signed-in user with
-    /// the owner role, or for a local PIN session when a PIN service was given and administrative
-    /// access is allowed.
+    /// the owner role, or for a local PIN session (a store device, or no session at all) when a PIN
+    /// service was given and administrative access is allowed.
     /// </summary>
-    public bool IsOnlineOwner => delegatedMode?.IsActive != true && ((_sessionContext.Session?.PrincipalType == RuntimePrincipalType.User && _sessionContext.Session.EmployeeRole == EmployeeRole.Owner) || (_ownerPin is not null && _sessionContext.Session?.PrincipalType == RuntimePrincipalType.LocalPinSession && AdministrativeAccess.IsAllowed(_ownerPin, _sessionContext)));
+    public bool IsOnlineOwner => delegatedMode?.IsActive != true && ((_sessionContext.Session?.PrincipalType == RuntimePrincipalType.UserAccount && _sessionContext.Session.EmployeeRole == EmployeeRole.Owner) || (_ownerPin is not null && _sessionContext.Session?.PrincipalType != RuntimePrincipalType.UserAccount && AdministrativeAccess.IsAllowed(_ownerPin, _sessionContext)));
     public string StoreLocationName { get => _storeLocationName; private set => SetProperty(ref _storeLocationName, value); }
     public string StatusMessage { get => _statusMessage; private set => SetProperty(ref _statusMessage, value); }
     public string ErrorMessage { get => _errorMessage; private set => SetProperty(ref _errorMessage, value); }

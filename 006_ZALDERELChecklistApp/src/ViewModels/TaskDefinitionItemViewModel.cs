@@ -29,10 +29,10 @@ public sealed class TaskDefinitionItemViewModel
         DayBlockText = FormatDayBlock(details.DayBlock);
         ExecutionTypeText = details.ExecutionType switch
         {
-            TaskExecutionType.SimpleDone => "Обычная галочка",
-            TaskExecutionType.ClimateReadings => "Температура и влажность",
-            TaskExecutionType.NumericReadings => string.IsNullOrWhiteSpace(details.MetricUnit) ? "Число" : $"Число · {details.MetricUnit}",
-            TaskExecutionType.TextEntry => "Текст",
+            TaskExecutionType.Checkbox => "Обычная галочка",
+            TaskExecutionType.TemperatureHumidity => "Температура и влажность",
+            TaskExecutionType.Number => string.IsNullOrWhiteSpace(details.MetricUnit) ? "Число" : $"Число · {details.MetricUnit}",
+            TaskExecutionType.Text => "Текст",
             _ => "Неизвестный тип"
         };
         ToggleActiveText = IsActive ? "Отключить" : "Включить";
@@ -67,7 +67,7 @@ public sealed class TaskDefinitionItemViewModel
             TaskScheduleType.Monthly => details.MonthlyWindowDays == 1
                 ? $"Ежемесячно · {details.ScheduledDayOfMonth}-го числа"
                 : $"Ежемесячно · с {details.ScheduledDayOfMonth}-го · окно {details.MonthlyWindowDays} дн.",
-            TaskScheduleType.Once => $"Один раз · {details.OneTimeDate?.ToString("dd.MM.yyyy", culture)}",
+            TaskScheduleType.OneTime => $"Один раз · {details.OneTimeDate?.ToString("dd.MM.yyyy", culture)}",
             _ => "Не указано"
         };
         // The colon is escaped so it is written as a literal, e.g. "Каждый день · 09:30".

@@ -27,7 +27,7 @@ public sealed class TaskEditorViewModel : ObservableObject
     private string _description = string.Empty;
     private bool _isActive = true;
     private TaskDayBlock _dayBlock = TaskDayBlock.Morning;
-    private TaskExecutionType _executionType = TaskExecutionType.Completion;
+    private TaskExecutionType _executionType = TaskExecutionType.Checkbox;
     private TaskScheduleType _scheduleType = TaskScheduleType.Daily;
     private string _scheduledTimeText = "__:__";
     private DayOfWeek _scheduledDayOfWeek = DayOfWeek.Monday;
@@ -50,14 +50,14 @@ public sealed class TaskEditorViewModel : ObservableObject
     public IReadOnlyList<SelectionOption<TaskDayBlock>> DayBlockOptions { get; } =
     [
         new(TaskDayBlock.Morning, "Утро"),
-        new(TaskDayBlock.Afternoon, "Днём"),
-        new(TaskDayBlock.BeforeClosing, "Перед закрытием"),
+        new(TaskDayBlock.Day, "Днём"),
+        new(TaskDayBlock.Closing, "Перед закрытием"),
         new(TaskDayBlock.Scheduled, "По графику")
     ];
 
     public IReadOnlyList<SelectionOption<TaskExecutionType>> ExecutionTypeOptions { get; } =
     [
-        new(TaskExecutionType.Completion, "Обычная галочка"),
+        new(TaskExecutionType.Checkbox, "Обычная галочка"),
         new(TaskExecutionType.TemperatureHumidity, "Температура и влажность"),
         new(TaskExecutionType.Number, "Число"),
         new(TaskExecutionType.Text, "Текст")
@@ -334,12 +334,12 @@ public sealed class TaskEditorViewModel : ObservableObject
         get
         {
             // An active delegated employee mode always denies saving, even to an owner. When a PIN
-            // service is given, AdministrativeAccess decides. Otherwise the session must be an
-            // employee with the Owner role.
+            // service is given, AdministrativeAccess decides. Otherwise the session must be a user
+            // account with the Owner role.
             return _delegatedMode?.IsActive != true
                    && (_ownerPin is not null
                        ? AdministrativeAccess.IsAllowed(_ownerPin, _sessionContext)
-                       : _sessionContext.Session is { PrincipalType: RuntimePrincipalType.Employee, EmployeeRole: EmployeeRole.Owner });
+                       : _sessionContext.Session is { PrincipalType: RuntimePrincipalType.UserAccount, EmployeeRole: EmployeeRole.Owner });
         }
     }
 }

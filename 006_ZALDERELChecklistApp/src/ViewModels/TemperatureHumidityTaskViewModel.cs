@@ -139,7 +139,7 @@ public sealed class TemperatureHumidityTaskViewModel : ObservableObject
     public string CompletionStatusText => _dayBlock switch
     {
         Domain.Enums.TaskDayBlock.Morning => "Утренний замер выполнен",
-        Domain.Enums.TaskDayBlock.Evening => "Вечерний замер выполнен",
+        Domain.Enums.TaskDayBlock.Closing => "Вечерний замер выполнен",
         _ => "Замер выполнен"
     };
 

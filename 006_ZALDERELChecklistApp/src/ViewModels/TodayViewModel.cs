@@ -158,16 +158,16 @@ public sealed class TodayViewModel : ObservableObject
         using var diagnostics = ScenarioERefreshDiagnostics.Begin(_checkboxTasks.Count > 0);
         diagnostics.Mark("REFRESH_START");
         _workDate = workDate;
-        var snapshot = await _service.GetTodayAsync(workDate);
+        var snapshot = await _service.GetForDateAsync(workDate);
         var storeSettings = await _storeSettingsService.GetAsync();
         // The key built from Guid.Empty captures the session identity: location, employee,
         // organization, user, device and delegated mode. If any of these changed while awaiting,
         // the key no longer matches and the load gives up.
         if (load != _loadGeneration || draftKey != GetMetricDraftKey(Guid.Empty, workDate)) return;
-        // Owner monitoring means an employee session with the Owner role outside delegated mode. A
+        // Owner monitoring means a user-account session with the Owner role outside delegated mode. A
         // null session gives false.
         IsOwnerMonitoring = _delegatedMode?.IsActive != true &&
-            _sessionContext.Session?.PrincipalType == RuntimePrincipalType.Employee &&
+            _sessionContext.Session?.PrincipalType == RuntimePrincipalType.UserAccount &&
             _sessionContext.Session.EmployeeRole == EmployeeRole.Owner;
         ShowOwnerLatestClimate = IsOwnerMonitoring && storeSettings.ClimateModuleEnabled;
         // Direct device editing needs no monitoring, no delegated mode and an entitlement that is
@@ -209,7 +209,7 @@ public sealed class TodayViewModel : ObservableObject
             // Tasks of modules the store settings disable are skipped entirely and do not count
             // toward progress.
             if (!StoreModuleAvailability.IsAvailable(task, storeSettings)) continue;
-            if (task.ExecutionType == TaskExecutionType.Measurement)
+            if (task.ExecutionType == TaskExecutionType.TemperatureHumidity)
             {
                 var measurement = new TemperatureHumidityTaskViewModel(
                     task,

@@ -4,7 +4,6 @@ using ZALDEREL.Checklist.Application;
 using ZALDEREL.Checklist.Application.Models;
 using ZALDEREL.Checklist.Application.Services;
 using ZALDEREL.Checklist.Domain;
-using ZALDEREL.Checklist.Domain.Models;
 
 namespace ZALDEREL.Checklist.App.ViewModels;
 

@@ -1,8 +1,6 @@
 using System.Windows;
 using ZALDEREL.Checklist.App.Presentation;
 
-using LegalDocumentText = ZALDEREL.Checklist.App.Presentation.LegalDocumentText;
-
 namespace ZALDEREL.Checklist.App.Views;
 
 public enum LegalDocumentKind

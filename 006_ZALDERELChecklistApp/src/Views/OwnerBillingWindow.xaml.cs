@@ -1,4 +1,5 @@
 using ZALDEREL.Checklist.App.Services;
+using ZALDEREL.Checklist.App.ViewModels;
 using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Contracts.Billing;
 using ZALDEREL.Checklist.Presentation;

@@ -4,7 +4,6 @@ using System.Windows.Input;
 using ZALDEREL.Checklist.Application.Models;
 using ZALDEREL.Checklist.Application.Services;
 using ZALDEREL.Checklist.Domain;
-using Controls = System.Windows.Controls;
 
 namespace ZALDEREL.Checklist.App.Views;
 
@@ -275,14 +274,14 @@ public partial class OwnerPinWindow : Window
     private void PinBox_PasswordChanged(object sender, RoutedEventArgs e)
     {
         // Moves ahead only once the box holds MaxLength characters.
-        if (sender is not Controls.PasswordBox passwordBox || passwordBox.Password.Length != passwordBox.MaxLength)
+        if (sender is not System.Windows.Controls.PasswordBox passwordBox || passwordBox.Password.Length != passwordBox.MaxLength)
         {
             return;
         }
 
         // Order: NewPinBox to ConfirmPinBox (Create mode only, not the organization modes), then
         // CurrentPinBox to ChangedPinBox to ChangedPinConfirmationBox; other boxes stay put.
-        Controls.PasswordBox? nextField = passwordBox == NewPinBox && _mode == OwnerPinDialogMode.Create
+        System.Windows.Controls.PasswordBox? nextField = passwordBox == NewPinBox && _mode == OwnerPinDialogMode.Create
             ? ConfirmPinBox
             : passwordBox == CurrentPinBox ? ChangedPinBox
             : passwordBox ==
