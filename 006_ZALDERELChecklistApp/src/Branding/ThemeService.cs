@@ -6,7 +6,7 @@ namespace ZALDEREL.Checklist.App.Branding;
 
 /// <summary>
 /// Makes sure the theme's dictionary is merged into the application resources and writes the brand
-/// accent to "Brand.AccentBrush". Without a WPF application only the theme id changes.
+/// accent to "AccentColor" and "AccentBrush". Without a WPF application only the theme id changes.
 /// </summary>
 public sealed class ThemeService : IThemeService
 {
@@ -35,7 +35,8 @@ public sealed class ThemeService : IThemeService
         {
             var brush = new SolidColorBrush(color);
             brush.Freeze();
-            application.Resources["Brand.AccentBrush"] = brush;
+            application.Resources["AccentColor"] = color;
+            application.Resources["AccentBrush"] = brush;
         }
     }
 

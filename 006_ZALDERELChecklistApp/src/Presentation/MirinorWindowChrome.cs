@@ -3,19 +3,28 @@ using System.Windows;
 namespace ZALDEREL.Checklist.Presentation;
 
 /// <summary>
-/// Keeps the windows of the "mirinor" product inside the screen's work area.
+/// Gives the windows of the "mirinor" product its window style and keeps them inside the screen's
+/// work area.
 /// </summary>
 public static class MirinorWindowChrome
 {
     /// <summary>
-    /// Every window, once loaded, is fitted to the current work area.
+    /// Every window, once loaded, takes "MirinorWindowStyle" unless it has a style of its own, and is
+    /// fitted to the current work area. A keyed style is needed because implicit styles skip derived
+    /// window classes.
     /// </summary>
     public static void Initialize()
     {
         EventManager.RegisterClassHandler(
             typeof(Window),
             FrameworkElement.LoadedEvent,
-            new RoutedEventHandler((sender, _) => FitToWorkArea((Window)sender, SystemParameters.WorkArea)));
+            new RoutedEventHandler((sender, _) =>
+            {
+                var window = (Window)sender;
+                if (window.Style is null && window.TryFindResource("MirinorWindowStyle") is Style style)
+                    window.Style = style;
+                FitToWorkArea(window, SystemParameters.WorkArea);
+            }));
     }
 
     /// <summary>

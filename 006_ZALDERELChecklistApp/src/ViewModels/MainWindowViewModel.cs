@@ -15,35 +15,41 @@ namespace ZALDEREL.Checklist.App.ViewModels;
 
 /// <summary>
 /// The main window: the pages the current session may open, the switch between employee and owner
-/// modes, the owner's store, device and billing dialogs, support and logout. Pages and flags follow
-/// the session, the delegated employee mode and the owner mode.
+/// modes, the owner's store, device and billing dialogs, support and logout. The side bar's items
+/// follow the session, the delegated employee mode and the owner mode.
 /// </summary>
 public sealed class MainWindowViewModel : ObservableObject
 {
     private static readonly TimeSpan LicenseNoticeRefreshInterval = TimeSpan.FromMinutes(1);
 
+    private readonly HistoryViewModel _history;
+    private readonly RulesViewModel _rules;
+    private readonly TaskManagementViewModel _taskManagement;
+    private readonly StoreSettingsViewModel _settings;
+    private readonly OwnerStoreMonitoringViewModel _monitoring;
+    private readonly ZeroStoreOwnerViewModel _zeroStoreOwner = new();
     private readonly IOnlineSessionContext _sessionContext;
     private readonly IClientAuthenticationService _authentication;
     private readonly IOwnerPinService _ownerPin;
     private readonly IOwnerPinDialogService _ownerPinDialog;
     private readonly IOwnerDelegatedEmployeeModeContext _delegatedMode;
     private readonly StoreDeviceModeCoordinator _modeCoordinator;
-    private readonly IStoreDeviceConnectivityCoordinator _connectivity;
     private readonly StoreRuntimeSettingsApplicator _runtimeSettings;
     private readonly IStoreLocationArchiveDialogService _storeLocations;
     private readonly IStoreLocationSelectionDialogService _storeLocationSelection;
     private readonly StoreLocationCreationWorkflow _storeLocationCreation;
     private readonly ICommercialOnboardingDialogService _onboarding;
     private readonly IStoreBootstrapWorkflow _bootstrap;
-    private readonly IStoreDeviceProvisioningDialogService _devices;
     private readonly IOwnerBillingDialogService _billing;
     private readonly ICustomerBillingGateway _billingGateway;
     private readonly IOwnerAccountSecurityDialogService _accountSecurity;
     private readonly IClientSupportService _support;
     private readonly TimeProvider _timeProvider;
     private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
+    private readonly MainWindowItem _today, _historyItem, _rulesItem, _monitoringItem, _tasksItem, _settingsItem;
+    private readonly MainWindowItem _selectStore, _manageStores, _addStore, _devices, _billingItem, _verifyEmail, _supportItem;
+    private readonly MainWindowItem _enterOwnerMode, _returnToEmployee, _logout;
     private object _currentPage;
-    private string _statusMessage = string.Empty;
     private string _licenseNoticeText = string.Empty;
     private DateTimeOffset? _licenseNoticeRefreshedAtUtc;
     private bool _isRefreshingLicenseNotice;
@@ -78,25 +84,23 @@ public sealed class MainWindowViewModel : ObservableObject
         TimeProvider timeProvider)
     {
         Today = today;
-        History = history;
-        Rules = rules;
-        TaskManagement = taskManagement;
-        Settings = settings;
-        Monitoring = monitoring;
+        _history = history;
+        _rules = rules;
+        _taskManagement = taskManagement;
+        _settings = settings;
+        _monitoring = monitoring;
         _sessionContext = sessionContext;
         _authentication = authentication;
         _ownerPin = ownerPin;
         _ownerPinDialog = ownerPinDialog;
         _delegatedMode = delegatedMode;
         _modeCoordinator = modeCoordinator;
-        _connectivity = connectivity;
         _runtimeSettings = runtimeSettings;
         _storeLocations = storeLocations;
         _storeLocationSelection = storeLocationSelection;
         _storeLocationCreation = new StoreLocationCreationWorkflow(authentication, storeLocationManagement, storeLocationCreation, bootstrap);
         _onboarding = onboarding;
         _bootstrap = bootstrap;
-        _devices = devices;
         _billing = billing;
         _billingGateway = billingGateway;
         _accountSecurity = accountSecurity;
@@ -104,50 +108,40 @@ public sealed class MainWindowViewModel : ObservableObject
         _timeProvider = timeProvider;
         _currentPage = today;
 
-        ShowTodayCommand = new AsyncRelayCommand(() => ShowPageAsync(Today));
-        ShowHistoryCommand = new AsyncRelayCommand(() => ShowPageAsync(History));
-        ShowRulesCommand = new AsyncRelayCommand(() => ShowPageAsync(Rules));
-        ShowTaskManagementCommand = new AsyncRelayCommand(() => ShowPageAsync(TaskManagement));
-        ShowSettingsCommand = new AsyncRelayCommand(() => ShowPageAsync(Settings));
-        ShowMonitoringCommand = new AsyncRelayCommand(() => ShowPageAsync(Monitoring));
-        EnterOwnerModeCommand = new AsyncRelayCommand(EnterOwnerModeAsync);
-        ReturnToEmployeeCommand = new AsyncRelayCommand(ReturnToEmployeeAsync);
-        SelectStoreLocationCommand = new AsyncRelayCommand(SelectStoreLocationAsync);
-        AddStoreLocationCommand = new AsyncRelayCommand(AddStoreLocationAsync);
-        ManageStoreLocationsCommand = new AsyncRelayCommand(ManageStoreLocationsAsync);
-        ManageDevicesCommand = new RelayCommand(() => _devices.ShowManagement());
-        OpenBillingCommand = new AsyncRelayCommand(OpenBillingAsync);
-        VerifyEmailCommand = new AsyncRelayCommand(VerifyEmailAsync);
-        SupportCommand = new AsyncRelayCommand(() => _support.OpenAsync(SupportEntry));
-        LogoutCommand = new AsyncRelayCommand(LogoutAsync);
+        _today = new("Сегодня", new AsyncRelayCommand(() => ShowPageAsync(Today)));
+        _historyItem = new("История", new AsyncRelayCommand(() => ShowPageAsync(_history)));
+        _rulesItem = new("Правила", new AsyncRelayCommand(() => ShowPageAsync(_rules)));
+        _monitoringItem = new("Мониторинг", new AsyncRelayCommand(() => ShowPageAsync(_monitoring)));
+        _tasksItem = new("Задачи", new AsyncRelayCommand(() => ShowPageAsync(_taskManagement)));
+        _settingsItem = new("Настройки", new AsyncRelayCommand(() => ShowPageAsync(_settings)));
+        _selectStore = new(ProductTerminology.Current("Сменить магазин", "Сменить точку"), new AsyncRelayCommand(SelectStoreLocationAsync));
+        _manageStores = new("Торговые точки", new AsyncRelayCommand(ManageStoreLocationsAsync));
+        _addStore = new("Добавить точку", new AsyncRelayCommand(AddStoreLocationAsync));
+        _devices = new("Устройства", new RelayCommand(devices.ShowManagement));
+        _billingItem = new("Оплата и подписка", new AsyncRelayCommand(OpenBillingAsync));
+        _verifyEmail = new("Подтвердить почту", new AsyncRelayCommand(VerifyEmailAsync));
+        _supportItem = new(support.ButtonText, new AsyncRelayCommand(() => _support.OpenAsync(SupportEntry)));
+        _enterOwnerMode = new("Режим владельца", new AsyncRelayCommand(EnterOwnerModeAsync));
+        _returnToEmployee = new("Режим сотрудника", new AsyncRelayCommand(ReturnToEmployeeAsync));
+        _logout = new("Выйти", new AsyncRelayCommand(LogoutAsync));
 
         _sessionContext.SessionChanged += (_, _) => OnUiThread(RefreshState);
         _delegatedMode.ModeChanged += (_, _) => OnUiThread(RefreshState);
         _modeCoordinator.ModeChanged += (_, _) => OnUiThread(RefreshState);
-        _connectivity.StatusChanged += (_, _) => OnUiThread(() => OnPropertyChanged(nameof(ConnectivityText)));
-        _connectivity.StoreDataRefreshed += (_, _) => OnUiThread(() => _ = RefreshTodayFromServerAsync());
-        inactivity.OwnerModeLocked += async (_, _) =>
-        {
-            await ReloadForCurrentLocationAsync();
-            StatusMessage = "Режим владельца завершён после бездействия.";
-        };
+        connectivity.StoreDataRefreshed += (_, _) => OnUiThread(() => _ = RefreshTodayFromServerAsync());
+        inactivity.OwnerModeLocked += async (_, _) => await ReloadForCurrentLocationAsync();
         // A metric's "fill in" action leads to its row on the today page.
         Today.MetricInputRequested += taskId =>
         {
             CurrentPage = Today;
             Today.HighlightTask(taskId);
         };
+        RefreshState();
     }
 
     public event EventHandler? LogoutRequested;
 
     public TodayViewModel Today { get; }
-    public HistoryViewModel History { get; }
-    public RulesViewModel Rules { get; }
-    public TaskManagementViewModel TaskManagement { get; }
-    public StoreSettingsViewModel Settings { get; }
-    public OwnerStoreMonitoringViewModel Monitoring { get; }
-    public ZeroStoreOwnerViewModel ZeroStoreOwner { get; } = new();
 
     public object CurrentPage
     {
@@ -155,124 +149,50 @@ public sealed class MainWindowViewModel : ObservableObject
         private set => SetProperty(ref _currentPage, value);
     }
 
-    public ICommand ShowTodayCommand { get; }
-    public ICommand ShowHistoryCommand { get; }
-    public ICommand ShowRulesCommand { get; }
-    public ICommand ShowTaskManagementCommand { get; }
-    public ICommand ShowSettingsCommand { get; }
-    public ICommand ShowMonitoringCommand { get; }
-    public ICommand EnterOwnerModeCommand { get; }
-    public ICommand ReturnToEmployeeCommand { get; }
-    public ICommand SelectStoreLocationCommand { get; }
-    public ICommand AddStoreLocationCommand { get; }
-    public ICommand ManageStoreLocationsCommand { get; }
-    public ICommand ManageDevicesCommand { get; }
-    public ICommand OpenBillingCommand { get; }
-    public ICommand VerifyEmailCommand { get; }
-    public ICommand SupportCommand { get; }
-    public ICommand LogoutCommand { get; }
+    /// <summary>
+    /// The pages the session may open.
+    /// </summary>
+    public IReadOnlyList<MainWindowItem> NavigationItems { get; private set; } = [];
+
+    /// <summary>
+    /// The owner's stores, devices and billing, email verification and support.
+    /// </summary>
+    public IReadOnlyList<MainWindowItem> SecondaryItems { get; private set; } = [];
+
+    /// <summary>
+    /// The mode switch and logout.
+    /// </summary>
+    public IReadOnlyList<MainWindowItem> ActionItems { get; private set; } = [];
+
+    public string LicenseNoticeText
+    {
+        get => _licenseNoticeText;
+        private set => SetProperty(ref _licenseNoticeText, value);
+    }
 
     /// <summary>
     /// A signed-in owner outside delegated employee mode.
     /// </summary>
-    public bool IsOnlineOwner => !_delegatedMode.IsActive
+    private bool IsOnlineOwner => !_delegatedMode.IsActive
         && _sessionContext.Session is { PrincipalType: RuntimePrincipalType.UserAccount, EmployeeRole: EmployeeRole.Owner };
 
     /// <summary>
     /// The offline client has no session and works its one local store.
     /// </summary>
-    public bool HasStore => _sessionContext.Session is null || _sessionContext.Session.SelectedStoreLocationId is not null;
+    private bool HasStore => _sessionContext.Session is null || _sessionContext.Session.SelectedStoreLocationId is not null;
 
     /// <summary>
     /// Task management and settings: the same gate as the task editor.
     /// </summary>
-    public bool CanAdminister => !_delegatedMode.IsActive && HasStore && AdministrativeAccess.IsAllowed(_ownerPin, _sessionContext);
+    private bool CanAdminister => !_delegatedMode.IsActive && HasStore && AdministrativeAccess.IsAllowed(_ownerPin, _sessionContext);
 
-    public bool CanMonitorStore => IsOnlineOwner && HasStore;
-
-    /// <summary>
-    /// Without a session, owner mode is the unlocked owner PIN of this computer.
-    /// </summary>
-    public bool CanEnterOwnerMode => _sessionContext.Session is null
-        ? !_ownerPin.IsAdministrativeSessionUnlocked
-        : _modeCoordinator.CanEnterOnlineOwner;
-
-    public bool CanReturnToEmployee => _sessionContext.Session is null
-        ? _ownerPin.IsAdministrativeSessionUnlocked
-        : _modeCoordinator.CanReturnToEmployee;
-
-    public bool CanSelectStoreLocation => IsOnlineOwner && _sessionContext.Session!.StoreLocations.Count > 1;
-
-    /// <summary>
-    /// An owner adds a store; a verified registrant without an organization sets up the first one.
-    /// </summary>
-    public bool CanAddStoreLocation => IsOnlineOwner || _sessionContext.Session?.IsVerifiedMirinorRegistrant == true;
-
-    public bool CanManageStores => IsOnlineOwner;
-
-    public bool CanManageDevices => CanMonitorStore;
+    private bool CanMonitorStore => IsOnlineOwner && HasStore;
 
     /// <summary>
     /// Billing and its licence notice belong to the "mirinor" product's organizations.
     /// </summary>
-    public bool ShowBilling => IsOnlineOwner && ProductProfiles.Current.Id == "mirinor"
+    private bool ShowBilling => IsOnlineOwner && ProductProfiles.Current.Id == "mirinor"
         && _sessionContext.Session!.OrganizationId is not null;
-
-    public bool ShowEmailVerification => _sessionContext.Session is { PrincipalType: RuntimePrincipalType.UserAccount, EmailVerifiedAtUtc: null, Email: not null };
-
-    public bool CanLogout => _sessionContext.Session?.PrincipalType == RuntimePrincipalType.UserAccount;
-
-    public bool ShowSupport => _support.IsVisible(SupportEntry);
-
-    public string SupportButtonText => _support.ButtonText;
-
-    public string StoreLocationName => _sessionContext.Session is { } session
-        ? session.SelectedStoreLocation?.Name ?? string.Empty
-        : ProductTerminology.Current("Локальный магазин", "Локальная точка");
-
-    public string OrganizationName => _sessionContext.Session?.OrganizationName ?? string.Empty;
-
-    /// <summary>
-    /// Only a store device synchronizes, so other sessions show no connection state.
-    /// </summary>
-    public string ConnectivityText => _sessionContext.Session?.PrincipalType != RuntimePrincipalType.StoreDevice
-        ? string.Empty
-        : _connectivity.Current switch
-        {
-            { Status: StoreConnectivityStatus.Online } => "В сети",
-            { Status: StoreConnectivityStatus.Offline } => "Нет связи с сервером",
-            { Status: StoreConnectivityStatus.Syncing } => "Синхронизация…",
-            { Status: StoreConnectivityStatus.PendingChanges } snapshot => $"Ожидают отправки: {snapshot.PendingCount}",
-            { Status: StoreConnectivityStatus.SyncProblem } => "Есть ошибки синхронизации",
-            { Status: StoreConnectivityStatus.Restricted } => "Синхронизация недоступна: нужен повторный вход",
-            _ => string.Empty
-        };
-
-    public string LicenseNoticeText
-    {
-        get => _licenseNoticeText;
-        private set
-        {
-            if (SetProperty(ref _licenseNoticeText, value))
-                OnPropertyChanged(nameof(HasLicenseNotice));
-        }
-    }
-
-    public bool HasLicenseNotice => LicenseNoticeText.Length > 0;
-
-    public string StatusMessage
-    {
-        get => _statusMessage;
-        private set
-        {
-            if (SetProperty(ref _statusMessage, value))
-                OnPropertyChanged(nameof(HasStatusMessage));
-        }
-    }
-
-    public bool HasStatusMessage => StatusMessage.Length > 0;
-
-    public string VersionText => ApplicationVersionInfo.PublicDisplayText;
 
     private SupportEntryPoint SupportEntry => _sessionContext.Session?.PrincipalType == RuntimePrincipalType.UserAccount
         ? SupportEntryPoint.Owner
@@ -286,7 +206,7 @@ public sealed class MainWindowViewModel : ObservableObject
     /// </summary>
     public async Task InitializeAsync(DateOnly workDate)
     {
-        Today.SetDailyRulesNavigation(ShowRulesCommand);
+        Today.SetDailyRulesNavigation(_rulesItem.Command);
         await LoadHomeAsync(workDate);
     }
 
@@ -296,12 +216,11 @@ public sealed class MainWindowViewModel : ObservableObject
     /// </summary>
     public async Task ReloadForCurrentLocationAsync()
     {
-        StatusMessage = string.Empty;
         if (_runtimeSettings.CanApplyForCurrentSession)
         {
             var result = await _runtimeSettings.ApplyForCurrentSessionAsync();
             if (!result.Succeeded)
-                StatusMessage = result.ErrorMessage ?? "Не удалось применить настройки программы.";
+                ClientMessageBox.Show(result.ErrorMessage ?? "Не удалось применить настройки программы.", "Настройки программы", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         await LoadHomeAsync(CurrentWorkDate);
@@ -360,7 +279,7 @@ public sealed class MainWindowViewModel : ObservableObject
         // A signed-in account without a store (a new owner or registrant) starts on the welcome page.
         if (!HasStore)
         {
-            CurrentPage = ZeroStoreOwner;
+            CurrentPage = _zeroStoreOwner;
         }
         else
         {
@@ -383,19 +302,19 @@ public sealed class MainWindowViewModel : ObservableObject
                 await Today.LoadAsync(workDate);
                 break;
             case HistoryViewModel when HasStore:
-                await History.InitializeAsync();
+                await _history.InitializeAsync();
                 break;
             case RulesViewModel when HasStore:
-                await Rules.LoadAsync(workDate);
+                await _rules.LoadAsync(workDate);
                 break;
             case TaskManagementViewModel when CanAdminister:
-                await TaskManagement.LoadAsync();
+                await _taskManagement.LoadAsync();
                 break;
             case StoreSettingsViewModel when CanAdminister:
-                await Settings.LoadAsync();
+                await _settings.LoadAsync();
                 break;
             case OwnerStoreMonitoringViewModel when CanMonitorStore:
-                await Monitoring.InitializeAsync(workDate);
+                await _monitoring.InitializeAsync(workDate);
                 break;
             default:
                 return;
@@ -404,6 +323,9 @@ public sealed class MainWindowViewModel : ObservableObject
         CurrentPage = page;
     }
 
+    /// <summary>
+    /// Without a session, owner mode is the unlocked owner PIN of this computer.
+    /// </summary>
     private async Task EnterOwnerModeAsync()
     {
         if (_sessionContext.Session is null)
@@ -443,9 +365,13 @@ public sealed class MainWindowViewModel : ObservableObject
         // The computer works for the store it is bound to, which may not be the one the owner had open.
         if (result.ReturnedToDifferentStore)
         {
-            StatusMessage = ProductTerminology.Current(
-                $"Компьютер вернулся к работе своего магазина «{StoreLocationName}».",
-                $"Компьютер вернулся к работе своей точки «{StoreLocationName}».");
+            ClientMessageBox.Show(
+                ProductTerminology.Current(
+                    $"Компьютер вернулся к работе своего магазина «{result.StoreDeviceResult?.Device?.StoreLocationName}».",
+                    $"Компьютер вернулся к работе своей точки «{result.StoreDeviceResult?.Device?.StoreLocationName}»."),
+                ProductProfiles.Current.Name,
+                MessageBoxButton.OK,
+                MessageBoxImage.Information);
         }
     }
 
@@ -474,7 +400,7 @@ public sealed class MainWindowViewModel : ObservableObject
 
     private async Task SelectStoreLocationAsync()
     {
-        if (!CanSelectStoreLocation || _sessionContext.Session is not { } session)
+        if (!IsOnlineOwner || _sessionContext.Session is not { } session)
             return;
 
         var selected = await _storeLocationSelection.SelectAsync(session.StoreLocations, session.SelectedStoreLocationId);
@@ -509,7 +435,7 @@ public sealed class MainWindowViewModel : ObservableObject
                 return;
             await _bootstrap.EnsureCurrentStoreAsync();
         }
-        else if (!CanAddStoreLocation || !await _storeLocationCreation.RunAsync())
+        else if (!IsOnlineOwner || !await _storeLocationCreation.RunAsync())
         {
             return;
         }
@@ -569,11 +495,12 @@ public sealed class MainWindowViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Every flag is raised again, and a page the session may no longer open gives way to the home
-    /// page.
+    /// Rebuilds the side bar for the session and mode; a page the session may no longer open gives
+    /// way to the home page.
     /// </summary>
     private void RefreshState()
     {
+        var session = _sessionContext.Session;
         var pageAllowed = CurrentPage switch
         {
             TaskManagementViewModel or StoreSettingsViewModel => CanAdminister,
@@ -582,9 +509,35 @@ public sealed class MainWindowViewModel : ObservableObject
             _ => HasStore
         };
         if (!pageAllowed)
-            CurrentPage = HasStore ? Today : ZeroStoreOwner;
-        OnPropertyChanged(string.Empty);
+            CurrentPage = HasStore ? Today : _zeroStoreOwner;
+
+        NavigationItems = Items(
+            (_today, HasStore),
+            (_historyItem, HasStore),
+            (_rulesItem, HasStore),
+            (_monitoringItem, CanMonitorStore),
+            (_tasksItem, CanAdminister),
+            (_settingsItem, CanAdminister));
+        SecondaryItems = Items(
+            (_selectStore, IsOnlineOwner && session!.StoreLocations.Count > 1),
+            (_manageStores, IsOnlineOwner),
+            // An owner adds a store; a verified registrant without an organization sets up the first one.
+            (_addStore, IsOnlineOwner || session?.IsVerifiedMirinorRegistrant == true),
+            (_devices, CanMonitorStore),
+            (_billingItem, ShowBilling),
+            (_verifyEmail, session is { PrincipalType: RuntimePrincipalType.UserAccount, EmailVerifiedAtUtc: null, Email: not null }),
+            (_supportItem, _support.IsVisible(SupportEntry)));
+        ActionItems = Items(
+            (_enterOwnerMode, session is null ? !_ownerPin.IsAdministrativeSessionUnlocked : _modeCoordinator.CanEnterOnlineOwner),
+            (_returnToEmployee, session is null ? _ownerPin.IsAdministrativeSessionUnlocked : _modeCoordinator.CanReturnToEmployee),
+            (_logout, session?.PrincipalType == RuntimePrincipalType.UserAccount));
+        OnPropertyChanged(nameof(NavigationItems));
+        OnPropertyChanged(nameof(SecondaryItems));
+        OnPropertyChanged(nameof(ActionItems));
     }
+
+    private static IReadOnlyList<MainWindowItem> Items(params (MainWindowItem Item, bool Shown)[] items) =>
+        items.Where(entry => entry.Shown).Select(entry => entry.Item).ToList();
 
     private void OnUiThread(Action action)
     {
