@@ -262,6 +262,7 @@ public static class ClientServiceRegistration
         services.AddSingleton<IStoreLocationSelectionDialogService, StoreLocationSelectionDialogService>();
         services.AddSingleton<IStoreDeviceProvisioningDialogService, StoreDeviceProvisioningDialogService>();
         services.AddSingleton<IStoreLocationCreationDialogService, StoreLocationCreationDialogService>();
+        services.AddSingleton<StoreLocationCreationWorkflow>();
         services.AddSingleton<IStoreLocationArchiveDialogService, StoreLocationArchiveDialogService>();
         services.AddSingleton<IOwnerBillingDialogService, OwnerBillingDialogService>();
         services.AddSingleton<IStoreLimitDialogService, StoreLimitDialogService>();

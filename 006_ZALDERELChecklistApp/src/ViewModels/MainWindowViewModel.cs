@@ -72,8 +72,7 @@ public sealed class MainWindowViewModel : ObservableObject
         StoreRuntimeSettingsApplicator runtimeSettings,
         IStoreLocationArchiveDialogService storeLocations,
         IStoreLocationSelectionDialogService storeLocationSelection,
-        IStoreLocationCreationDialogService storeLocationCreation,
-        IOwnerStoreLocationManagementService storeLocationManagement,
+        StoreLocationCreationWorkflow storeLocationCreation,
         ICommercialOnboardingDialogService onboarding,
         IStoreBootstrapWorkflow bootstrap,
         IStoreDeviceProvisioningDialogService devices,
@@ -98,7 +97,7 @@ public sealed class MainWindowViewModel : ObservableObject
         _runtimeSettings = runtimeSettings;
         _storeLocations = storeLocations;
         _storeLocationSelection = storeLocationSelection;
-        _storeLocationCreation = new StoreLocationCreationWorkflow(authentication, storeLocationManagement, storeLocationCreation, bootstrap);
+        _storeLocationCreation = storeLocationCreation;
         _onboarding = onboarding;
         _bootstrap = bootstrap;
         _billing = billing;
