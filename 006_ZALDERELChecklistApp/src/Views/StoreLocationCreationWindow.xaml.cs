@@ -10,6 +10,7 @@ public partial class StoreLocationCreationWindow : Window
     public StoreLocationCreationWindow()
     {
         InitializeComponent();
+        DialogWorkArea.Fit(this);
         if (System.Windows.Application.Current?.MainWindow is { IsVisible: true } owner)
             Owner = owner;
         Loaded += (_, _) => NameInput.Focus();

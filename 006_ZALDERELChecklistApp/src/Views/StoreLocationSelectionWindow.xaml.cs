@@ -14,6 +14,8 @@ public partial class StoreLocationSelectionWindow : Window
     {
         InitializeComponent();
         DialogWorkArea.Fit(this);
+        if (System.Windows.Application.Current?.MainWindow is { IsVisible: true } owner)
+            Owner = owner;
         PromptText.Text = ProductTerminology.Current("Выберите магазин для работы", "Выберите точку для работы");
         LocationList.ItemsSource = locations;
         LocationList.SelectedItem = locations.FirstOrDefault(location => location.Id == selectedLocationId);

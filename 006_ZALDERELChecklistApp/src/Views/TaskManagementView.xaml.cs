@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace ZALDEREL.Checklist.App.Views;
+
+public partial class TaskManagementView : UserControl
+{
+    public TaskManagementView()
+    {
+        InitializeComponent();
+    }
+}
