@@ -156,7 +156,7 @@ public sealed class StoreDeviceModeCoordinator
             var binding = await _bindingStore.ReadAsync();
             // With no binding on this device, the owner's store is loaded and delegated employee
             // mode is entered. Enter runs only if the bootstrap succeeded, with or without protected
-                // local changes.
+            // local changes.
             if (binding.Status == SecureStoreDeviceBindingReadStatus.NotFound)
             {
                 var bootstrap = await _bootstrap.BootstrapAsync(selectedLocationId);
