@@ -28,7 +28,7 @@ internal class Program { private static async Task<int> Main(string[] args) => a
         PrivateUpdateStorage.Ensure(directory);
         // The helper must be running from inside this exact handoff directory, or it refuses with
         // 21.
-        if (!string.Equals(Path.GetFullPath(AppContext.BaseDirectory).TrimEnd('\\'), Path.GetFullPath(directory), StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar), Path.GetFullPath(directory), StringComparison.OrdinalIgnoreCase))
         {
             return 21;
         }

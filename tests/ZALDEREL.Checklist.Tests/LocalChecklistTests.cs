@@ -188,6 +188,18 @@ public sealed class LocalChecklistTests
     }
 
     [Fact]
+    public async Task ServicePinRecoveryChecksTheServicePinWithoutASession()
+    {
+        using var client = await LocalClient.StartAsync();
+        await client.Pin.CreatePinAsync("2580", "2580");
+        // As ClientServiceRegistration builds it: the session context is always handed in.
+        var reset = new ServicePinResetService(client.Security, client.Pin, client.Time, client.Sessions);
+
+        Assert.Equal("Неверный сервисный PIN", (await reset.AuthorizeResetAsync("0000")).ErrorMessage);
+        Assert.Equal(1, (await client.Security.GetAsync())!.FailedServicePinAttempts);
+    }
+
+    [Fact]
     public async Task OwnerMonitoringShowsTheDayAndTheLatestClimate()
     {
         using var client = await LocalClient.StartAsync();

@@ -30,7 +30,8 @@ internal sealed class LocalClient : IDisposable
         Snapshots = new SqliteTaskHistorySnapshotRepository(Database, location);
         Rules = new SqliteDailyRuleRepository(Database, location, Sessions);
         Settings = new SqliteStoreSettingsRepository(Database, location, Sessions);
-        Pin = new OwnerPinService(new SqliteSecuritySettingsRepository(Database, location), Time, Sessions);
+        Security = new SqliteSecuritySettingsRepository(Database, location);
+        Pin = new OwnerPinService(Security, Time, Sessions);
         Initializer = new SqliteApplicationDatabaseInitializer(Database, Snapshots, location, new ClientRuntimeOptions(online));
         Backups = new SqliteDatabaseBackupService(Database.DatabasePath, timeProvider: Time);
         var policy = new StoreTaskCompletionPolicy(Settings, Sessions, Pin, Time, DelegatedMode);
@@ -58,6 +59,7 @@ internal sealed class LocalClient : IDisposable
     public SqliteTaskHistorySnapshotRepository Snapshots { get; }
     public SqliteDailyRuleRepository Rules { get; }
     public SqliteStoreSettingsRepository Settings { get; }
+    public SqliteSecuritySettingsRepository Security { get; }
     public OwnerPinService Pin { get; }
     public SqliteApplicationDatabaseInitializer Initializer { get; }
     public SqliteDatabaseBackupService Backups { get; }

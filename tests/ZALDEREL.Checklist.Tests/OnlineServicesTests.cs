@@ -118,11 +118,10 @@ public sealed class OnlineServicesTests
     }
 
     [Fact]
-    public async Task OwnerManagesDevicesStoresBillingSupportAndThePinVerifier()
+    public async Task OwnerCreatesListsAndRevokesDevices()
     {
         using var online = await Online.StartAsync();
-        online.OwnerServer();
-        await online.Auth.LoginAsync("owner", "right-password");
+        await online.SignInOwnerAsync();
 
         var devices = new OwnerStoreDeviceProvisioningService(online.Local.Sessions, new HttpStoreDeviceProvisioningGateway(online.Backend.Client, online.Backend.Options, online.Tokens, online.Local.Time));
         online.Backend.Json("POST", ApiRoutes.CreateDeviceActivationCode(Store), new StoreDeviceActivationCodeResponse("ABCD-1234", Expires))
@@ -131,28 +130,62 @@ public sealed class OnlineServicesTests
         Assert.Equal("ABCD-1234", (await devices.CreateForCurrentStoreAsync()).ActivationCode!.Value);
         Assert.Equal(DeviceId, Assert.Single((await devices.ListForCurrentStoreAsync()).Devices!).StoreDeviceId);
         Assert.Equal(StoreDeviceManagementStatus.Success, (await devices.RevokeForCurrentStoreAsync(DeviceId)).Status);
+    }
+
+    [Fact]
+    public async Task OwnerCreatesSelectsArchivesAndRestoresAStore()
+    {
+        using var online = await Online.StartAsync();
+        await online.SignInOwnerAsync();
 
         var stores = new OwnerStoreLocationManagementService(online.Local.Sessions, new HttpStoreLocationManagementGateway(online.Backend.Client, online.Backend.Options, online.Tokens));
         online.Backend.Json("POST", ApiRoutes.StoreLocations, new { code = "license_limit_reached" }, HttpStatusCode.Conflict);
         Assert.Equal(StoreLocationCreationStatus.LicenseLimitReached, (await stores.CreateAsync("Анапа-2")).Status);
-        online.Backend.Json("POST", ApiRoutes.StoreLocations, new { id = Guid.NewGuid(), name = "Анапа-2" }, HttpStatusCode.Created)
+        var created = Guid.NewGuid();
+        online.Backend.Json("POST", ApiRoutes.StoreLocations, new { id = created, name = "Анапа-2" }, HttpStatusCode.Created)
             .Json("POST", ApiRoutes.ArchiveStoreLocation(Store), null, HttpStatusCode.NoContent)
             .Json("POST", ApiRoutes.RestoreStoreLocation(Store), null, HttpStatusCode.NoContent);
-        Assert.Equal(StoreLocationCreationStatus.Success, (await stores.CreateAsync("Анапа-2")).Status);
+        Assert.Equal(created, (await stores.CreateAsync("Анапа-2")).StoreLocation!.Id);
+
+        // The server lists the new store; the session read at sign-in does not.
+        online.OwnerServer(new StoreLocationAccessResponse(created, "Анапа-2"));
+        Assert.True((await online.Auth.SelectStoreLocationAsync(created)).IsAuthenticated);
+        Assert.Equal(created, online.Local.Sessions.Session!.SelectedStoreLocationId);
+
         Assert.Equal(StoreLocationArchiveStatus.Success, await stores.ArchiveAsync(Store));
         Assert.Equal(StoreLocationArchiveStatus.Success, await stores.RestoreAsync(Store));
+    }
+
+    [Fact]
+    public async Task OwnerReadsTheBillingSummary()
+    {
+        using var online = await Online.StartAsync();
+        await online.SignInOwnerAsync();
 
         online.Backend.Json("GET", "/api/billing/history", new BillingCustomerSummary("Active", Expires, 2, false, null, null, null, false, false, [], 1));
         Assert.Equal(2, (await new HttpCustomerBillingGateway(online.Backend.Client, online.Backend.Options, online.Tokens).SummaryAsync()).LicensedStoreLocationCount);
+    }
+
+    [Fact]
+    public async Task SupportOpensATelegramSession()
+    {
+        using var online = await Online.StartAsync();
+        await online.SignInOwnerAsync();
 
         var support = new HttpClientSupportGateway(online.Backend.Client, online.Backend.Options, online.Tokens);
         online.Backend.Json("GET", ApiRoutes.SupportAvailability, new SupportAvailabilityResponse(true, "https://t.me/support_bot", true))
             .Json("POST", ApiRoutes.SupportSession, new SupportSessionResponse("https://t.me/support_bot?start=abc", "https://t.me/support_bot", Expires));
         Assert.Equal(ClientSupportStatus.Available, (await support.GetAvailabilityAsync()).Status);
         Assert.EndsWith("start=abc", (await support.CreateSessionAsync(new CreateSupportSessionRequest("zalderel-checklist", "1.0", false))).DeepLink);
+    }
 
+    [Fact]
+    public async Task StoreDeviceStoresTheOrganizationPinVerifier()
+    {
+        using var online = await Online.StartAsync();
         online.DeviceServer();
         await online.Device.ActivateAsync("ABCD-1234");
+
         var verifiers = new MemoryVerifierStore();
         var pin = new OwnerPinService(new SqliteSecuritySettingsRepository(online.Local.Database, online.Local.Sessions), online.Local.Time, online.Local.Sessions,
             new HttpOrganizationOwnerPinGateway(online.Backend.Client, online.Backend.Options, online.Tokens), verifiers);
@@ -167,8 +200,7 @@ public sealed class OnlineServicesTests
     public async Task BootstrapGatewayReportsRateLimitWithItsRetryAfter()
     {
         using var online = await Online.StartAsync();
-        online.OwnerServer();
-        await online.Auth.LoginAsync("owner", "right-password");
+        await online.SignInOwnerAsync();
         online.Backend.On("GET", ApiRoutes.StoreBootstrap(Store), _ =>
             new HttpResponseMessage(HttpStatusCode.TooManyRequests) { Headers = { RetryAfter = new(TimeSpan.FromSeconds(7)) } });
 
@@ -217,11 +249,17 @@ public sealed class OnlineServicesTests
 
         public Task<StoreSyncOutboxSummary> Summary() => Outbox.GetSummaryAsync(DeviceId, Store);
 
-        public void OwnerServer() => Backend.Json("POST", ApiRoutes.Login, Token())
+        public async Task SignInOwnerAsync()
+        {
+            OwnerServer();
+            await Auth.LoginAsync("owner", "right-password");
+        }
+
+        public void OwnerServer(params StoreLocationAccessResponse[] createdStores) => Backend.Json("POST", ApiRoutes.Login, Token())
             .Json("POST", ApiRoutes.Refresh, Token())
             .Json("POST", ApiRoutes.Logout, null, HttpStatusCode.NoContent)
             .Json("GET", ApiRoutes.CurrentSession, new CurrentSessionResponse(Guid.NewGuid(), Guid.NewGuid(), "Владелец", Organization, "Музыка",
-                "Owner", "None", [new StoreLocationAccessResponse(Store, "Анапа")], "owner@example.test", DateTimeOffset.UtcNow, null, "zalderel-checklist"));
+                "Owner", "None", [new StoreLocationAccessResponse(Store, "Анапа"), .. createdStores], "owner@example.test", DateTimeOffset.UtcNow, null, "zalderel-checklist"));
 
         public void DeviceServer()
         {

@@ -225,6 +225,7 @@ public sealed class TechnicalTelemetryTests : IDisposable
         public Task<ClientAuthenticationResult> RestoreSessionAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task<ClientAuthenticationResult> RefreshAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task<ClientAuthenticationResult> SelectLocationAsync(Guid storeLocationId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<ClientAuthenticationResult> SelectStoreLocationAsync(Guid storeLocationId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
         public Task LogoutAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
     }
 }

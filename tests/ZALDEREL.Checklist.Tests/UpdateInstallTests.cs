@@ -168,7 +168,8 @@ public sealed class UpdateHelperTests : IDisposable
         {
             ManifestUri = gate.ManifestUri, gate.Channel, Environment = "Production", gate.Architecture, gate.PublicKeys
         }));
-        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory);
+        // As the runtime gives it: with a trailing separator.
+        AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", baseDirectory + Path.DirectorySeparatorChar);
         try
         {
             Assert.True(PackagedUpdatePolicy.Load().CanInstall);

@@ -10,6 +10,7 @@ public interface IClientAuthenticationService
     Task<ClientAuthenticationResult> RestoreSessionAsync(CancellationToken cancellationToken = default);
     Task<ClientAuthenticationResult> RefreshAsync(CancellationToken cancellationToken = default);
     Task<ClientAuthenticationResult> SelectLocationAsync(Guid storeLocationId, CancellationToken cancellationToken = default);
+    Task<ClientAuthenticationResult> SelectStoreLocationAsync(Guid storeLocationId, CancellationToken cancellationToken = default);
     Task<string?> GetAccessTokenAsync(CancellationToken cancellationToken = default);
     Task LogoutAsync(CancellationToken cancellationToken = default);
 }

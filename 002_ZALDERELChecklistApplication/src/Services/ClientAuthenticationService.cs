@@ -246,6 +246,16 @@ public sealed class ClientAuthenticationService(
         return new ClientAuthenticationResult(ClientAuthenticationStatus.Authenticated, selected);
     }
 
+    /// <summary>
+    /// Reads the store list from the server again before selecting, so a store created since
+    /// sign-in can be selected.
+    /// </summary>
+    public async Task<ClientAuthenticationResult> SelectStoreLocationAsync(Guid storeLocationId, CancellationToken cancellationToken = default)
+    {
+        var refreshed = await RefreshAsync(cancellationToken);
+        return refreshed.Session is null ? refreshed : await SelectLocationAsync(storeLocationId, cancellationToken);
+    }
+
     public async Task LogoutAsync(CancellationToken cancellationToken = default)
     {
         var accessToken = _tokens?.AccessToken;

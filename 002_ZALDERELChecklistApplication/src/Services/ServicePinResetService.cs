@@ -43,7 +43,7 @@ public sealed class ServicePinResetService : IServicePinResetService
         // previous success.
         _isResetAuthorized = false;
 
-        if (_sessionContext is not null)
+        if (_sessionContext?.Session is not null)
         {
             return OwnerPinResult.Failure("Сброс PIN выполняется владельцем через учётную запись.");
         }
@@ -74,7 +74,7 @@ public sealed class ServicePinResetService : IServicePinResetService
 
     public async Task<OwnerPinResult> ResetOwnerPinAsync(string? newPin, string? confirmation, CancellationToken cancellationToken = default)
     {
-        if (_sessionContext is not null)
+        if (_sessionContext?.Session is not null)
         {
             return OwnerPinResult.Failure("Сброс PIN выполняется владельцем через учётную запись.");
         }

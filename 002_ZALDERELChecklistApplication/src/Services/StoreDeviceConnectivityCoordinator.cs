@@ -35,10 +35,10 @@ public sealed class StoreDeviceConnectivityCoordinator(
     public async Task StopAsync()
     {
         if (_timer is not null)
-            await _timer.DisposeAsync();
+            await _timer.DisposeAsync().ConfigureAwait(false);
         _timer = null;
         // Waits for a cycle still running.
-        await _cycleGate.WaitAsync();
+        await _cycleGate.WaitAsync().ConfigureAwait(false);
         _cycleGate.Release();
     }
 

@@ -7,5 +7,6 @@ public enum EmployeeRole
 {
     Owner = 1,
     Administrator = 2,
-    Employee = 3
+    Employee = 3,
+    EventHost = 4
 }

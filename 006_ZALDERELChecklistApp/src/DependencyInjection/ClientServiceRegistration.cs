@@ -328,7 +328,7 @@ public static class ClientServiceRegistration
         }
         if (string.IsNullOrWhiteSpace(configuredAddress))
         {
-            return new BackendClientOptions(DefaultBackendBaseAddress);
+            return new BackendClientOptions(DefaultBackendBaseAddress, isConfigured: false);
         }
         // Only absolute URIs are accepted. A relative value such as "api/" throws and stops
         // registration, rather than falling back to the default.

@@ -20,6 +20,7 @@ public sealed class LocalReminderCoordinator : IDisposable
     private readonly TodayViewModel _todayViewModel;
     private readonly IReminderChecklistNavigator _navigator;
     private readonly IStoreSettingsService _storeSettingsService;
+    private readonly IOnlineSessionContext _sessionContext;
     private readonly TimeProvider _timeProvider;
     private readonly DispatcherTimer _timer;
     private bool _isChecking;
@@ -32,6 +33,7 @@ public sealed class LocalReminderCoordinator : IDisposable
         TodayViewModel todayViewModel,
         IReminderChecklistNavigator navigator,
         IStoreSettingsService storeSettingsService,
+        IOnlineSessionContext sessionContext,
         TimeProvider? timeProvider = null,
         TimeSpan? checkInterval = null)
     {
@@ -41,6 +43,7 @@ public sealed class LocalReminderCoordinator : IDisposable
         _todayViewModel = todayViewModel;
         _navigator = navigator;
         _storeSettingsService = storeSettingsService;
+        _sessionContext = sessionContext;
         _timeProvider = timeProvider ?? TimeProvider.System;
         // A DispatcherTimer ticks on the dispatcher of the thread that created it, so construction
         // must happen on the UI thread.
@@ -58,6 +61,14 @@ public sealed class LocalReminderCoordinator : IDisposable
         if (_isDisposed)
         {
             throw new ObjectDisposedException(nameof(LocalReminderCoordinator));
+        }
+
+        // Event-host employees get no reminders. In that case Start acts like Stop, closing any
+        // open dialog and resetting the scheduler.
+        if (!EmployeeRemindersAreAllowed())
+        {
+            Stop();
+            return;
         }
 
         _timer.Start();
@@ -114,6 +125,12 @@ public sealed class LocalReminderCoordinator : IDisposable
             return;
         }
 
+        // Checked again on every run because the session can change after Start.
+        if (!EmployeeRemindersAreAllowed())
+        {
+            return;
+        }
+
         _isChecking = true;
         try
         {
@@ -166,6 +183,15 @@ public sealed class LocalReminderCoordinator : IDisposable
     internal Task CheckNowAsync()
     {
         return CheckAsync();
+    }
+
+    private bool EmployeeRemindersAreAllowed()
+    {
+        OnlineSession? session = _sessionContext.Session;
+        // Only employees with the EventHost role are excluded. A missing session, owners and other
+        // roles all get reminders.
+        return !(session?.PrincipalType == RuntimePrincipalType.UserAccount
+                 && session.EmployeeRole == EmployeeRole.EventHost);
     }
 
     private void HandleReminderAction(Guid taskDefinitionId, TaskReminderAction action)

@@ -18,7 +18,7 @@ public sealed class StoreLocationCreationWorkflow
     /// <summary>
     /// The organization and owner that created the remembered location.
     /// </summary>
-    private (Guid? OrganizationId, Guid? UserAccountId)? _scope;
+    private (Guid? OrganizationId, Guid? OwnerId)? _scope;
 
     public StoreLocationCreationWorkflow(
         IClientAuthenticationService authentication,
@@ -65,7 +65,7 @@ public sealed class StoreLocationCreationWorkflow
         }
 
         // This selection switches the session to the new location before its data loads.
-        var deviceSelection = await _authentication.SelectLocationAsync(_created.Id);
+        var deviceSelection = await _authentication.SelectStoreLocationAsync(_created.Id);
         if (!deviceSelection.IsAuthenticated || deviceSelection.Session?.SelectedStoreLocationId != _created.Id)
         {
             _dialog.ShowCreatedRefreshPending();
@@ -80,7 +80,7 @@ public sealed class StoreLocationCreationWorkflow
 
         // Selecting again after loading confirms that the selection held and that the location is
         // in the session list. Any failure keeps the location for a retry.
-        var persistedSelection = await _authentication.SelectLocationAsync(_created.Id);
+        var persistedSelection = await _authentication.SelectStoreLocationAsync(_created.Id);
         if (!persistedSelection.IsAuthenticated
             || persistedSelection.Session?.SelectedStoreLocationId != _created.Id
             || !persistedSelection.Session.StoreLocations.Any(x => x.Id == _created.Id))
