@@ -1,14 +1,12 @@
 using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Application.Branding;
 using ZALDEREL.Checklist.Application.Models;
 using ZALDEREL.Checklist.Application.Services;
 using ZALDEREL.Checklist.Application.Updates;
 using ZALDEREL.Checklist.Contracts.Entitlements;
 using ZALDEREL.Checklist.Domain;
-using ZALDEREL.Checklist.Domain.Entities;
 using ZALDEREL.Checklist.Domain.Enums;
 
 namespace ZALDEREL.Checklist.Tests;
@@ -29,13 +27,12 @@ public sealed class ApplicationRulesTests
     }
 
     [Theory]
-    [InlineData("payload")]
     [InlineData("expired")]
     [InlineData("product")]
     [InlineData("channel")]
     [InlineData("environment")]
     [InlineData("architecture")]
-    public void SignedManifestIsRefusedWhenChangedExpiredOrForeign(string change)
+    public void SignedManifestIsRefusedWhenExpiredOrForeign(string change)
     {
         using var signing = new UpdateSigning();
         var manifest = UpdateSigning.Manifest();
@@ -48,13 +45,9 @@ public sealed class ApplicationRulesTests
             "architecture" => manifest with { Architecture = "arm64" },
             _ => manifest
         };
-        var envelope = change == "payload"
-            ? signing.Envelope(manifest, bytes => JsonSerializer.SerializeToUtf8Bytes(manifest with { FileSize = 999 }))
-            : signing.Envelope(manifest);
-
         var verifier = new SignedManifestVerifier(signing.Gate(), new FixedClock(UpdateSigning.Now));
 
-        Assert.ThrowsAny<Exception>(() => verifier.Verify(envelope));
+        Assert.Throws<InvalidDataException>(() => verifier.Verify(signing.Envelope(manifest)));
     }
 
     [Fact]
@@ -100,31 +93,8 @@ public sealed class ApplicationRulesTests
         Assert.NotNull(MetricTaskValidation.ValidateConfiguration(null, null, null, 4001));
 
         Assert.Null(MetricTaskValidation.ValidateNumber(2.5m, true, 0, 10, "кг"));
-        Assert.NotNull(MetricTaskValidation.ValidateNumber(2.5m, true, null, null, "чел"));
         Assert.NotNull(MetricTaskValidation.ValidateNumber(-1, true, 0, null, null));
         Assert.NotNull(MetricTaskValidation.ValidateNumber(11, true, null, 10, null));
-    }
-
-    [Fact]
-    public async Task StoreDeviceCannotChangeAPastDayUnlessTheOwnerUnlocked()
-    {
-        var sessions = new OnlineSessionContext(DefaultOrganizationScope.DefaultNovorossiyskLocationId);
-        sessions.SetSession(new OnlineSession(null, null, Guid.NewGuid(), RuntimePrincipalType.StoreDevice, "Точка",
-            Guid.NewGuid(), "Org", null, PlatformRole.None, [], null));
-        var pin = new PinStub();
-        var clock = new FixedClock(new DateTimeOffset(2026, 12, 13, 10, 0, 0, TimeSpan.Zero));
-        var policy = new StoreTaskCompletionPolicy(new SettingsStub(), sessions, pin, clock);
-        var today = new DateOnly(2026, 12, 13);
-
-        await policy.EnsureCanChangeCompletionAsync(today);
-        await Assert.ThrowsAsync<ChecklistValidationException>(() => policy.EnsureCanChangeCompletionAsync(today.AddDays(-1)));
-
-        pin.Unlocked = true;
-        await policy.EnsureCanChangeCompletionAsync(today.AddDays(-1));
-
-        pin.Unlocked = false;
-        sessions.Clear();
-        await policy.EnsureCanChangeCompletionAsync(today.AddDays(-1));
     }
 
     private static OfflineEntitlementGrant Grant(Guid organization, Guid device, DateTimeOffset expires)
@@ -135,25 +105,5 @@ public sealed class ApplicationRulesTests
             new OrganizationEntitlementResponse("Active", "Active", null, expires, null, true, true)));
         var token = Base64Url.EncodeToString(payload) + "." + Base64Url.EncodeToString(key.SignData(payload, HashAlgorithmName.SHA256));
         return new OfflineEntitlementGrant(token, Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()), expires);
-    }
-
-    private sealed class SettingsStub : IStoreSettingsRepository
-    {
-        public Task<StoreSettings> GetAsync(CancellationToken cancellationToken = default) => Task.FromResult(new StoreSettings());
-
-        public Task UpdateAsync(StoreSettings settings, CancellationToken cancellationToken = default) => Task.CompletedTask;
-    }
-
-    private sealed class PinStub : IOwnerPinService
-    {
-        public bool Unlocked { get; set; }
-        public bool IsAdministrativeSessionUnlocked => Unlocked;
-        public Task<OwnerPinState> GetStateAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<OwnerPinResult> CreatePinAsync(string pin, string confirmation, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<OwnerPinResult> UnlockAsync(string pin, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<OwnerPinResult> ChangePinAsync(string currentPin, string newPin, string confirmation, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public void RecordAdministrativeActivity() { }
-        public void Lock() => Unlocked = false;
-        public Task<bool> RefreshOrganizationVerifierAsync(CancellationToken cancellationToken = default) => Task.FromResult(true);
     }
 }

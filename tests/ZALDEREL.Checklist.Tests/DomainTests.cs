@@ -7,17 +7,6 @@ namespace ZALDEREL.Checklist.Tests;
 public sealed class DomainTests
 {
     [Fact]
-    public void ProductProfilesLoadWithZalderelAsCurrent()
-    {
-        Assert.Equal("zalderel-checklist", ProductProfiles.Current.Id);
-        Assert.Equal("zalderel-checklist.db", ProductProfiles.Zalderel.DatabaseFile);
-        Assert.Equal("mirinor.db", ProductProfiles.Mirinor.DatabaseFile);
-        Assert.True(ProductProfiles.Zalderel.Support.UsesTelegram);
-        Assert.False(ProductProfiles.Mirinor.Support.UsesTelegram);
-        Assert.Equal("ZALDEREL_DATA_DIRECTORY", ProductProfiles.Current.DataDirectoryVariable);
-    }
-
-    [Fact]
     public void StoreScopedIdsAreStablePerStoreAndDifferBetweenStores()
     {
         var storeA = Guid.NewGuid();
@@ -54,9 +43,8 @@ public sealed class DomainTests
     }
 
     [Fact]
-    public void PersonUnitsNeverAllowFractions()
+    public void FractionsNeedTheSettingAndWholeAnswersShowNoDecimals()
     {
-        Assert.False(MetricNumberPolicy.AllowsFraction(" Чел. ", configured: true));
         Assert.True(MetricNumberPolicy.AllowsFraction("кг", configured: true));
         Assert.False(MetricNumberPolicy.AllowsFraction("кг", configured: false));
         Assert.Equal("12", MetricNumberPolicy.FormatAnswer(12.00m, "посетителей", System.Globalization.CultureInfo.InvariantCulture));

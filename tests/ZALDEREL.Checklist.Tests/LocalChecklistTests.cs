@@ -29,11 +29,11 @@ public sealed class LocalChecklistTests
     public async Task DailyBackupIsWrittenOnceAndRestoresTheDatabase()
     {
         using var client = await LocalClient.StartAsync();
+        var task = await client.AddTaskAsync("Открыть кассу", TaskExecutionType.Checkbox);
         var backup = await client.Backups.CreateDailyBackupAsync();
         Assert.NotNull(backup);
         Assert.Null(await client.Backups.CreateDailyBackupAsync());
 
-        var task = await FirstCheckboxAsync(client);
         await client.Today.SetCheckboxCompletionAsync(task, client.Date, true);
         SqliteConnection.ClearAllPools();
         await client.Backups.RestoreFromBackupAsync(backup!);
@@ -45,21 +45,19 @@ public sealed class LocalChecklistTests
     public async Task TodayTicksRecordsClimateAndAnswersMetrics()
     {
         using var client = await LocalClient.StartAsync();
-        var task = await FirstCheckboxAsync(client);
+        var task = await client.AddTaskAsync("Открыть кассу", TaskExecutionType.Checkbox);
+        var climate = await client.AddTaskAsync("Замер", TaskExecutionType.TemperatureHumidity, TaskDayBlock.Morning);
 
         await client.Today.SetCheckboxCompletionAsync(task, client.Date, true);
-        var reloaded = await client.Today.GetForDateAsync(client.Date);
-        Assert.True(reloaded.Tasks.Single(t => t.Id == task).IsCompleted);
+        Assert.True((await client.Today.GetForDateAsync(client.Date)).Tasks.Single(t => t.Id == task).IsCompleted);
 
-        var climate = reloaded.Tasks.First(t => t.ExecutionType == TaskExecutionType.TemperatureHumidity);
         var refused = await Assert.ThrowsAsync<ChecklistValidationException>(
-            () => client.Today.SaveTemperatureHumidityAsync(climate.Id, client.Date, "тепло", "40"));
+            () => client.Today.SaveTemperatureHumidityAsync(climate, client.Date, "тепло", "40"));
         Assert.Contains("температуру", refused.Message);
-        var saved = await client.Today.SaveTemperatureHumidityAsync(climate.Id, client.Date, "21,5", "45");
+        var saved = await client.Today.SaveTemperatureHumidityAsync(climate, client.Date, "21,5", "45");
         Assert.Equal(21.5m, saved.TemperatureC);
-        Assert.True((await client.Today.GetForDateAsync(client.Date)).Tasks.Single(t => t.Id == climate.Id).IsCompleted);
+        Assert.True((await client.Today.GetForDateAsync(client.Date)).Tasks.Single(t => t.Id == climate).IsCompleted);
 
-        await client.UnlockOwnerAsync();
         var metric = await client.TaskManagement.CreateAsync(Draft("Посетители", TaskExecutionType.Number, TaskScheduleType.Daily) with { MetricUnit = "чел" });
         Assert.False((await client.Today.SaveMetricAnswerAsync(metric, client.Date, "12,5")).IsValid);
         Assert.True((await client.Today.SaveMetricAnswerAsync(metric, client.Date, "12")).IsValid);
@@ -71,17 +69,15 @@ public sealed class LocalChecklistTests
     {
         using var client = await LocalClient.StartAsync();
         var yesterday = client.Date.AddDays(-1);
-        var day = await client.Today.GetForDateAsync(yesterday);
-        var task = day.Tasks.First(t => t.ExecutionType == TaskExecutionType.Checkbox && t.ScheduleType == TaskScheduleType.Daily && !t.Name.Contains("правила"));
-        var climate = day.Tasks.First(t => t.ExecutionType == TaskExecutionType.TemperatureHumidity);
-        await client.UnlockOwnerAsync();
-        await client.Today.SetCheckboxCompletionAsync(task.Id, yesterday, true);
-        await client.Today.SaveTemperatureHumidityAsync(climate.Id, yesterday, "20", "50");
+        var task = await client.AddTaskAsync("Открыть кассу", TaskExecutionType.Checkbox);
+        var climate = await client.AddTaskAsync("Замер", TaskExecutionType.TemperatureHumidity, TaskDayBlock.Morning);
+        await client.Today.SetCheckboxCompletionAsync(task, yesterday, true);
+        await client.Today.SaveTemperatureHumidityAsync(climate, yesterday, "20", "50");
 
         var history = await client.History.GetDayAsync(yesterday);
 
-        Assert.True(history.Tasks.Single(t => t.TaskDefinitionId == task.Id).IsCompleted);
-        Assert.Equal(50m, history.Tasks.Single(t => t.TaskDefinitionId == climate.Id).ClimateReadings.Single().HumidityPercent);
+        Assert.True(history.Tasks.Single(t => t.TaskDefinitionId == task).IsCompleted);
+        Assert.Equal(50m, history.Tasks.Single(t => t.TaskDefinitionId == climate).ClimateReadings.Single().HumidityPercent);
         Assert.Equal(yesterday, await client.History.GetInitialDateAsync(client.Date));
     }
 
@@ -89,15 +85,18 @@ public sealed class LocalChecklistTests
     public async Task RulesAreReadAndConfirmedAndTheOwnerEditsThem()
     {
         using var client = await LocalClient.StartAsync();
-        Assert.False(await client.DailyRules.IsReadAsync(client.Date));
-        Assert.NotEmpty(await client.DailyRules.GetActiveRulesAsync());
+        await Assert.ThrowsAsync<ChecklistValidationException>(() => client.DailyRules.CreateRuleAsync("Касса", "Считать дважды", true));
+        // The owner adds the rules and the daily task that confirms them.
+        await client.AddTaskAsync(DailyRulesTask.Name, TaskExecutionType.Checkbox);
+        var rule = await client.DailyRules.CreateRuleAsync("Касса", "Считать дважды", true);
+        Assert.Equal(rule, Assert.Single(await client.DailyRules.GetActiveRulesAsync()).Id);
 
+        client.Pin.Lock();
+        Assert.False(await client.DailyRules.IsReadAsync(client.Date));
         await client.DailyRules.MarkAsReadAsync(client.Date);
         Assert.True(await client.DailyRules.IsReadAsync(client.Date));
 
-        await Assert.ThrowsAsync<ChecklistValidationException>(() => client.DailyRules.CreateRuleAsync("Касса", "Считать дважды", true));
         await client.UnlockOwnerAsync();
-        var rule = await client.DailyRules.CreateRuleAsync("Касса", "Считать дважды", true);
         await client.DailyRules.UpdateRuleAsync(rule, "Касса", "Считать трижды", true);
         Assert.Equal("Считать трижды", (await client.DailyRules.GetAllRulesAsync()).Single(r => r.Id == rule).Body);
     }
@@ -158,9 +157,29 @@ public sealed class LocalChecklistTests
     }
 
     [Fact]
+    public async Task InternalTaskIsRefusedWithTheModuleOffAndOutsideTheStoresWorkplace()
+    {
+        using var client = await LocalClient.StartAsync();
+        var draft = new StoreInternalTaskDraft("Принять поставку", null, client.Date.AddDays(1), null);
+        var settings = await client.Settings.GetAsync();
+        settings.InternalTasksModuleEnabled = false;
+        await client.Settings.UpdateAsync(settings);
+
+        var moduleOff = await Assert.ThrowsAsync<ChecklistValidationException>(() => client.InternalTasks.CreateAsync(draft, true));
+        Assert.Equal(StoreInternalTaskAccess.DeniedMessage, moduleOff.Message);
+
+        settings.InternalTasksModuleEnabled = true;
+        await client.Settings.UpdateAsync(settings);
+        client.Sessions.SetSession(OwnerSession());
+        var ownerAccount = await Assert.ThrowsAsync<ChecklistValidationException>(() => client.InternalTasks.CreateAsync(draft, true));
+        Assert.Equal(StoreInternalTaskAccess.DeniedMessage, ownerAccount.Message);
+    }
+
+    [Fact]
     public async Task ReminderReportsADueTimedTaskAndSnoozes()
     {
         using var client = await LocalClient.StartAsync(new DateTimeOffset(2026, 12, 14, 11, 5, 0, TimeSpan.Zero));
+        await client.AddTaskAsync("Проветрить зал", TaskExecutionType.Checkbox, at: new TimeOnly(11, 0));
         var snapshot = await client.Today.GetForDateAsync(client.Date);
 
         var first = client.Reminders.Evaluate(snapshot);
@@ -203,26 +222,25 @@ public sealed class LocalChecklistTests
     public async Task OwnerMonitoringShowsTheDayAndTheLatestClimate()
     {
         using var client = await LocalClient.StartAsync();
-        var climate = (await client.Today.GetForDateAsync(client.Date)).Tasks.First(t => t.ExecutionType == TaskExecutionType.TemperatureHumidity);
-        await client.Today.SaveTemperatureHumidityAsync(climate.Id, client.Date, "19", "55");
+        var climate = await client.AddTaskAsync("Замер", TaskExecutionType.TemperatureHumidity, TaskDayBlock.Morning);
+        await client.Today.SaveTemperatureHumidityAsync(climate, client.Date, "19", "55");
 
         await Assert.ThrowsAsync<ChecklistValidationException>(() => client.Monitoring.GetDayAsync(client.Date));
-        client.Sessions.SetSession(new OnlineSession(Guid.NewGuid(), Guid.NewGuid(), null, RuntimePrincipalType.UserAccount, "Владелец",
-            DefaultOrganizationScope.DefaultZalderelOrganizationId, "ZALDEREL", EmployeeRole.Owner, PlatformRole.None,
-            [new OnlineStoreLocation(DefaultOrganizationScope.DefaultNovorossiyskLocationId, "Новороссийск")],
-            DefaultOrganizationScope.DefaultNovorossiyskLocationId));
+        client.Sessions.SetSession(OwnerSession());
         var day = await client.Monitoring.GetDayAsync(client.Date);
 
         Assert.Equal(55m, day.LatestClimate.HumidityPercent);
-        Assert.True(day.Day.Tasks.Single(t => t.TaskDefinitionId == climate.Id).IsCompleted);
+        Assert.True(day.Day.Tasks.Single(t => t.TaskDefinitionId == climate).IsCompleted);
     }
+
+    private static OnlineSession OwnerSession() =>
+        new(Guid.NewGuid(), Guid.NewGuid(), null, RuntimePrincipalType.UserAccount, "Владелец",
+            DefaultOrganizationScope.DefaultZalderelOrganizationId, "ZALDEREL", EmployeeRole.Owner, PlatformRole.None,
+            [new OnlineStoreLocation(DefaultOrganizationScope.DefaultNovorossiyskLocationId, "Новороссийск")],
+            DefaultOrganizationScope.DefaultNovorossiyskLocationId);
 
     private static TaskDefinitionDraft Draft(string name, TaskExecutionType type, TaskScheduleType schedule) =>
         new(name, "", true, TaskDayBlock.Day, type, schedule, null, null, null, null);
-
-    private static async Task<Guid> FirstCheckboxAsync(LocalClient client) =>
-        (await client.Today.GetForDateAsync(client.Date)).Tasks
-            .First(t => t.ExecutionType == TaskExecutionType.Checkbox && t.ScheduleType == TaskScheduleType.Daily && !t.Name.Contains("правила")).Id;
 
     private static async Task<IReadOnlyList<string>> TodayNamesAsync(LocalClient client, DateOnly date) =>
         (await client.Today.GetForDateAsync(date)).Tasks.Select(t => t.Name).ToList();

@@ -2,6 +2,7 @@ using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Application.Models;
 using ZALDEREL.Checklist.Application.Services;
 using ZALDEREL.Checklist.Domain;
+using ZALDEREL.Checklist.Domain.Enums;
 using ZALDEREL.Checklist.Infrastructure.Persistence;
 
 namespace ZALDEREL.Checklist.Tests;
@@ -35,7 +36,7 @@ internal sealed class LocalClient : IDisposable
         Initializer = new SqliteApplicationDatabaseInitializer(Database, Snapshots, location, new ClientRuntimeOptions(online));
         Backups = new SqliteDatabaseBackupService(Database.DatabasePath, timeProvider: Time);
         var policy = new StoreTaskCompletionPolicy(Settings, Sessions, Pin, Time, DelegatedMode);
-        Today = new TodayChecklistService(Tasks, Executions, Readings, Rules, policy, Sessions, location, Time,
+        Today = new TodayChecklistService(Tasks, Executions, Readings, policy, Sessions, Time,
             new OneTimeTaskLifecycleService(new SqliteOneTimeTaskLifecycleRepository(Database, location, Sessions), Time), DelegatedMode);
         History = new TaskHistoryService(Tasks, Executions, Readings, Snapshots, Time);
         DailyRules = new DailyRulesService(Today, Rules, Pin, Sessions, null, DelegatedMode);
@@ -88,6 +89,15 @@ internal sealed class LocalClient : IDisposable
             await Pin.CreatePinAsync("2580", "2580");
         else
             await Pin.UnlockAsync("2580");
+    }
+
+    /// <summary>
+    /// A fresh database has no tasks: the owner adds them in «Задачи».
+    /// </summary>
+    public async Task<Guid> AddTaskAsync(string name, TaskExecutionType type, TaskDayBlock block = TaskDayBlock.Day, TimeOnly? at = null)
+    {
+        await UnlockOwnerAsync();
+        return await TaskManagement.CreateAsync(new TaskDefinitionDraft(name, "", true, block, type, TaskScheduleType.Daily, at, null, null, null));
     }
 
     public void Dispose()

@@ -5,19 +5,13 @@ using ZALDEREL.Checklist.Domain.Enums;
 
 namespace ZALDEREL.Checklist.Tests;
 
-internal sealed class NotificationTestClock(DateTimeOffset now) : TimeProvider
-{
-    public DateTimeOffset Now { get; set; } = now;
-    public override DateTimeOffset GetUtcNow() => Now;
-}
-
 /// <summary>An outbox in a temp folder, a Zalderel scope and a clock at 12:00 Moscow time on 10.06.2025.</summary>
 public abstract class NotificationTestKit : IDisposable
 {
     protected const string Zone = "Europe/Moscow";
     protected const string DayKey = "day/2025-06-10";
     private readonly string _folder = Directory.CreateTempSubdirectory("notifications-tests-").FullName;
-    internal readonly NotificationTestClock Clock = new(new DateTimeOffset(2025, 6, 10, 9, 0, 0, TimeSpan.Zero));
+    internal readonly FixedClock Clock = new(new DateTimeOffset(2025, 6, 10, 9, 0, 0, TimeSpan.Zero));
     protected readonly NotificationScope Scope = new("zalderel-checklist", Guid.NewGuid(), Guid.NewGuid());
     protected readonly NotificationProductGate Gate = new() { ZalderelEnabled = true };
     protected readonly NotificationOutbox Outbox;

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Application.Models;
 using ZALDEREL.Checklist.Application.Services;
 using ZALDEREL.Checklist.Contracts.Authentication;
@@ -12,6 +13,8 @@ using ZALDEREL.Checklist.Contracts.OwnerPin;
 using ZALDEREL.Checklist.Contracts.Support;
 using ZALDEREL.Checklist.Contracts.Sync;
 using ZALDEREL.Checklist.Contracts.System;
+using ZALDEREL.Checklist.Contracts.Platform;
+using ZALDEREL.Checklist.Contracts.Telemetry;
 using ZALDEREL.Checklist.Domain.Enums;
 using ZALDEREL.Checklist.Infrastructure.Networking;
 using ZALDEREL.Checklist.Infrastructure.Persistence;
@@ -197,6 +200,61 @@ public sealed class OnlineServicesTests
     }
 
     [Fact]
+    public async Task StoreDeviceIsRefusedAPreviousDayTickWhenTheStoreForbidsIt()
+    {
+        using var online = await Online.StartAsync();
+        online.DeviceServer();
+        await online.Device.ActivateAsync("ABCD-1234");
+        await online.Bootstrap.BootstrapAsync(Store);
+        var task = Assert.Single((await online.Local.Today.GetForDateAsync(online.Local.Date)).Tasks);
+
+        await Assert.ThrowsAsync<ChecklistValidationException>(
+            () => online.Local.Today.SetCheckboxCompletionAsync(task.Id, online.Local.Date.AddDays(-1), true));
+    }
+
+    [Fact]
+    public async Task DeviceHeartbeatGoesWithTheDeviceTokenAndWaitsForTheNextInterval()
+    {
+        using var online = await Online.StartAsync();
+        online.DeviceServer();
+        await online.Device.ActivateAsync("ABCD-1234");
+        online.Backend.Json("POST", Heartbeat, null, HttpStatusCode.NoContent);
+        var (heartbeat, snapshots) = online.Heartbeat();
+        var start = online.Local.Clock.Now;
+
+        Assert.Equal(TelemetryAttempt.Sent, await heartbeat.TryReportAsync(CancellationToken.None));
+        var sent = Assert.Single(online.Backend.Requests, r => r.Route == "POST " + Heartbeat);
+        Assert.Equal("device", sent.Token);
+        var request = JsonSerializer.Deserialize<InstallationHeartbeatRequest>(sent.Body!, JsonSerializerOptions.Web)!;
+        Assert.Equal((ProductIdentifiers.Zalderel, "1.2.0"), (request.ProductId, request.AppVersion));
+        Assert.Equal(start, snapshots.DeliveredThrough);
+
+        online.Local.Clock.Now = start.AddMinutes(14);
+        Assert.Equal(TelemetryAttempt.NotDue, await heartbeat.TryReportAsync(CancellationToken.None));
+        online.Local.Clock.Now = start.AddMinutes(15);
+        Assert.Equal(TelemetryAttempt.Sent, await heartbeat.TryReportAsync(CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task HeartbeatWaitsForASessionAndARefusedOneForTheRetryInterval()
+    {
+        using var online = await Online.StartAsync();
+        online.Backend.Json("POST", Heartbeat, null, HttpStatusCode.ServiceUnavailable);
+        var (heartbeat, snapshots) = online.Heartbeat();
+        var start = online.Local.Clock.Now;
+        Assert.Equal(TelemetryAttempt.NoSession, await heartbeat.TryReportAsync(CancellationToken.None));
+
+        await online.SignInOwnerAsync();
+        Assert.Equal(TelemetryAttempt.Deferred, await heartbeat.TryReportAsync(CancellationToken.None));
+        Assert.Equal("access", Assert.Single(online.Backend.Requests, r => r.Route == "POST " + Heartbeat).Token);
+        online.Local.Clock.Now = start.AddMinutes(4);
+        Assert.Equal(TelemetryAttempt.NotDue, await heartbeat.TryReportAsync(CancellationToken.None));
+        online.Local.Clock.Now = start.AddMinutes(5);
+        Assert.Equal(TelemetryAttempt.Deferred, await heartbeat.TryReportAsync(CancellationToken.None));
+        Assert.Null(snapshots.DeliveredThrough);
+    }
+
+    [Fact]
     public async Task BootstrapGatewayReportsRateLimitWithItsRetryAfter()
     {
         using var online = await Online.StartAsync();
@@ -208,6 +266,8 @@ public sealed class OnlineServicesTests
 
         Assert.Equal((StoreBootstrapGatewayStatus.RateLimited, TimeSpan.FromSeconds(7), 429), (result.Status, result.RetryAfter, result.HttpStatusCode));
     }
+
+    private const string Heartbeat = "/api/installations/heartbeat";
 
     private static AuthenticationTokenResponse Token() => new("Bearer", "access", Expires, "refresh", Expires);
 
@@ -246,6 +306,19 @@ public sealed class OnlineServicesTests
 
         public ClientAuthenticationService NewAuth() =>
             new(Availability, new HttpClientAuthenticationGateway(Backend.Client, Backend.Options), SessionStore, Local.Sessions, Local.Time);
+
+        /// <summary>
+        /// The heartbeat as ClientServiceRegistration builds it, with the technical snapshot the App
+        /// would build standing in a test source.
+        /// </summary>
+        public (InstallationTelemetryCoordinator Coordinator, SnapshotSource Snapshots) Heartbeat()
+        {
+            var snapshots = new SnapshotSource(Local.Time);
+            return (new InstallationTelemetryCoordinator(new FileInstallationIdentityStore(Local.Folder),
+                new HttpInstallationTelemetryTransport(Backend.Client), Local.Sessions, Bindings, Device, Auth, "1.2.0",
+                new InstallationTelemetryOptions { SuccessInterval = TimeSpan.FromMinutes(15), RetryInterval = TimeSpan.FromMinutes(5), RequestTimeout = TimeSpan.FromSeconds(5) },
+                Local.Time, snapshots), snapshots);
+        }
 
         public Task<StoreSyncOutboxSummary> Summary() => Outbox.GetSummaryAsync(DeviceId, Store);
 
@@ -287,5 +360,19 @@ public sealed class OnlineServicesTests
         });
 
         public void Dispose() => Local.Dispose();
+    }
+
+    private sealed class SnapshotSource(TimeProvider clock) : IClientTechnicalSnapshotSource
+    {
+        public DateTimeOffset? DeliveredThrough { get; private set; }
+
+        public Task<ClientTechnicalSnapshot> BuildAsync(CancellationToken cancellationToken) =>
+            Task.FromResult(new ClientTechnicalSnapshot(
+                clock.GetUtcNow(), "1.2.0", "7", "Running", "Bound", null, null, null, 0, null, "Online", "1", "Compatible",
+                new TechnicalUpdateHealth("Idle", null, "1.2.0", null!, "None"), new TechnicalErrorSummary(0, 0, null!, null)));
+
+        public void MarkApiContactSucceeded(DateTimeOffset atUtc) { }
+
+        public void MarkSnapshotDelivered(DateTimeOffset throughUtc) => DeliveredThrough = throughUtc;
     }
 }

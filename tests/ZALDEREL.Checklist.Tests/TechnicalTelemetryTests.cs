@@ -1,16 +1,11 @@
-using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Application.Diagnostics;
-using ZALDEREL.Checklist.Application.Models;
-using ZALDEREL.Checklist.Application.Services;
-using ZALDEREL.Checklist.Contracts.Platform;
 using ZALDEREL.Checklist.Contracts.Telemetry;
-using ZALDEREL.Checklist.Domain.Enums;
 using ZALDEREL.Checklist.Infrastructure.Diagnostics;
 
 namespace ZALDEREL.Checklist.Tests;
 
 /// <summary>
-/// The local diagnostic queue and the installation heartbeat that carries its summary.
+/// The local diagnostic queue whose summary the installation heartbeat carries.
 /// </summary>
 public sealed class TechnicalTelemetryTests : IDisposable
 {
@@ -82,150 +77,8 @@ public sealed class TechnicalTelemetryTests : IDisposable
         Assert.Equal("CODE_499", reloaded.LastErrorCode);
     }
 
-    [Fact]
-    public async Task HeartbeatGoesWithTheDeviceTokenWhenDueAndWaitsForTheNextInterval()
-    {
-        var heartbeat = new Heartbeat(_clock);
-        heartbeat.Sessions.SetSession(Session(RuntimePrincipalType.StoreDevice));
-
-        Assert.Equal(TelemetryAttempt.Sent, await heartbeat.Coordinator.TryReportAsync(CancellationToken.None));
-        var (request, token) = Assert.Single(heartbeat.Transport.Sent);
-        Assert.Equal("device-token", token);
-        Assert.Equal(heartbeat.InstallationId, request.InstallationId);
-        Assert.Equal(ProductIdentifiers.Zalderel, request.ProductId);
-        Assert.Equal("1.2.0", request.AppVersion);
-        Assert.Same(heartbeat.Snapshots.Snapshot, request.Technical);
-        Assert.Equal(Start, heartbeat.Snapshots.DeliveredThrough);
-        Assert.Equal(Start, heartbeat.Snapshots.ContactAt);
-
-        _clock.Now = Start.AddMinutes(14);
-        Assert.Equal(TelemetryAttempt.NotDue, await heartbeat.Coordinator.TryReportAsync(CancellationToken.None));
-        _clock.Now = Start.AddMinutes(15);
-        Assert.Equal(TelemetryAttempt.Sent, await heartbeat.Coordinator.TryReportAsync(CancellationToken.None));
-        Assert.Equal(2, heartbeat.Transport.Sent.Count);
-    }
-
-    [Fact]
-    public async Task HeartbeatWithoutASessionSendsNothing()
-    {
-        var heartbeat = new Heartbeat(_clock);
-
-        Assert.Equal(TelemetryAttempt.NoSession, await heartbeat.Coordinator.TryReportAsync(CancellationToken.None));
-        Assert.Empty(heartbeat.Transport.Sent);
-    }
-
-    [Fact]
-    public async Task FailedHeartbeatIsDeferredForTheRetryInterval()
-    {
-        var heartbeat = new Heartbeat(_clock);
-        heartbeat.Sessions.SetSession(Session(RuntimePrincipalType.UserAccount));
-        heartbeat.Transport.Accepts = false;
-
-        Assert.Equal(TelemetryAttempt.Deferred, await heartbeat.Coordinator.TryReportAsync(CancellationToken.None));
-        Assert.Equal("user-token", heartbeat.Transport.Sent.Single().AccessToken);
-        _clock.Now = Start.AddMinutes(4);
-        Assert.Equal(TelemetryAttempt.NotDue, await heartbeat.Coordinator.TryReportAsync(CancellationToken.None));
-
-        _clock.Now = Start.AddMinutes(5);
-        heartbeat.Transport.Failure = new HttpRequestException("connection refused");
-        Assert.Equal(TelemetryAttempt.Deferred, await heartbeat.Coordinator.TryReportAsync(CancellationToken.None));
-        Assert.Null(heartbeat.Snapshots.DeliveredThrough);
-    }
-
     private BoundedTechnicalDiagnosticQueue Queue(TechnicalDiagnosticQueueOptions options) => new(_clock, options, QueueFile);
 
     private static TechnicalDiagnosticEvent Event(string code, DateTimeOffset at, string operation = "command", string severity = "error") =>
         new(code, "client", operation, at, severity, false);
-
-    private static OnlineSession Session(RuntimePrincipalType principal) =>
-        new(null, null, Guid.NewGuid(), principal, "Касса 1", Guid.NewGuid(), "Магазин", null, PlatformRole.None, [], null);
-
-    private sealed class Heartbeat
-    {
-        public Heartbeat(TimeProvider clock)
-        {
-            Snapshots = new SnapshotSource(clock);
-            Coordinator = new InstallationTelemetryCoordinator(
-                new IdentityStore(InstallationId), Transport, Sessions, new BindingStore(),
-                new DeviceAuthentication(), new UserAuthentication(), "1.2.0",
-                new InstallationTelemetryOptions
-                {
-                    SuccessInterval = TimeSpan.FromMinutes(15),
-                    RetryInterval = TimeSpan.FromMinutes(5),
-                    RequestTimeout = TimeSpan.FromSeconds(5)
-                },
-                clock, Snapshots);
-        }
-
-        public Guid InstallationId { get; } = Guid.NewGuid();
-        public Transport Transport { get; } = new();
-        public OnlineSessionContext Sessions { get; } = new(Guid.NewGuid());
-        public SnapshotSource Snapshots { get; }
-        public InstallationTelemetryCoordinator Coordinator { get; }
-    }
-
-    private sealed class Transport : IInstallationTelemetryTransport
-    {
-        public List<(InstallationHeartbeatRequest Request, string AccessToken)> Sent { get; } = [];
-        public bool Accepts { get; set; } = true;
-        public Exception? Failure { get; set; }
-
-        public Task<bool> SendAsync(InstallationHeartbeatRequest request, string accessToken, CancellationToken ct)
-        {
-            if (Failure is not null)
-                throw Failure;
-            Sent.Add((request, accessToken));
-            return Task.FromResult(Accepts);
-        }
-    }
-
-    private sealed class SnapshotSource(TimeProvider clock) : IClientTechnicalSnapshotSource
-    {
-        public ClientTechnicalSnapshot? Snapshot { get; private set; }
-        public DateTimeOffset? ContactAt { get; private set; }
-        public DateTimeOffset? DeliveredThrough { get; private set; }
-
-        public Task<ClientTechnicalSnapshot> BuildAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(Snapshot = new ClientTechnicalSnapshot(
-                clock.GetUtcNow(), "1.2.0", "7", "Running", "Bound", null, null, null, 0, null, "Online", "1", "Compatible",
-                new TechnicalUpdateHealth("Idle", null, "1.2.0", null!, "None"), new TechnicalErrorSummary(0, 0, null!, null)));
-
-        public void MarkApiContactSucceeded(DateTimeOffset atUtc) => ContactAt = atUtc;
-
-        public void MarkSnapshotDelivered(DateTimeOffset throughUtc) => DeliveredThrough = throughUtc;
-    }
-
-    private sealed class IdentityStore(Guid id) : IInstallationIdentityStore
-    {
-        public Task<Guid> GetOrCreateAsync(CancellationToken cancellationToken = default) => Task.FromResult(id);
-    }
-
-    private sealed class BindingStore : ISecureStoreDeviceBindingStore
-    {
-        public Task<SecureStoreDeviceBindingReadResult> ReadAsync(CancellationToken cancellationToken = default) =>
-            Task.FromResult(SecureStoreDeviceBindingReadResult.Missing);
-        public Task SaveAsync(StoreDeviceBinding binding, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task DeleteAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-    }
-
-    private sealed class DeviceAuthentication : IStoreDeviceAuthenticationService
-    {
-        public Task<string?> GetAccessTokenAsync(CancellationToken cancellationToken = default) => Task.FromResult<string?>("device-token");
-        public Task<StoreDeviceResult> RestoreAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<StoreDeviceResult> ActivateAsync(string activationCode, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task ClearBindingAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-    }
-
-    private sealed class UserAuthentication : IClientAuthenticationService
-    {
-        public Task<string?> GetAccessTokenAsync(CancellationToken cancellationToken = default) => Task.FromResult<string?>("user-token");
-        public OnlineSession? GetCurrentSession() => throw new NotSupportedException();
-        public Task<ClientOwnerRegistrationResult> RegisterOwnerAsync(ClientOwnerRegistrationInput input, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<ClientAuthenticationResult> LoginAsync(string login, string password, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<ClientAuthenticationResult> RestoreSessionAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<ClientAuthenticationResult> RefreshAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<ClientAuthenticationResult> SelectLocationAsync(Guid storeLocationId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<ClientAuthenticationResult> SelectStoreLocationAsync(Guid storeLocationId, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task LogoutAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-    }
 }

@@ -11,24 +11,13 @@ public interface IOrganizationRepository
 public interface IStoreLocationRepository
 {
     Task<StoreLocation?> GetByIdAsync(Guid storeLocationId, CancellationToken cancellationToken = default);
-    Task AddAsync(StoreLocation storeLocation, CancellationToken cancellationToken = default);
 }
 
-public interface IEmployeeRepository
-{
-    Task<IReadOnlyList<Employee>> GetAllAsync(bool activeOnly = false, CancellationToken cancellationToken = default);
-    Task<Employee?> GetByIdAsync(Guid employeeId, CancellationToken cancellationToken = default);
-    Task AddAsync(Employee employee, CancellationToken cancellationToken = default);
-    Task UpdateAsync(Employee employee, CancellationToken cancellationToken = default);
-    Task DeactivateAsync(Guid employeeId, DateTime updatedAtUtc, CancellationToken cancellationToken = default);
-}
+public interface IEmployeeRepository;
 
 public interface IEmployeeStoreLocationRepository
 {
-    Task<IReadOnlyList<StoreLocation>> GetLocationsForEmployeeAsync(Guid employeeId, CancellationToken cancellationToken = default);
     Task<bool> HasAccessAsync(Guid employeeId, Guid storeLocationId, CancellationToken cancellationToken = default);
-    Task AddAsync(EmployeeStoreLocation assignment, CancellationToken cancellationToken = default);
-    Task RemoveAsync(Guid employeeId, Guid storeLocationId, CancellationToken cancellationToken = default);
 }
 
 public interface IDailyRuleRepository
@@ -128,7 +117,6 @@ public interface IRevokedStoreDeviceWorkspace
 
 public interface IStoreSyncOutboxRepository
 {
-    Task<IReadOnlyList<StoreSyncOutboxItem>> GetPendingAsync(Guid storeDeviceId, Guid storeLocationId, int limit, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<StoreSyncOutboxItem>> GetPendingExcludingAsync(Guid storeDeviceId, Guid storeLocationId, int limit, IReadOnlyCollection<Guid> excludedOperationIds, CancellationToken cancellationToken = default);
     Task ApplyResultsAsync(Guid storeDeviceId, Guid storeLocationId, IReadOnlyList<Contracts.Sync.StoreSyncPushItemResultDto> results, DateTime attemptedAtUtc, CancellationToken cancellationToken = default);
     Task MarkAttemptDeferredAsync(Guid storeDeviceId, Guid storeLocationId, IReadOnlyCollection<Guid> operationIds, DateTime attemptedAtUtc, string errorCode, CancellationToken cancellationToken = default);

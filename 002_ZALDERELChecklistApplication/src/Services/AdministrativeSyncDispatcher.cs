@@ -116,7 +116,7 @@ public sealed class AdministrativeSyncDispatcher(
                 "Конфликт изменений. Локальная версия сохранена; обновите данные точки."));
         }
 
-        // Duplicate counts as success, so the returned revision is still recorded and the store
+        // AlreadyApplied counts as success, so the returned revision is still recorded and the store
         // refreshed.
         if (response.Status is not StoreSyncItemResultStatus.Applied
             and not StoreSyncItemResultStatus.AlreadyApplied)

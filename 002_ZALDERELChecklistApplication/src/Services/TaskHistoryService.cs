@@ -158,8 +158,8 @@ public sealed class TaskHistoryService(
         // must remain visible even when every snapshot was removed with them.
         if (factsMissingSnapshots.Count > 0)
         {
-            // Inactive definitions are included. A fact whose definition is not returned here
-            // produces no record.
+            // Archived and inactive definitions are included. A fact whose definition is not
+            // returned here produces no record.
             IReadOnlyList<TaskDefinition> definitions = await taskDefinitions.GetAllAsync(
                 includeArchived: true,
                 cancellationToken);

@@ -1,26 +1,21 @@
 using System.Globalization;
 using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Application.Models;
-using ZALDEREL.Checklist.Domain;
 using ZALDEREL.Checklist.Domain.Entities;
 using ZALDEREL.Checklist.Domain.Enums;
-using ZALDEREL.Checklist.Domain.Templates;
 
 namespace ZALDEREL.Checklist.Application.Services;
 
 /// <summary>
 /// The current store's checklist for one work date, and the answers given to it. Changes are
-/// stored locally, or in delegated mode sent straight to the server. The offline Zalderel client
-/// starts its empty store from the production template.
+/// stored locally, or in delegated mode sent straight to the server.
 /// </summary>
 public sealed class TodayChecklistService(
     ITaskDefinitionRepository tasks,
     ITaskExecutionRepository executions,
     ITemperatureHumidityReadingRepository readings,
-    IDailyRuleRepository rules,
     IStoreTaskCompletionPolicy completionPolicy,
     IOnlineSessionContext sessionContext,
-    ICurrentLocationContext currentLocation,
     TimeProvider timeProvider,
     IOneTimeTaskLifecycleService? oneTimeTasks = null,
     IOwnerDelegatedEmployeeModeContext? delegatedMode = null,
@@ -30,7 +25,6 @@ public sealed class TodayChecklistService(
 
     public async Task<TodayChecklistSnapshot> GetForDateAsync(DateOnly workDate, CancellationToken cancellationToken = default)
     {
-        await SeedOfflineStoreAsync(cancellationToken);
         if (oneTimeTasks is not null)
             await oneTimeTasks.ReconcileAsync(cancellationToken);
 
@@ -215,28 +209,6 @@ public sealed class TodayChecklistService(
     private async Task<TaskDefinition> RequireTaskAsync(Guid taskId, CancellationToken cancellationToken) =>
         await tasks.GetByIdAsync(taskId, cancellationToken)
             ?? throw new ChecklistValidationException("Задача текущей торговой точки не найдена.");
-
-    /// <summary>
-    /// Without a session the client works one store offline; a Zalderel store that has never had a
-    /// task or rule gets the production catalog, under the template's own ids.
-    /// </summary>
-    private async Task SeedOfflineStoreAsync(CancellationToken cancellationToken)
-    {
-        if (sessionContext.Session is not null || ProductProfiles.Current.Id != ProductProfiles.Zalderel.Id)
-            return;
-        var locationId = currentLocation.LocationId;
-        if ((await tasks.GetAllAsync(includeArchived: true, cancellationToken)).Count == 0)
-        {
-            foreach (var task in ZalderelProductionTemplate.CreateTaskDefinitions(locationId, templateId => templateId, ZalderelProductionTemplate.OriginalTaskCatalogTimestampUtc))
-                await tasks.AddAsync(task, cancellationToken);
-        }
-
-        if ((await rules.GetAllAsync(includeInactive: true, cancellationToken)).Count == 0)
-        {
-            foreach (var rule in ZalderelProductionTemplate.CreateDailyRules(locationId, templateId => templateId, timeProvider.GetUtcNow().UtcDateTime))
-                await rules.AddAsync(rule, cancellationToken);
-        }
-    }
 
     /// <summary>
     /// A comma or a point separates the fraction, as typed on a Russian keyboard or not.

@@ -19,8 +19,7 @@ public sealed class UpdateReleaseGate(
     string channel,
     string architecture,
     Uri? manifestUri,
-    IReadOnlyDictionary<string, string> publicKeys,
-    bool installEnabled = true)
+    IReadOnlyDictionary<string, string> publicKeys)
 {
     public UpdateProductIdentity Identity { get; } = identity;
 
@@ -39,7 +38,7 @@ public sealed class UpdateReleaseGate(
 
     public bool CanCheck => ManifestUri is not null && PublicKeys.Count > 0;
 
-    public bool CanInstall => CanCheck && installEnabled;
+    public bool CanInstall => CanCheck;
 }
 
 public sealed record AuthenticatedUpdate(ZALDEREL.Checklist.Contracts.Updates.UpdateManifest Manifest, byte[] EnvelopeBytes);

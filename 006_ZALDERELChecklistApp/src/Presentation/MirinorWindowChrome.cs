@@ -1,4 +1,5 @@
 using System.Windows;
+using ZALDEREL.Checklist.App.Views;
 
 namespace ZALDEREL.Checklist.Presentation;
 
@@ -28,16 +29,11 @@ public static class MirinorWindowChrome
     }
 
     /// <summary>
-    /// Caps the size at the work area less a 24 px margin and moves the window back inside it.
+    /// Caps the size as DialogWorkArea does and moves the window back inside the work area.
     /// </summary>
     public static void FitToWorkArea(Window window, Rect workArea)
     {
-        window.MaxWidth = Math.Max(320, workArea.Width - 24);
-        window.MaxHeight = Math.Max(300, workArea.Height - 24);
-        window.MinWidth = Math.Min(window.MinWidth, window.MaxWidth);
-        window.MinHeight = Math.Min(window.MinHeight, window.MaxHeight);
-        if (!double.IsNaN(window.Width)) window.Width = Math.Min(window.Width, window.MaxWidth);
-        if (!double.IsNaN(window.Height)) window.Height = Math.Min(window.Height, window.MaxHeight);
+        DialogWorkArea.Fit(window);
         // Left and Top are NaN until the window is placed; only a placed window is moved.
         if (!double.IsNaN(window.Left))
             window.Left = Math.Clamp(window.Left, workArea.Left, Math.Max(workArea.Left, workArea.Right - window.ActualWidth));

@@ -20,8 +20,6 @@ namespace ZALDEREL.Checklist.App.ViewModels;
 /// </summary>
 public sealed class MainWindowViewModel : ObservableObject
 {
-    private static readonly TimeSpan LicenseNoticeRefreshInterval = TimeSpan.FromMinutes(1);
-
     private readonly HistoryViewModel _history;
     private readonly RulesViewModel _rules;
     private readonly TaskManagementViewModel _taskManagement;
@@ -42,17 +40,14 @@ public sealed class MainWindowViewModel : ObservableObject
     private readonly IStoreBootstrapWorkflow _bootstrap;
     private readonly IOwnerBillingDialogService _billing;
     private readonly ICustomerBillingGateway _billingGateway;
-    private readonly IOwnerAccountSecurityDialogService _accountSecurity;
     private readonly IClientSupportService _support;
     private readonly TimeProvider _timeProvider;
     private readonly Dispatcher _dispatcher = Dispatcher.CurrentDispatcher;
     private readonly MainWindowItem _today, _historyItem, _rulesItem, _monitoringItem, _tasksItem, _settingsItem;
-    private readonly MainWindowItem _selectStore, _manageStores, _addStore, _devices, _billingItem, _verifyEmail, _supportItem;
+    private readonly MainWindowItem _selectStore, _manageStores, _addStore, _devices, _billingItem, _supportItem;
     private readonly MainWindowItem _enterOwnerMode, _returnToEmployee, _logout;
     private object _currentPage;
     private string _licenseNoticeText = string.Empty;
-    private DateTimeOffset? _licenseNoticeRefreshedAtUtc;
-    private bool _isRefreshingLicenseNotice;
 
     public MainWindowViewModel(
         TodayViewModel today,
@@ -78,7 +73,6 @@ public sealed class MainWindowViewModel : ObservableObject
         IStoreDeviceProvisioningDialogService devices,
         IOwnerBillingDialogService billing,
         ICustomerBillingGateway billingGateway,
-        IOwnerAccountSecurityDialogService accountSecurity,
         IClientSupportService support,
         TimeProvider timeProvider)
     {
@@ -102,7 +96,6 @@ public sealed class MainWindowViewModel : ObservableObject
         _bootstrap = bootstrap;
         _billing = billing;
         _billingGateway = billingGateway;
-        _accountSecurity = accountSecurity;
         _support = support;
         _timeProvider = timeProvider;
         _currentPage = today;
@@ -118,7 +111,6 @@ public sealed class MainWindowViewModel : ObservableObject
         _addStore = new("Добавить точку", new AsyncRelayCommand(AddStoreLocationAsync));
         _devices = new("Устройства", new RelayCommand(devices.ShowManagement));
         _billingItem = new("Оплата и подписка", new AsyncRelayCommand(OpenBillingAsync));
-        _verifyEmail = new("Подтвердить почту", new AsyncRelayCommand(VerifyEmailAsync));
         _supportItem = new(support.ButtonText, new AsyncRelayCommand(() => _support.OpenAsync(SupportEntry)));
         _enterOwnerMode = new("Режим владельца", new AsyncRelayCommand(EnterOwnerModeAsync));
         _returnToEmployee = new("Режим сотрудника", new AsyncRelayCommand(ReturnToEmployeeAsync));
@@ -226,7 +218,7 @@ public sealed class MainWindowViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Reads the billing summary at most once a minute; a failed read keeps the last notice.
+    /// A failed read of the billing summary keeps the last notice.
     /// </summary>
     public async Task RefreshLicenseNoticeAsync()
     {
@@ -236,24 +228,14 @@ public sealed class MainWindowViewModel : ObservableObject
             return;
         }
 
-        var now = _timeProvider.GetUtcNow();
-        if (_isRefreshingLicenseNotice || now - _licenseNoticeRefreshedAtUtc < LicenseNoticeRefreshInterval)
-            return;
-
-        _isRefreshingLicenseNotice = true;
         try
         {
             var summary = await _billingGateway.SummaryAsync();
             LicenseNoticeText = BillingNoticeText.ArchivedStores(summary.LicenseNotices);
-            _licenseNoticeRefreshedAtUtc = now;
         }
         catch (Exception exception) when (exception is HttpRequestException or OperationCanceledException
             or JsonException or IOException or CustomerBillingException)
         {
-        }
-        finally
-        {
-            _isRefreshingLicenseNotice = false;
         }
     }
 
@@ -452,17 +434,9 @@ public sealed class MainWindowViewModel : ObservableObject
     private async Task OpenBillingAsync()
     {
         _billing.Show();
-        _licenseNoticeRefreshedAtUtc = null;
         await RefreshLicenseNoticeAsync();
     }
 
-    private async Task VerifyEmailAsync()
-    {
-        await _accountSecurity.ShowEmailVerificationAsync();
-        // The session learns of the verification only from the server.
-        await _authentication.RefreshAsync();
-        RefreshState();
-    }
 
     private async Task LogoutAsync()
     {
@@ -524,7 +498,6 @@ public sealed class MainWindowViewModel : ObservableObject
             (_addStore, IsOnlineOwner || session?.IsVerifiedMirinorRegistrant == true),
             (_devices, CanMonitorStore),
             (_billingItem, ShowBilling),
-            (_verifyEmail, session is { PrincipalType: RuntimePrincipalType.UserAccount, EmailVerifiedAtUtc: null, Email: not null }),
             (_supportItem, _support.IsVisible(SupportEntry)));
         ActionItems = Items(
             (_enterOwnerMode, session is null ? !_ownerPin.IsAdministrativeSessionUnlocked : _modeCoordinator.CanEnterOnlineOwner),

@@ -39,8 +39,16 @@ public sealed class StoreDeviceActivationViewModel : ObservableObject
     public string? ErrorMessage
     {
         get => _errorMessage;
-        private set => SetProperty(ref _errorMessage, value);
+        private set
+        {
+            if (SetProperty(ref _errorMessage, value))
+            {
+                OnPropertyChanged(nameof(HasError));
+            }
+        }
     }
+
+    public bool HasError => !string.IsNullOrEmpty(ErrorMessage);
 
     public bool IsBusy
     {

@@ -24,8 +24,15 @@ public sealed class BoundedTechnicalDiagnosticQueue : ITechnicalDiagnosticQueue
 
     public BoundedTechnicalDiagnosticQueue(
         TimeProvider timeProvider,
+        TechnicalDiagnosticQueueOptions options)
+        : this(timeProvider, options, null)
+    {
+    }
+
+    internal BoundedTechnicalDiagnosticQueue(
+        TimeProvider timeProvider,
         TechnicalDiagnosticQueueOptions options,
-        string? filePath = null)
+        string? filePath)
     {
         _timeProvider = timeProvider;
         _options = options;

@@ -19,12 +19,7 @@ public sealed class RotatingNetworkDiagnosticLog : INetworkDiagnosticLog
 
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly object _gate = new();
-    private readonly string _directory;
-
-    public RotatingNetworkDiagnosticLog(string? directory = null)
-    {
-        _directory = directory ?? ApplicationDataPaths.LogsDirectoryPath;
-    }
+    private readonly string _directory = ApplicationDataPaths.LogsDirectoryPath;
 
     public void Write(NetworkDiagnosticEvent diagnosticEvent)
     {

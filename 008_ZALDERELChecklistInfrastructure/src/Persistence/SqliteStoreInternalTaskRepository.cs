@@ -34,8 +34,8 @@ public sealed class SqliteStoreInternalTaskRepository : IStoreInternalTaskReposi
             .Where(item => item.StoreLocationId == currentLocation.LocationId && !item.IsDeleted && item.DayBlock == TaskDayBlock.Scheduled)
             .Select(item => (int?)item.DisplayOrder)
             .MaxAsync(cancellationToken);
-        // Places the task after this store's last non-deleted internal task, in steps of 10: a
-        // maximum of 30 gives 40, and no such tasks gives 10.
+        // Places the task after this store's last non-deleted task in the Scheduled block, in steps
+        // of 10: a maximum of 30 gives 40, and no such tasks gives 10.
         task.DisplayOrder = (maxOrder ?? 0) + 10;
         db.TaskDefinitions.Add(task);
         await SqliteStoreSyncOutboxSupport.EnqueueInternalTaskAsync(db, sessionContext, task, cancellationToken);

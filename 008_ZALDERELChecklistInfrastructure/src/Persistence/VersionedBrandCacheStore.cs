@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json;
 using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Application.Branding;
@@ -9,9 +8,8 @@ namespace ZALDEREL.Checklist.Infrastructure.Persistence;
 /// <summary>
 /// Layout under the root: last-active.json names the organization whose brand was activated last;
 /// &lt;organization&gt;/active.json names its active folder &lt;brandId&gt;-v&lt;version&gt;, which
-/// holds profile.json and the asset files at their relative paths. A profile is written to a
-/// staging folder first and moved into place, and only then do the pointers switch, so a reader
-/// never sees a half-written brand.
+/// holds profile.json. A profile is written to a staging folder first and moved into place, and
+/// only then do the pointers switch, so a reader never sees a half-written brand.
 /// </summary>
 public sealed class VersionedBrandCacheStore : IBrandCacheStore
 {
@@ -23,7 +21,12 @@ public sealed class VersionedBrandCacheStore : IBrandCacheStore
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly string _rootPath;
 
-    public VersionedBrandCacheStore(string? rootPath = null)
+    public VersionedBrandCacheStore()
+        : this(null)
+    {
+    }
+
+    internal VersionedBrandCacheStore(string? rootPath)
     {
         _rootPath = Path.GetFullPath(rootPath ?? ApplicationDataPaths.BrandCacheDirectoryPath);
     }
@@ -56,9 +59,7 @@ public sealed class VersionedBrandCacheStore : IBrandCacheStore
     }
 
     /// <summary>
-    /// A profile that fails validation, a referenced file asset that is missing, or an asset with an
-    /// unsafe path, too many bytes, unreadable or oversized dimensions or a SHA-256 other than the
-    /// profile's gives Activated null and leaves the cache as it was.
+    /// A profile that fails validation gives Activated null and leaves the cache as it was.
     /// </summary>
     public async Task<BrandCacheStageResult> StageAndActivateAsync(
         Guid organizationId,
@@ -66,9 +67,7 @@ public sealed class VersionedBrandCacheStore : IBrandCacheStore
         IReadOnlyDictionary<string, ReadOnlyMemory<byte>> assets,
         CancellationToken cancellationToken = default)
     {
-        if (!BrandProfileValidator.Validate(profile).IsValid ||
-            FileReferences(profile.Assets).Any(reference => !assets.ContainsKey(reference)) ||
-            assets.Any(asset => !IsAcceptableAsset(asset.Key, asset.Value.Span, profile.Assets.Sha256)))
+        if (!BrandProfileValidator.Validate(profile).IsValid)
         {
             return new BrandCacheStageResult(null);
         }
@@ -78,13 +77,6 @@ public sealed class VersionedBrandCacheStore : IBrandCacheStore
         var stagingPath = Path.Combine(organizationPath, ".staging-" + Guid.NewGuid().ToString("N"));
         try
         {
-            foreach (var (reference, content) in assets)
-            {
-                var assetPath = Path.Combine(stagingPath, reference.Replace('/', Path.DirectorySeparatorChar));
-                Directory.CreateDirectory(Path.GetDirectoryName(assetPath)!);
-                await File.WriteAllBytesAsync(assetPath, content, cancellationToken);
-            }
-
             Directory.CreateDirectory(stagingPath);
             await WriteJsonAsync(Path.Combine(stagingPath, ProfileFileName), profile, cancellationToken);
 
@@ -130,18 +122,6 @@ public sealed class VersionedBrandCacheStore : IBrandCacheStore
             ? new CachedBrandProfile(profile, versionPath)
             : null;
     }
-
-    private static IEnumerable<string> FileReferences(BrandAssetSetContract assets) =>
-        new[] { assets.LogoAsset, assets.CompactLogoAsset, assets.WindowIconAsset, assets.TrayIconAsset, assets.BackgroundAsset }
-            .Where(reference => !string.IsNullOrWhiteSpace(reference) && !BrandProfileValidator.IsBuiltInReference(reference))
-            .Select(reference => reference!);
-
-    private static bool IsAcceptableAsset(string reference, ReadOnlySpan<byte> content, IReadOnlyDictionary<string, string>? hashes) =>
-        BrandProfileValidator.IsSafeRelativeAssetPath(reference) &&
-        content.Length <= BrandProfileValidator.MaximumAssetBytes &&
-        BrandProfileValidator.TryReadImageDimensions(content, Path.GetExtension(reference), out _, out _) &&
-        (hashes is null || !hashes.TryGetValue(reference, out var expected) ||
-            string.Equals(Convert.ToHexString(SHA256.HashData(content)), expected, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Earlier versions and leftovers of interrupted runs go once a new version is active. A folder

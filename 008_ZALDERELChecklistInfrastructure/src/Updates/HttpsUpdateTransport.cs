@@ -19,7 +19,7 @@ public sealed class HttpsUpdateTransport : IUpdateManifestSource, IUpdateDownloa
     {
     }
 
-    public HttpsUpdateTransport(UpdateReleaseGate gate, HttpMessageHandler handler)
+    internal HttpsUpdateTransport(UpdateReleaseGate gate, HttpMessageHandler handler)
     {
         _gate = gate;
         // The coordinator bounds every request with its own token.

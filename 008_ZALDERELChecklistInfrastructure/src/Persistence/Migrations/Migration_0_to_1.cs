@@ -3,8 +3,9 @@ using Microsoft.EntityFrameworkCore;
 namespace ZALDEREL.Checklist.Infrastructure.Persistence.Migrations;
 
 /// <summary>
-/// Шаг 0→1: базовая схема одного магазина — задачи, выполнения, журнал Т/В, история, правила дня
-/// и PIN. Later steps add stores, employees, sync and metrics on top of it.
+/// Schema step from version 0 to 1: the base schema of one store, with tasks, executions, the
+/// climate log, history, daily rules and the PIN. Later steps add stores, employees, sync and
+/// metrics on top of it.
 /// </summary>
 internal static class Migration_0_to_1
 {
