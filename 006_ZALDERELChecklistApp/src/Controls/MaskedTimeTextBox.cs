@@ -115,7 +115,7 @@ public sealed class MaskedTimeTextBox : TextBox
         // is -1, and the key does nothing.
         var position = backwards
             ? PreviousInputPosition(CaretIndex - 1)
-            : NextInputPosition(Text, CaretIndex);
+            : (CaretIndex == 2 ? 3 : CaretIndex);
         if (position is < 0 or > 4)
         {
             return;
