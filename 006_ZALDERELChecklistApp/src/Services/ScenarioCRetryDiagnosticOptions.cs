@@ -16,7 +16,8 @@ internal static class ScenarioCRetryDiagnosticOptions
         string? captureEnabled,
         string? longWaitEnabled)
         => product == "mirinor" &&
-           windowsUser.Equals("MirinorCrash08", StringComparison.OrdinalIgnoreCase) &&
+           string.Equals(windowsUser, "MirinorCrash08", StringComparison.OrdinalIgnoreCase) &&
+           backend is not null &&
            backend.IsAbsoluteUri &&
            backend.AbsoluteUri == "http://127.0.0.1:51879/" &&
            captureEnabled == "1" &&
