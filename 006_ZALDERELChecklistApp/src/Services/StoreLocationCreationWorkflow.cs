@@ -88,6 +88,8 @@ public sealed class StoreLocationCreationWorkflow
             _dialog.ShowCreatedRefreshPending();
             return false;
         }
+        _created = null;
+        _scope = null;
         return true;
     }
 }
