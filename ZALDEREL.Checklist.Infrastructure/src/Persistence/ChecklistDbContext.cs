@@ -142,12 +142,12 @@ public sealed class ChecklistDbContext : DbContext
             // keeps the row inside the check constraint.
             entity.Property(entity => entity.MonthlyWindowDays).HasDefaultValue(1);
             entity.Property(entity => entity.MetricUnit).HasMaxLength(32);
-            // EF Core leaves out a property that holds its CLR default on insert, so a false (or
-            // null) value is not sent and the row gets true. AnswerRequired below behaves the same
-            // way.
+            // For a bool whose database default is true, EF Core leaves the value out on insert only
+            // when it is true, so a false value is sent and kept. AnswerRequired below behaves the
+            // same way.
             entity.Property(entity => entity.NumberAllowsFraction).HasDefaultValue(true);
             entity.Property(entity => entity.AnswerRequired).HasDefaultValue(true);
-            // A value left at 0 is stored as 2000 for the same reason.
+            // A value left at 0 is not sent and is stored as 2000.
             entity.Property(entity => entity.TextMaxLength).HasDefaultValue(2000);
             entity.HasIndex(entity => new
             {
