@@ -84,7 +84,7 @@ public sealed class AdministrativeSyncDispatcher(
             // Any other queue failure returns normally.
             if (queued.FailureStatus == StoreSyncGatewayStatus.ServerUpgradeRequired &&
                 type == StoreSyncMutationType.UpsertTaskDefinition &&
-                JsonSerializer.Deserialize<TaskDefinitionMutationDto>(payload)?.ExecutionType >= 3)
+                JsonSerializer.Deserialize<TaskDefinitionMutationDto>(payload)?.ExecutionType >= (int)TaskExecutionType.Number)
             {
                 throw new ChecklistValidationException(
                     "Для показателей нужно обновление сервера. Изменения сохранены на этом компьютере и ожидают отправки.");

@@ -111,7 +111,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
             // The definition is sent in full from the local copy. Its update time is one tick
             // after changedUtc, for example 10:00:00.0000000 becomes 10:00:00.0000001, so it is
             // strictly later than the completion time.
-            var markDone = new StoreSyncPushItemDto(
+            var archive = new StoreSyncPushItemDto(
                 Guid.NewGuid(),
                 StoreSyncMutationType.UpsertTaskDefinition,
                 task.Id,
@@ -141,7 +141,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
                     task.NumberMaximum,
                     task.AnswerRequired,
                     task.TextMaxLength)));
-            return [completion, markDone];
+            return [completion, archive];
         });
         await SubmitAsync(key, locationId, items,
             allowClimateConflict: false, cancellationToken: cancellationToken);
@@ -202,7 +202,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
 
             var definitionBaseline = await _revisions.GetAsync(
                 TaskDefinitionEntityType, task.Id, locationId, cancellationToken);
-            var markDone = new StoreSyncPushItemDto(
+            var archive = new StoreSyncPushItemDto(
                 Guid.NewGuid(),
                 StoreSyncMutationType.UpsertTaskDefinition,
                 task.Id,
@@ -232,7 +232,7 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
                     task.NumberMaximum,
                     task.AnswerRequired,
                     task.TextMaxLength)));
-            return [climate, markDone];
+            return [climate, archive];
         });
         return await SubmitAsync(key, locationId, items,
             allowClimateConflict: true, cancellationToken: cancellationToken);

@@ -101,10 +101,10 @@ public sealed class OwnerPinService : IOwnerPinService
         // Owner accounts use only the organisation gateway, with no local fallback.
         if (IsAuthenticatedOwner && _organizationGateway is not null)
         {
-            var organização = await _organizationGateway.GetMetadataAsync(
+            var metadata = await _organizationGateway.GetMetadataAsync(
                 cancellationToken);
             return new OwnerPinState(
-                organização.Metadata?.IsConfigured == true,
+                metadata.Metadata?.IsConfigured == true,
                 IsAdministrativeSessionUnlocked,
                 null);
         }
@@ -541,10 +541,10 @@ public sealed class OwnerPinService : IOwnerPinService
         CancellationToken cancellationToken)
     {
         // The local lockout is checked before the gateway, so a locked device does not call it.
-        var lockedUntil = RetryAfter(verifier.LockedUntilUtc);
-        if (lockedUntil is not null)
+        var retryAfter = RetryAfter(verifier.LockedUntilUtc);
+        if (retryAfter is not null)
         {
-            return TooManyAttempts(lockedUntil.Value);
+            return TooManyAttempts(retryAfter.Value);
         }
 
         if (_organizationGateway is not null)
@@ -577,7 +577,7 @@ public sealed class OwnerPinService : IOwnerPinService
         }
 
         // Same 4–8 ASCII-digit rule as ValidateNewPin, checked before any PBKDF2 work.
-        var matches = pin is { Length: >= 4 and <= 8 }
+        var matches = pin is { Length: >= MinimumPinLength and <= MaximumPinLength }
             && pin.All(char.IsAsciiDigit)
             && VerifyOfflinePin(pin, verifier);
         if (!matches)

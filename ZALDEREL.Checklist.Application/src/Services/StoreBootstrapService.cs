@@ -258,7 +258,7 @@ public sealed class StoreBootstrapService(
             data.DailyRules.All(x => x.Revision > 0 && !string.IsNullOrWhiteSpace(x.Title)) &&
             data.TaskExecutions.All(x =>
                 (x.NumberAnswer is null || x.TextAnswer is null)
-                && x.TextAnswer?.Length is null or <= 4000
+                && x.TextAnswer?.Length is null or <= MetricTaskValidation.MaximumTextLength
                 && x.Revision > 0
                 && taskIds.Contains(x.TaskDefinitionId)
                 && StoreLocalTimestamp.IsValidOffset(x.CompletedAtUtcOffsetMinutes)

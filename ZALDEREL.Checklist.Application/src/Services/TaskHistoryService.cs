@@ -194,13 +194,13 @@ public sealed class TaskHistoryService(
 
         // For climate tasks, completion is derived from readings rather than the execution flag.
         // One reading is enough.
-        bool climateReadings = task.ExecutionType == TaskExecutionType.TemperatureHumidity;
-        bool isCompleted = climateReadings
+        bool isClimateTask = task.ExecutionType == TaskExecutionType.TemperatureHumidity;
+        bool isCompleted = isClimateTask
             ? taskReadings.Count > 0
             : execution?.Completed == true;
         // Without an execution time, the latest reading's time is used. With no readings either,
         // the value is null.
-        DateTime? completedAtUtc = climateReadings
+        DateTime? completedAtUtc = isClimateTask
             ? execution?.CompletedAtUtc ?? taskReadings.LastOrDefault()?.RecordedAtUtc
             : execution?.CompletedAtUtc;
 
@@ -240,11 +240,11 @@ public sealed class TaskHistoryService(
         executions.TryGetValue(snapshot.TaskDefinitionId, out TaskExecution? execution);
         readings.TryGetValue(snapshot.TaskDefinitionId, out IReadOnlyList<TemperatureHumidityReading>? taskReadings);
         taskReadings ??= [];
-        bool climateReadings = snapshot.ExecutionType == TaskExecutionType.TemperatureHumidity;
-        bool isCompleted = climateReadings
+        bool isClimateTask = snapshot.ExecutionType == TaskExecutionType.TemperatureHumidity;
+        bool isCompleted = isClimateTask
             ? taskReadings.Count > 0
             : execution?.Completed == true;
-        DateTime? completedAtUtc = climateReadings
+        DateTime? completedAtUtc = isClimateTask
             ? execution?.CompletedAtUtc ?? taskReadings.LastOrDefault()?.RecordedAtUtc
             : execution?.CompletedAtUtc;
 

@@ -2,6 +2,7 @@ using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Application.Models;
 using ZALDEREL.Checklist.Domain.Entities;
 using ZALDEREL.Checklist.Domain.Enums;
+using ZALDEREL.Checklist.Domain.Scheduling;
 
 namespace ZALDEREL.Checklist.Application.Services;
 
@@ -281,12 +282,12 @@ public sealed class TaskManagementService : ITaskManagementService
 
                 scheduledDayOfMonth = draft.ScheduledDayOfMonth;
                 // The window must be from 1 to 28 days.
-                if (draft.MonthlyWindowDays < 1
-                    || draft.MonthlyWindowDays > 28)
+                if (draft.MonthlyWindowDays < MonthlyTaskWindow.MinimumDays
+                    || draft.MonthlyWindowDays > MonthlyTaskWindow.MaximumDays)
                 {
                     throw new ChecklistValidationException(
-                        $"Окно выполнения должно быть от {1} " +
-                        $"до {28} дней.");
+                        $"Окно выполнения должно быть от {MonthlyTaskWindow.MinimumDays} " +
+                        $"до {MonthlyTaskWindow.MaximumDays} дней.");
                 }
 
                 monthlyWindowDays = draft.MonthlyWindowDays;

@@ -17,12 +17,12 @@ public sealed class UpdateCoordinator
         if(!gate.CanCheck)return new(UpdateStatus.Disabled);
         // Any verification or version parsing failure yields InvalidManifest.
         try{
-            var update=verifier.Verify(envelope);var m=update.Manifest;var public_=SignedManifestVerifier.NormalizeVersion(Version.Parse(m.PublicVersion));var current=SignedManifestVerifier.NormalizeVersion(installedVersion);
+            var update=verifier.Verify(envelope);var manifest=update.Manifest;var offeredVersion=SignedManifestVerifier.NormalizeVersion(Version.Parse(manifest.PublicVersion));var current=SignedManifestVerifier.NormalizeVersion(installedVersion);
             // An installation below the minimum supported version cannot take this release.
-            if(current<SignedManifestVerifier.NormalizeVersion(Version.Parse(m.MinimumSupportedVersion)))return new(UpdateStatus.InvalidManifest);
+            if(current<SignedManifestVerifier.NormalizeVersion(Version.Parse(manifest.MinimumSupportedVersion)))return new(UpdateStatus.InvalidManifest);
             // An update needs a version no lower than installed and a strictly higher build
             // revision.
-            if(public_<current||m.BuildRevision<=installedRevision)return new(UpdateStatus.NoUpdate);
+            if(offeredVersion<current||manifest.BuildRevision<=installedRevision)return new(UpdateStatus.NoUpdate);
             return new(UpdateStatus.Available,update);
         }catch{return new(UpdateStatus.InvalidManifest);}
     }
@@ -77,9 +77,9 @@ public sealed class UpdateCoordinator
                 using var acquisition=CancellationTokenSource.CreateLinkedTokenSource(ct);acquisition.CancelAfter(TimeSpan.FromMinutes(10));
                 await using(var temporary=new FileStream(installerPath,FileMode.CreateNew,FileAccess.Write,FileShare.None))
                 {
-                    using(var network=new BoundedUpdateStream(temporary,length,acquisition.Token))
+                    using(var bounded=new BoundedUpdateStream(temporary,length,acquisition.Token))
                     {
-                        await download.WriteAsync(decision.Update.Manifest.DownloadUrl,network,length,acquisition.Token).WaitAsync(acquisition.Token);
+                        await download.WriteAsync(decision.Update.Manifest.DownloadUrl,bounded,length,acquisition.Token).WaitAsync(acquisition.Token);
                         await temporary.FlushAsync(acquisition.Token);
                     }
                 }

@@ -29,14 +29,14 @@ public static partial class TechnicalTelemetryValidation
             return true;
         }
 
-        bool Known(string? @is, string[] allowed) => allowed.Contains(@is, StringComparer.Ordinal);
+        bool Known(string? candidate, string[] allowed) => allowed.Contains(candidate, StringComparer.Ordinal);
         // Optional timestamps pass when absent. When set, they need a zero offset, must not
         // precede the Unix epoch, and may be at most two minutes ahead of now.
-        bool Stamp(DateTimeOffset? on, DateTimeOffset @or) =>
-            on is null ||
-            (on.Value.Offset == TimeSpan.Zero &&
-             on.Value >= DateTimeOffset.UnixEpoch &&
-             on.Value <= @or.AddMinutes(2));
+        bool Stamp(DateTimeOffset? timestamp, DateTimeOffset reference) =>
+            timestamp is null ||
+            (timestamp.Value.Offset == TimeSpan.Zero &&
+             timestamp.Value >= DateTimeOffset.UnixEpoch &&
+             timestamp.Value <= reference.AddMinutes(2));
 
         // Required tokens fail when null, because the pattern needs at least one character. The
         // Update and Errors null checks must stay ahead of their members, since short-circuiting
