@@ -37,13 +37,13 @@ public sealed class ChecklistNotificationPolicies(TimeProvider clock)
                 {
                     var state=timedService.GetState(task,snapshot.Checklist.WorkDate);
                     var due=state.DueAt; if(due is null)continue;
-                    var overdue=policy.Kind==NotificationKind.RequiredMeasurementMissing;
+                    var measurement=policy.Kind==NotificationKind.RequiredMeasurementMissing;
                     // For the measurement kind only an unrecorded climate measurement counts as
                     // pending; otherwise an incomplete task does.
-                    var pending=overdue?task.ExecutionType==TaskExecutionType.TemperatureHumidity&&task.RecordedAtUtc is null:!task.IsCompleted;
+                    var pending=measurement?task.ExecutionType==TaskExecutionType.TemperatureHumidity&&task.RecordedAtUtc is null:!task.IsCompleted;
                     // The key carries the due ticks, so a moved deadline yields a new event;
                     // overdue-task alerts are scheduled one minute after the deadline.
-                    if(pending&&(overdue?now>=due.Value:state.Status==TimedTaskStatus.Overdue))Add($"task/{task.Id:N}/due/{due.Value.UtcTicks}",overdue?due.Value:due.Value.AddMinutes(1),$"ZALDEREL · {(overdue?"Нет подтверждения обязательного климатического замера":"Просрочена обязательная задача")}. Срок: {TimeZoneInfo.ConvertTime(due.Value,zone):dd.MM.yyyy HH:mm}."+(snapshot.ProductionInfo?.SyncMayBePending==true?" Данные торговой точки могут ожидать синхронизации.":""));
+                    if(pending&&(measurement?now>=due.Value:state.Status==TimedTaskStatus.Overdue))Add($"task/{task.Id:N}/due/{due.Value.UtcTicks}",measurement?due.Value:due.Value.AddMinutes(1),$"ZALDEREL · {(measurement?"Нет подтверждения обязательного климатического замера":"Просрочена обязательная задача")}. Срок: {TimeZoneInfo.ConvertTime(due.Value,zone):dd.MM.yyyy HH:mm}."+(snapshot.ProductionInfo?.SyncMayBePending==true?" Данные торговой точки могут ожидать синхронизации.":""));
                 }
                 break;
             case NotificationKind.ImportantTasksIncomplete:

@@ -44,17 +44,17 @@ public static class DailySummaryRenderer
             new(
                 "💰 ПРОДАЖИ",
                 [
-                    $"Общая выручка: {Money((decimal?)daily?.Revenue ?? observed?.Revenue)}",
-                    $"Количество продаж: {(shift is null ? (daily?.SalesCount is { } n0 ? n0.ToString() : (string?)null) : shift.SalesCount.ToString()) ?? "нет данных"}{(shift is null ? "" : " (по смене)")}",
+                    $"Общая выручка: {Money(daily?.Revenue ?? observed?.Revenue)}",
+                    $"Количество продаж: {(shift is null ? (daily?.SalesCount is { } n0 ? n0.ToString() : null) : shift.SalesCount.ToString()) ?? "нет данных"}{(shift is null ? "" : " (по смене)")}",
                     $"Средний чек: {(daily?.Checks is > 0 ? Money((daily.Revenue + daily.Returns) / daily.Checks.Value) : "не подтверждён")}",
-                    $"Возвраты: {(daily is not null ? Money((decimal?)daily.Returns) : observed is not null ? Money((decimal?)observed.Returns) : "сумма не подтверждена")}{(shift is null ? "" : $"; по смене: {shift.Returns}")}"
+                    $"Возвраты: {(daily is not null ? Money(daily.Returns) : observed is not null ? Money(observed.Returns) : "сумма не подтверждена")}{(shift is null ? "" : $"; по смене: {shift.Returns}")}"
                 ]),
             new(
                 "📈 ПРИБЫЛЬНОСТЬ",
                 [
-                    $"Общая себестоимость: {Money((decimal?)daily?.Cost ?? observed?.Cost)}",
-                    $"Общая валовая прибыль: {Money((decimal?)daily?.Profit ?? observed?.Profit)}",
-                    $"Общая валовая маржа: {Percent((decimal?)daily?.Margin ?? observed?.Margin)}"
+                    $"Общая себестоимость: {Money(daily?.Cost ?? observed?.Cost)}",
+                    $"Общая валовая прибыль: {Money(daily?.Profit ?? observed?.Profit)}",
+                    $"Общая валовая маржа: {Percent(daily?.Margin ?? observed?.Margin)}"
                 ])
         };
         string[] BusinessLines(BusinessFigures? b) => [

@@ -396,7 +396,7 @@ JOIN deliveries d ON d.id=a.delivery_id WHERE d.scope=$scope ORDER BY a.seq;
             };
             // Code and next_ms keep their previous values. The lease is two minutes from now.
             Execute(db, tx, "UPDATE deliveries SET status=$status,attempts=$attempts,lease_ms=$lease,claim=$claim WHERE id=$id;",
-                ("$status", 1), ("$attempts", claimed.Attempts), ("$lease", Ms(claimed.LeaseUntilUtc!.Value)), ("$claim", claim), ("$id", d.Id));
+                ("$status", (int)DeliveryStatus.Sending), ("$attempts", claimed.Attempts), ("$lease", Ms(claimed.LeaseUntilUtc!.Value)), ("$claim", claim), ("$id", d.Id));
             Audit(db, tx, d.Id, now, DeliveryStatus.Sending, DeliveryCode.Queued, claimed.Attempts);
             // At most one delivery is claimed per call. The state changes made earlier in the loop
             // commit together with it.

@@ -50,10 +50,10 @@ public sealed class NotificationDispatcher(NotificationOutbox outbox,Notificatio
                 outbox.Complete(d,new(TransportOutcome.Retryable,DeliveryCode.SourceUnavailable),timeProvider.GetUtcNow());
                 return true;
             }
-            var current_subscription=outbox.GetSubscription(scope,d.Subscription.Id);
+            var currentSubscription=outbox.GetSubscription(scope,d.Subscription.Id);
             // Record equality means any change to the subscription since the claim counts as
             // superseded.
-            if(!gate.Allows(scope)||current_subscription!=d.Subscription||!d.Subscription.Allows(timeProvider.GetUtcNow()))result=new(TransportOutcome.Disabled,DeliveryCode.Superseded);
+            if(!gate.Allows(scope)||currentSubscription!=d.Subscription||!d.Subscription.Allows(timeProvider.GetUtcNow()))result=new(TransportOutcome.Disabled,DeliveryCode.Superseded);
             else if(d.Event.ExpiresAtUtc<=timeProvider.GetUtcNow())result=new(TransportOutcome.Disabled,DeliveryCode.Expired);
             else if(!current)result=new(TransportOutcome.Disabled,DeliveryCode.SourceClosed);
             else if(!_adapters.TryGetValue(d.Subscription.Channel,out var adapter))result=new(TransportOutcome.Rejected,DeliveryCode.Invalid);

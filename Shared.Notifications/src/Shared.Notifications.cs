@@ -238,9 +238,8 @@ public abstract class MessengerAdapter : INotificationAdapter, IDisposable
         bool started = false;
         try
         {
-            string? value = await _secrets.ReadAsync(subscription.Scope, Channel, subscription.CredentialId,
+            string? token = await _secrets.ReadAsync(subscription.Scope, Channel, subscription.CredentialId,
                                                     cancellationToken);
-            string? token = value;
             if (string.IsNullOrWhiteSpace(token)) return new(TransportOutcome.Rejected, DeliveryCode.SecretMissing);
             // Tokens over 512 characters or containing control or whitespace characters are
             // rejected. Telegram tokens must also be digits, a colon, then letters, digits, "_" or
@@ -277,7 +276,7 @@ public abstract class MessengerAdapter : INotificationAdapter, IDisposable
             // retry_after overrides both.
             if (response.Headers.RetryAfter?.Date is { } afterDate) retry = afterDate - _clock.GetUtcNow();
             JsonDocument? parsed = null;
-            try { value = await response.Content.ReadAsStringAsync(cancellationToken); parsed = JsonDocument.Parse(value); }
+            try { string body = await response.Content.ReadAsStringAsync(cancellationToken); parsed = JsonDocument.Parse(body); }
             catch (JsonException) { }
             using (parsed)
             {

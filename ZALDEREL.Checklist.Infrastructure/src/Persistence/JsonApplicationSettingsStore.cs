@@ -45,15 +45,15 @@ public sealed class JsonApplicationSettingsStore : IApplicationSettingsStore
                 cancellationToken) ?? ApplicationSettings.Default;
 
             // Files from a newer settings version are refused rather than loaded.
-            if (settings.SettingsVersion > 2)
+            if (settings.SettingsVersion > ApplicationSettings.CurrentSettingsVersion)
             {
                 throw new InvalidOperationException(
                     $"Версия настроек {settings.SettingsVersion} новее поддерживаемой " +
-                    $"версии {2}.");
+                    $"версии {ApplicationSettings.CurrentSettingsVersion}.");
             }
 
             // Older versions are reported as 2. The file itself only changes on the next save.
-            return settings with { SettingsVersion = 2 };
+            return settings with { SettingsVersion = ApplicationSettings.CurrentSettingsVersion };
         }
         finally
         {

@@ -205,12 +205,12 @@ public sealed class SqliteEmployeeStoreLocationRepository : IEmployeeStoreLocati
         {
             // Any task definition for this employee at this location blocks removal, and the row
             // stays as it was.
-            bool hasOperationalHistory = await db.TaskDefinitions.AnyAsync(
+            bool hasAssignedTasks = await db.TaskDefinitions.AnyAsync(
                 task => task.AssignedEmployeeId == employeeId
                     && task.StoreLocationId == storeLocationId,
                 cancellationToken
             );
-            if (hasOperationalHistory)
+            if (hasAssignedTasks)
             {
                 throw new InvalidOperationException(
                     "Нельзя отозвать доступ, пока сотруднику назначены задачи этой торговой точки."

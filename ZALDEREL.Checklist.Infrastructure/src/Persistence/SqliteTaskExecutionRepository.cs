@@ -246,7 +246,7 @@ public sealed class SqliteTaskExecutionRepository(
         else if (numberAnswer is not null ||
                  (required && string.IsNullOrWhiteSpace(textAnswer)) ||
                  textAnswer?.Length > maxLength ||
-                 maxLength is < 1 or > 4000)
+                 maxLength is < 1 or > MetricTaskValidation.MaximumTextLength)
         {
             throw new InvalidOperationException("Некорректный текстовый ответ.");
         }

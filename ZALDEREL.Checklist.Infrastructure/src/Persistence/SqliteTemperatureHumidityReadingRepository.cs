@@ -186,7 +186,6 @@ public sealed class SqliteTemperatureHumidityReadingRepository(
         var currentEmployeeName = await GetCompletedByNameAsync(db, currentEmployeeId, cancellationToken);
         completion.CompletedByEmployeeId = currentEmployeeId;
         db.TemperatureHumidityReadings.Add(reading);
-        var savedReading = reading;
 
         // When an execution already exists for this task and day, it is updated and keeps its
         // identity. The passed completion is then not stored, and the existing row is what gets
@@ -230,7 +229,7 @@ public sealed class SqliteTemperatureHumidityReadingRepository(
         await SqliteStoreSyncOutboxSupport.EnqueueClimateAsync(
             db,
             onlineSession,
-            savedReading,
+            reading,
             existingCompletion,
             cancellationToken);
         // A one-time task is archived by its first reading, so later saves fail the closed check

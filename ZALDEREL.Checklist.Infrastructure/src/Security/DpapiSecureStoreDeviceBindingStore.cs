@@ -123,7 +123,7 @@ public sealed class DpapiSecureStoreDeviceBindingStore : ISecureStoreDeviceBindi
         // Revoked bindings are written as version 3 and all others as version 2. The reader
         // accepts both.
         var payload = new BindingPayload(
-            binding.IsRevoked ? 3 : 2,
+            binding.IsRevoked ? CurrentFormatVersion : 2,
             binding.StoreDeviceId,
             binding.StoreLocationId,
             binding.DeviceSecret,

@@ -71,8 +71,8 @@ internal static class Migration_3_to_4
         string column,
         CancellationToken cancellationToken)
     {
-        var opened = connection.State == System.Data.ConnectionState.Open;
-        if (!opened)
+        var wasOpen = connection.State == System.Data.ConnectionState.Open;
+        if (!wasOpen)
             await connection.OpenAsync(cancellationToken);
         try
         {
@@ -89,7 +89,7 @@ internal static class Migration_3_to_4
         }
         finally
         {
-            if (!opened)
+            if (!wasOpen)
                 await connection.CloseAsync();
         }
     }

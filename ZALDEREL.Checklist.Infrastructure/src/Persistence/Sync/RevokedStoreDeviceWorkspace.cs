@@ -21,10 +21,10 @@ public sealed class RevokedStoreDeviceWorkspace(SqliteChecklistDatabase database
         var location = binding.StoreLocationId;
         // Any outbox row for this store from another device stops retirement before any data is
         // read or removed.
-        var locallyOwned = await db.StoreSyncOutbox.AnyAsync(
+        var otherDeviceOwnsOperations = await db.StoreSyncOutbox.AnyAsync(
             x => x.StoreLocationId == location && x.StoreDeviceId != binding.StoreDeviceId,
             cancellationToken);
-        if (locallyOwned)
+        if (otherDeviceOwnsOperations)
         {
             throw new InvalidOperationException("Another device owns local operations.");
         }
