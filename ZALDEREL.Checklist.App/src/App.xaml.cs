@@ -111,10 +111,10 @@ public partial class App : System.Windows.Application
             });
             await services.GetRequiredService<IBrandService>().InitializeAsync();
             await services.GetRequiredService<IApplicationDatabaseInitializer>().InitializeAsync();
-            // Startup may force a login (allowForceLogin: true), unlike logout. If the user does
-            // not sign in, the program closes.
+            // Startup first restores the stored session (restoreStoredSession: true), unlike logout.
+            // If the user does not sign in, the program closes.
             if (services.GetRequiredService<ClientRuntimeOptions>().OnlineAuthenticationRequired &&
-                !await services.GetRequiredService<IOnlineAuthenticationWorkflow>().EnsureAuthenticatedAsync(allowForceLogin: true))
+                !await services.GetRequiredService<IOnlineAuthenticationWorkflow>().EnsureAuthenticatedAsync(restoreStoredSession: true))
             {
                 Shutdown();
                 return;
@@ -303,9 +303,9 @@ public partial class App : System.Windows.Application
             _reminderCoordinator?.Stop();
             _runtimeSettingsService?.SuspendTray();
             mainWindow.Hide();
-            // allowForceLogin is false here, unlike at startup. A failed sign-in exits the
+            // restoreStoredSession is false here, unlike at startup. A failed sign-in exits the
             // application through the settings service.
-            if (!await _host.Services.GetRequiredService<IOnlineAuthenticationWorkflow>().EnsureAuthenticatedAsync(allowForceLogin: false))
+            if (!await _host.Services.GetRequiredService<IOnlineAuthenticationWorkflow>().EnsureAuthenticatedAsync(restoreStoredSession: false))
             {
                 _runtimeSettingsService?.ExitApplication();
                 return;

@@ -6,10 +6,10 @@ public interface IOnlineAuthenticationWorkflow
 {
     /// <summary>
     /// True once a store device or an owner is signed in and the store is prepared. Start-up passes
-    /// allowForceLogin true, which first restores the owner's stored session; after a logout the
+    /// restoreStoredSession true, which first restores the owner's stored session; after a logout the
     /// sign-in dialog is offered at once.
     /// </summary>
-    Task<bool> EnsureAuthenticatedAsync(bool allowForceLogin);
+    Task<bool> EnsureAuthenticatedAsync(bool restoreStoredSession);
 
     Task<bool> EnterOnlineOwnerAsync();
 

@@ -94,7 +94,7 @@ public static class SafeClientDiagnostics
             processId = Environment.ProcessId,
             managedThreadId = Environment.CurrentManagedThreadId,
             isThreadPoolThread = Thread.CurrentThread.IsThreadPoolThread,
-            dispatcherThreadAccess = ((System.Windows.Threading.DispatcherObject?)System.Windows.Application.Current)?.Dispatcher.CheckAccess(),
+            dispatcherThreadAccess = System.Windows.Application.Current?.Dispatcher.CheckAccess(),
             context,
             originMethod = trace is null ? null : "TaskItemViewModel.SaveCompletionAsync",
             timelineRelation = current is null ? "last-observed-not-proof-of-causality" : "active",

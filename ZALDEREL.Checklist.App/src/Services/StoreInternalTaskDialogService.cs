@@ -31,7 +31,6 @@ public sealed class StoreInternalTaskDialogService : IStoreInternalTaskDialogSer
             window.DialogResult = result;
             window.Close();
         };
-        var result = window.ShowDialog() == true;
-        return Task.FromResult(result);
+        return Task.FromResult(window.ShowDialog() == true);
     }
 }

@@ -40,7 +40,7 @@ public sealed class RulesViewModel : ObservableObject
 
     public ICommand ConfirmRulesCommand { get; }
     public ICommand EditRulesCommand { get; }
-    public bool IsOwnerView => IsOnlineOwner;
+    public bool IsOwnerView => HasOwnerAccess;
     /// <summary>
     /// Combines the access check with delegated mode. Confirmation, CanConfirmRules and the
     /// read-status query all depend on it.
@@ -125,7 +125,7 @@ public sealed class RulesViewModel : ObservableObject
     internal async Task EditRulesAsync()
     {
         // EditRulesCommand has no can-execute check, so access is checked here.
-        if (!IsOnlineOwner)
+        if (!HasOwnerAccess)
         {
             return;
         }
@@ -142,7 +142,7 @@ public sealed class RulesViewModel : ObservableObject
     /// qualifies, and so does a local PIN session (a store device, or no session at all) passing
     /// AdministrativeAccess whatever the delegated mode.
     /// </summary>
-    private bool IsOnlineOwner => _delegatedMode?.IsActive != true
+    private bool HasOwnerAccess => _delegatedMode?.IsActive != true
         && _onlineSessionContext.Session is { PrincipalType: Application.Models.RuntimePrincipalType.UserAccount, EmployeeRole: Domain.Enums.EmployeeRole.Owner }
         || (_onlineSessionContext.Session?.PrincipalType != Application.Models.RuntimePrincipalType.UserAccount
             && AdministrativeAccess.IsAllowed(_ownerPinService, _onlineSessionContext));

@@ -58,7 +58,7 @@ public sealed class StoreSettingsViewModel : ObservableObject
     /// the owner role, or for a local PIN session (a store device, or no session at all) when a PIN
     /// service was given and administrative access is allowed.
     /// </summary>
-    public bool IsOnlineOwner => delegatedMode?.IsActive != true && ((_sessionContext.Session?.PrincipalType == RuntimePrincipalType.UserAccount && _sessionContext.Session.EmployeeRole == EmployeeRole.Owner) || (_ownerPin is not null && _sessionContext.Session?.PrincipalType != RuntimePrincipalType.UserAccount && AdministrativeAccess.IsAllowed(_ownerPin, _sessionContext)));
+    public bool HasOwnerAccess => delegatedMode?.IsActive != true && ((_sessionContext.Session?.PrincipalType == RuntimePrincipalType.UserAccount && _sessionContext.Session.EmployeeRole == EmployeeRole.Owner) || (_ownerPin is not null && _sessionContext.Session?.PrincipalType != RuntimePrincipalType.UserAccount && AdministrativeAccess.IsAllowed(_ownerPin, _sessionContext)));
     public string StoreLocationName { get => _storeLocationName; private set => SetProperty(ref _storeLocationName, value); }
     public string StatusMessage { get => _statusMessage; private set => SetProperty(ref _statusMessage, value); }
     public string ErrorMessage { get => _errorMessage; private set => SetProperty(ref _errorMessage, value); }
@@ -75,7 +75,7 @@ public sealed class StoreSettingsViewModel : ObservableObject
         StatusMessage = string.Empty;
         await OwnerPinSettings.LoadAsync();
         // Non-owners get no snapshot, so SaveAsync returns without doing anything.
-        if (!IsOnlineOwner)
+        if (!HasOwnerAccess)
         {
             _loadedSettings = null;
             return;
@@ -86,13 +86,13 @@ public sealed class StoreSettingsViewModel : ObservableObject
         _loadedSettings = Clone(settings);
         ApplyFields(settings);
         StoreLocationName = _sessionContext.Session?.SelectedStoreLocation?.Name ?? "Локальная торговая точка";
-        // IsOnlineOwner is computed and has no setter, so bindings are told about it here.
-        OnPropertyChanged(nameof(IsOnlineOwner));
+        // HasOwnerAccess is computed and has no setter, so bindings are told about it here.
+        OnPropertyChanged(nameof(HasOwnerAccess));
     }
 
     internal async Task SaveAsync()
     {
-        if (!IsOnlineOwner || _loadedSettings is null)
+        if (!HasOwnerAccess || _loadedSettings is null)
         {
             return;
         }

@@ -217,7 +217,7 @@ public sealed class TaskEditorViewModel : ObservableObject
         ErrorMessage = string.Empty;
         // Access is checked on every save, not once at construction, so a session that ends while
         // the dialog is open blocks the save.
-        if (!IsOnlineOwner)
+        if (!HasOwnerAccess)
         {
             ErrorMessage = "Сессия владельца завершена. Закройте редактор и войдите снова.";
             return;
@@ -245,7 +245,7 @@ public sealed class TaskEditorViewModel : ObservableObject
             if (numberMinimum.HasValue && numberMaximum.HasValue && numberMinimum.Value > numberMaximum.Value)
                 throw new ChecklistValidationException("Минимум не может быть больше максимума.");
             // The limit applies to the trimmed unit, which is also the value stored.
-            if (IsNumber && MetricUnit.Trim().Length > 32)
+            if (IsNumber && MetricUnit.Trim().Length > MetricTaskValidation.MaximumUnitLength)
                 throw new ChecklistValidationException("Единица измерения должна содержать не более 32 символов.");
             // With fractions off, both bounds must be whole. For example, 12,5 is rejected, while
             // 12,0 passes because Truncate(12.0) equals 12.0.
@@ -257,7 +257,7 @@ public sealed class TaskEditorViewModel : ObservableObject
             var textMaxLength = 2000;
             // A failed TryParse overwrites textMaxLength with 0, but the throw follows at once, so
             // 0 never reaches the draft. For non-text tasks it stays 2000.
-            if (IsText && (!int.TryParse(TextMaxLengthText, out textMaxLength) || textMaxLength is < 1 or > 4000))
+            if (IsText && (!int.TryParse(TextMaxLengthText, out textMaxLength) || textMaxLength is < 1 or > MetricTaskValidation.MaximumTextLength))
                 throw new ChecklistValidationException("Максимальная длина текста — от 1 до 4000 символов.");
 
             // Values that do not apply to the selected type are sent as null or fixed defaults
@@ -329,7 +329,7 @@ public sealed class TaskEditorViewModel : ObservableObject
         }
         return value;
     }
-    private bool IsOnlineOwner
+    private bool HasOwnerAccess
     {
         get
         {
