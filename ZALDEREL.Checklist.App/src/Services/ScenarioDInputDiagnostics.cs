@@ -18,7 +18,7 @@ internal static class ScenarioDInputDiagnostics
     /// </summary>
     internal static bool IsEnabled(string? product, string? user, string? backend, string? capture, string? input)
         => product == "mirinor" &&
-           user.Equals("MirinorCrash08", StringComparison.OrdinalIgnoreCase) &&
+           string.Equals(user, "MirinorCrash08", StringComparison.OrdinalIgnoreCase) &&
            backend is "http://127.0.0.1:51879" or "http://127.0.0.1:51879/" &&
            capture == "1" &&
            input == "1";
