@@ -50,7 +50,7 @@ public static class ClientServiceRegistration
         services.AddSingleton(new ClientSupportOptions(publicSupportUrl));
         // Resolved once, here. Changes to these environment variables or the user name after
         // startup are not picked up until the next launch.
-        services.AddSingleton<StoreBootstrapRetryOptions>(ScenarioCRetryDiagnosticOptions.Resolve(
+        services.AddSingleton<StoreBootstrapRetryOptions>(LongWaitRetryDiagnosticOptions.Resolve(
             currentProduct.Id,
             Environment.UserName,
             backendOptions.BaseAddress,

@@ -217,7 +217,7 @@ public sealed class TaskItemViewModel : ObservableObject
     private async Task SaveCompletionAsync()
     {
         using var trace = TaskCompletionTrace.Begin(Id);
-        ScenarioERefreshDiagnostics.CompletionStarted();
+        TodayRefreshDiagnostics.CompletionStarted();
         ErrorMessage = null;
         // Taken before the await. IsCompleted changes only after the service accepts it, so a
         // failed save never shows the new state.

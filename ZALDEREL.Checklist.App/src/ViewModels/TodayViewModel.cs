@@ -21,7 +21,7 @@ public sealed class TodayViewModel : ObservableObject
     private readonly IOwnerDelegatedEmployeeModeContext? _delegatedMode;
     private readonly IOwnerDelegatedEmployeeOperations? _delegatedOperations;
     private long _loadGeneration;
-    private readonly List<TaskItemViewModel> _checkboxTasks = [];
+    private readonly List<TaskItemViewModel> _taskItems = [];
     private readonly List<TemperatureHumidityTaskViewModel> _measurements = [];
     /// <summary>
     /// Unsaved metric text outlives reloads. It is keyed by task, date and session identity, so a
@@ -61,7 +61,7 @@ public sealed class TodayViewModel : ObservableObject
     /// </summary>
     public bool CanRefreshFromServer =>
         _measurements.All(x => !x.HasUnsavedInput && (x.IsCompleted || x.SaveCommand.CanExecute(null))) &&
-        _checkboxTasks.All(x => !x.IsSavingMetric && (!x.CanToggleDirectly || x.ToggleCommand.CanExecute(null)));
+        _taskItems.All(x => !x.IsSavingMetric && (!x.CanToggleDirectly || x.ToggleCommand.CanExecute(null)));
 
     public int CompletedCount
     {
@@ -155,7 +155,7 @@ public sealed class TodayViewModel : ObservableObject
         // the latest call rebuilds the collections and older calls return without touching them.
         var load = Interlocked.Increment(ref _loadGeneration);
         var draftKey = GetMetricDraftKey(Guid.Empty, workDate);
-        using var diagnostics = ScenarioERefreshDiagnostics.Begin(_checkboxTasks.Count > 0);
+        using var diagnostics = TodayRefreshDiagnostics.Begin(_taskItems.Count > 0);
         diagnostics.Mark("REFRESH_START");
         _workDate = workDate;
         var snapshot = await _service.GetForDateAsync(workDate);
@@ -201,7 +201,7 @@ public sealed class TodayViewModel : ObservableObject
         DayMeasurements.Clear();
         ClosingMeasurements.Clear();
         ScheduledMeasurements.Clear();
-        _checkboxTasks.Clear();
+        _taskItems.Clear();
         _measurements.Clear();
 
         foreach (var task in snapshot.Tasks)
@@ -232,7 +232,7 @@ public sealed class TodayViewModel : ObservableObject
                 var metricDraftKey = GetMetricDraftKey(task.Id, workDate);
                 // A completed task drops its draft so an old unsaved value is not shown again.
                 if (task.IsCompleted) _metricDrafts.Remove(metricDraftKey);
-                var checkbox = new TaskItemViewModel(
+                var taskItem = new TaskItemViewModel(
                                    task,
                                    workDate,
                                    _service,
@@ -245,10 +245,10 @@ public sealed class TodayViewModel : ObservableObject
                                    value => { if (value is null) _metricDrafts.Remove(metricDraftKey); else _metricDrafts[metricDraftKey] = value; },
                                    () => metricDraftKey == GetMetricDraftKey(task.Id, workDate) && _workDate == workDate,
                                    id => MetricInputRequested?.Invoke(id));
-                _checkboxTasks.Add(checkbox);
+                _taskItems.Add(taskItem);
                 // Metrics are gathered in one list whatever their day block.
-                if (checkbox.IsMetric) ShiftMetrics.Add(checkbox);
-                else GetCollection(task.DayBlock).Add(checkbox);
+                if (taskItem.IsMetric) ShiftMetrics.Add(taskItem);
+                else GetCollection(task.DayBlock).Add(taskItem);
             }
         }
         diagnostics.Mark("COLLECTION_REPLACE_END");
@@ -267,7 +267,7 @@ public sealed class TodayViewModel : ObservableObject
 
     public void RefreshTimedStates()
     {
-        foreach (var task in _checkboxTasks)
+        foreach (var task in _taskItems)
         {
             task.RefreshTimingState();
         }
@@ -280,7 +280,7 @@ public sealed class TodayViewModel : ObservableObject
     public void HighlightTask(Guid taskDefinitionId)
     {
         // Exactly the matching items are marked, and all others are cleared.
-        foreach (var task in _checkboxTasks) task.IsReminderTarget = task.Id == taskDefinitionId;
+        foreach (var task in _taskItems) task.IsReminderTarget = task.Id == taskDefinitionId;
         foreach (var measurement in _measurements) measurement.IsReminderTarget = measurement.Id == taskDefinitionId;
     }
 
@@ -310,8 +310,8 @@ public sealed class TodayViewModel : ObservableObject
     {
         // Totals cover every available item, including measurements hidden during monitoring, so
         // they can exceed the sum of the section counts.
-        TotalCount = _checkboxTasks.Count + _measurements.Count;
-        CompletedCount = _checkboxTasks.Count(task => task.IsCompleted) + _measurements.Count(task => task.IsCompleted);
+        TotalCount = _taskItems.Count + _measurements.Count;
+        CompletedCount = _taskItems.Count(task => task.IsCompleted) + _measurements.Count(task => task.IsCompleted);
         OnPropertyChanged(nameof(ProgressPercent));
         OnPropertyChanged(nameof(ProgressText));
         OnPropertyChanged(nameof(ProgressPercentText));
@@ -352,7 +352,7 @@ public sealed class TodayViewModel : ObservableObject
     private void HandleTaskStateChanged()
     {
         RecalculateProgress();
-        ScenarioERefreshDiagnostics.RecordTodayState(TotalCount, CompletedCount);
+        TodayRefreshDiagnostics.RecordTodayState(TotalCount, CompletedCount);
         TaskStateChanged?.Invoke(this, EventArgs.Empty);
     }
 

@@ -11,7 +11,7 @@ public partial class TodayView : UserControl
     public TodayView()
     {
         InitializeComponent();
-        ScenarioDInputDiagnostics.Attach(this);
+        TodayInputDiagnostics.Attach(this);
         // The page view model outlives this view, which the main window builds anew on every visit,
         // so the view listens only while it is loaded.
         Loaded += (_, _) => Listen(DataContext as TodayViewModel);

@@ -7,8 +7,8 @@ using ZALDEREL.Checklist.Infrastructure.Persistence;
 
 namespace ZALDEREL.Checklist.App.Services;
 
-/// <summary>Authorized proof-only refresh boundary; disabled and no-op outside scenario E.</summary>
-internal static class ScenarioERefreshDiagnostics
+/// <summary>Logs Today refresh stages and can hold one refresh at its boundary; a no-op unless enabled.</summary>
+internal static class TodayRefreshDiagnostics
 {
     /// <summary>
     /// The hold is armed only while this file exists, checked on each eligible refresh.
@@ -140,7 +140,7 @@ internal static class ScenarioERefreshDiagnostics
             Mark("REFRESH_BOUNDARY_HELD");
             try
             {
-                bool released = await ScenarioERefreshDiagnostics.WaitForClickAsync(
+                bool released = await TodayRefreshDiagnostics.WaitForClickAsync(
                     waiting.Task,
                     TimeSpan.FromMinutes(15));
                 Mark(released ? "REFRESH_BOUNDARY_RELEASED_BY_COMMAND" : "REFRESH_BOUNDARY_TIMEOUT");

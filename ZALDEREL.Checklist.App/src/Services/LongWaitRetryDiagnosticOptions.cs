@@ -3,7 +3,7 @@ using ZALDEREL.Checklist.Application.Services;
 
 namespace ZALDEREL.Checklist.App.Services;
 
-internal static class ScenarioCRetryDiagnosticOptions
+internal static class LongWaitRetryDiagnosticOptions
 {
     /// <summary>
     /// Long-wait retry timing applies only when every input matches exactly; anything else gets the

@@ -10,8 +10,8 @@ using ZALDEREL.Checklist.App.ViewModels;
 
 namespace ZALDEREL.Checklist.App.Services;
 
-/// <summary>Explicit proof-only Today input observer; no automatic scenario actions.</summary>
-internal static class ScenarioDInputDiagnostics
+/// <summary>Logs left clicks on the Today view and whether each hit a task check box; it only observes input.</summary>
+internal static class TodayInputDiagnostics
 {
     /// <summary>
     /// The backend is compared as raw text, so both the slashed and unslashed forms are listed.
