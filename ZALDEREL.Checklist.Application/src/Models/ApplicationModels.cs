@@ -1,4 +1,4 @@
-// Файл: src/Application/Models/ApplicationModels.cs
+// Файл: ZALDEREL.Checklist.Application/src/Models/ApplicationModels.cs
 // Описание: Application DTO contracts for ZALDEREL.Checklist.
 
 using ZALDEREL.Checklist.Domain.Enums;

@@ -7,7 +7,7 @@ namespace ZALDEREL.Checklist.Application.Models
     /// Результат попытки передачи одной серверной партии.
     /// </summary>
     /// <param name="Status">Точный исход.</param>
-    /// <param name="Items">Полученное подтверждение, когда статус равен <see cref="StoreSyncGatewayStatus.Delivered"/>.</param>
+    /// <param name="Items">Полученное подтверждение, когда статус равен <see cref="StoreSyncGatewayStatus.Success"/>.</param>
     /// <param name="DeferredOperationIds">Операции, отложенные до более поздней авторизационной микровыборки.</param>
     public sealed record StoreSyncGatewayResult(
         StoreSyncGatewayStatus Status,

@@ -6,9 +6,9 @@ namespace ZALDEREL.Checklist.Application.Models
     /// Mutation, ожидающая передачи с локально присвоенной устойчивой наблюдаемостью.
     /// </summary>
     /// <param name="OperationId">Глобальный идентификатор mutation.</param>
-    /// <param name="StoreDeviceId">Торговая точка, владеющая устройством.</param>
+    /// <param name="StoreDeviceId">Устройство торговой точки, поставившее операцию.</param>
     /// <param name="StoreLocationId">Выбранное точное торговое отделение.</param>
-    /// <param name="EntityId">Создаваемый клиент или изменяемая анкета.</param>
+    /// <param name="EntityId">Изменяемая сущность: выполнение, замер, задача, правило, настройки или внутренняя задача.</param>
     /// <param name="MutationType">Тип mutation.</param>
     /// <param name="Payload">Упакованная специфичная для сущности полезная нагрузка.</param>
     /// <param name="BaseServerRevision">Последняя увиденная версия, или null для создания.</param>

@@ -7,8 +7,8 @@ namespace ZALDEREL.Checklist.Application.Services;
 public static class AdministrativeAccess
 {
     /// <summary>
-    /// Managers need no PIN. Store devices and absent or other sessions need an unlocked PIN. A
-    /// missing entitlement permits the change.
+    /// A signed-in owner needs no PIN, and other signed-in roles are refused. Store devices and
+    /// absent or other sessions need an unlocked PIN. A missing entitlement permits the change.
     /// </summary>
     public static bool IsAllowed(IOwnerPinService pin, IOnlineSessionContext context)=>context?.Session switch
     {

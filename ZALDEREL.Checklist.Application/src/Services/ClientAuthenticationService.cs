@@ -408,7 +408,7 @@ public sealed class ClientAuthenticationService(
                 "Администрирование платформы будет доступно в отдельном интерфейсе");
         }
 
-        // A manager with no locations is still allowed in. Every other role is refused.
+        // An owner with no locations is still allowed in. Every other role is refused.
         if (session.StoreLocations.Count == 0 && session.EmployeeRole != EmployeeRole.Owner)
         {
             return new ClientAuthenticationResult(ClientAuthenticationStatus.NoAvailableStoreLocations, session,
