@@ -124,9 +124,9 @@ CREATE TABLE IF NOT EXISTS rate_buckets(id TEXT PRIMARY KEY,next_ms INTEGER NOT 
         if (single != null) return JsonSerializer.Deserialize<NotificationEvent>(single) == e;
         // A partial daily cycle stores only already-queued snapshot parts; the next complete
         // cycle freezes the whole enumerated set before returning any usable delivery.
-        string? bases = DailyReportIdentity.BaseKey(e.SourceKey);
-        if (e.Kind != NotificationKind.DailySummary || bases == null) return false;
-        string? setJson = Scalar(db, null, "SELECT json FROM frozen_daily_sets WHERE id=$id;", ("$id", Identity.Hash(e.Scope, e.Source, bases, e.Kind))) as string;
+        string? baseKey = DailyReportIdentity.BaseKey(e.SourceKey);
+        if (e.Kind != NotificationKind.DailySummary || baseKey == null) return false;
+        string? setJson = Scalar(db, null, "SELECT json FROM frozen_daily_sets WHERE id=$id;", ("$id", Identity.Hash(e.Scope, e.Source, baseKey, e.Kind))) as string;
         return setJson != null && JsonSerializer.Deserialize<NotificationEvent[]>(setJson)!.Contains(e);
     }
 

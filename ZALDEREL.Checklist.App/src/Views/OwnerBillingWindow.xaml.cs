@@ -17,7 +17,7 @@ public partial class OwnerBillingWindow : Window
     private Guid? _checkoutId;
     private string? _paymentUrl;
     private StoreLicenseAddition? _paidAddition;
-    private int _quoteVersion;
+    private int _quoteGeneration;
     private bool _loading;
     private bool _paying;
     private CancellationTokenSource? _quoteCancellation;
@@ -121,7 +121,7 @@ public partial class OwnerBillingWindow : Window
         var cancellation = _quoteCancellation.Token;
         // Every new quote requires the terms to be accepted again.
         OrderOfferConfirmation.IsChecked = false;
-        var generation = ++_quoteVersion;
+        var generation = ++_quoteGeneration;
         _quote = null;
         PayButton.IsEnabled = false;
         var additional = AdditionalMode.IsChecked == true;
@@ -157,7 +157,7 @@ public partial class OwnerBillingWindow : Window
                 additional ? "AddStoreLicenses" : "Subscription"), cancellation);
             // A slower response from an earlier request can arrive after a newer one has started.
             // Only the latest generation may update the view; older results are dropped.
-            if (generation != _quoteVersion)
+            if (generation != _quoteGeneration)
             {
                 return;
             }
@@ -187,7 +187,7 @@ public partial class OwnerBillingWindow : Window
         }
         catch (Exception ex)
         {
-            if (generation == _quoteVersion)
+            if (generation == _quoteGeneration)
             {
                 CheckoutState.Text = ex.Message;
             }

@@ -17,18 +17,18 @@ namespace ZALDEREL.Checklist.Infrastructure.Persistence.Sync;
 /// </summary>
 public sealed class SqliteStoreBootstrapApplier : ILocalStoreBootstrapApplier
 {
-    private readonly SqliteChecklistDatabase db; private readonly TimeProvider time;
+    private readonly SqliteChecklistDatabase database; private readonly TimeProvider timeProvider;
 
     public SqliteStoreBootstrapApplier(SqliteChecklistDatabase database, TimeProvider timeProvider)
     {
-        db = database;
-        time = timeProvider;
+        this.database = database;
+        this.timeProvider = timeProvider;
     }
 
     public async Task<LocalStoreBootstrapResult> ApplyAsync(StoreBootstrapData data, CancellationToken cancellationToken = default)
     {
         // One context and one transaction cover every read and write below.
-        await using var context = db.CreateContext();
+        await using var context = database.CreateContext();
         await using var transaction = await context.Database.BeginTransactionAsync(cancellationToken);
         var pending = await context.StoreSyncOutbox.AsNoTracking()
             .Where(x => x.StoreLocationId == data.Location.Id)
@@ -83,7 +83,7 @@ public sealed class SqliteStoreBootstrapApplier : ILocalStoreBootstrapApplier
             return new LocalStoreBootstrapResult(LocalStoreBootstrapStatus.RejectedPendingLocalChanges, 0);
         }
         // One timestamp is shared by all sync records and the state row written in this run.
-        var now = time.GetUtcNow().UtcDateTime; var conflicts = 0;
+        var now = timeProvider.GetUtcNow().UtcDateTime; var conflicts = 0;
         await UpsertScopeAsync(context, data, cancellationToken);
         foreach (var incoming in data.TaskDefinitions)
         {
