@@ -10,7 +10,9 @@ using ZALDEREL.Checklist.App.ViewModels;
 
 namespace ZALDEREL.Checklist.App.Services;
 
-/// <summary>Logs left clicks on the Today view and whether each hit a task check box; it only observes input.</summary>
+/// <summary>
+/// Logs left clicks on the Today view and whether each hit a task check box; it only observes input.
+/// </summary>
 internal static class TodayInputDiagnostics
 {
     /// <summary>

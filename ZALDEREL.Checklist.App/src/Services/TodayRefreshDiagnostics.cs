@@ -7,7 +7,9 @@ using ZALDEREL.Checklist.Infrastructure.Persistence;
 
 namespace ZALDEREL.Checklist.App.Services;
 
-/// <summary>Logs Today refresh stages and can hold one refresh at its boundary; a no-op unless enabled.</summary>
+/// <summary>
+/// Logs Today refresh stages and can hold one refresh at its boundary; a no-op unless enabled.
+/// </summary>
 internal static class TodayRefreshDiagnostics
 {
     /// <summary>
