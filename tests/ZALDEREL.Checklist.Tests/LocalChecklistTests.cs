@@ -82,6 +82,25 @@ public sealed class LocalChecklistTests
     }
 
     [Fact]
+    public async Task HistoryBackfillLeavesOutATaskAddedAfterTheDayInTheStoresTime()
+    {
+        using var client = await LocalClient.StartAsync(new DateTimeOffset(2026, 12, 14, 10, 0, 0, TimeSpan.FromHours(3)));
+        client.Clock.Zone = TimeZoneInfo.CreateCustomTimeZone("+03", TimeSpan.FromHours(3), "+03", "+03");
+        var monday = client.Date;
+        var ticked = await client.AddTaskAsync("Открыть кассу", TaskExecutionType.Checkbox);
+        await client.Today.SetCheckboxCompletionAsync(ticked, monday, true);
+        // Added on Tuesday at 00:30 in the store, 21:30 UTC on Monday.
+        var addedAt = new DateTime(2026, 12, 14, 21, 30, 0, DateTimeKind.Utc);
+        await client.Tasks.AddAsync(new Domain.Entities.TaskDefinition { Id = Guid.NewGuid(), Name = "Полить цветы", IsActive = true,
+            DayBlock = TaskDayBlock.Day, ExecutionType = TaskExecutionType.Checkbox, ScheduleType = TaskScheduleType.Daily, CreatedAtUtc = addedAt, UpdatedAtUtc = addedAt });
+
+        client.Clock.Now = client.Clock.Now.AddDays(1);
+        await client.Initializer.InitializeAsync();
+
+        Assert.Equal(ticked, Assert.Single((await client.History.GetDayAsync(monday)).Tasks).TaskDefinitionId);
+    }
+
+    [Fact]
     public async Task RulesAreReadAndConfirmedAndTheOwnerEditsThem()
     {
         using var client = await LocalClient.StartAsync();

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using ZALDEREL.Checklist.Application.Abstractions;
 using ZALDEREL.Checklist.Application.Models;
 using ZALDEREL.Checklist.Application.Services;
@@ -118,6 +119,44 @@ public sealed class OnlineServicesTests
         await online.Connectivity.PushPendingAsync();
         Assert.Equal((0, 1), await online.Summary() is var kept ? (kept.Pending, kept.PermanentFailures) : default);
         Assert.Equal(StoreConnectivityStatus.SyncProblem, online.Connectivity.Current.Status);
+
+        // A 401 asks for fresh access; it is no entitlement block.
+        var invalidated = false;
+        online.Connectivity.BindingInvalidated += (_, _) => invalidated = true;
+        online.Backend.Json("POST", ApiRoutes.StoreSyncPush(Store), null, HttpStatusCode.Unauthorized);
+        await online.Local.Today.SetCheckboxCompletionAsync(task.Id, online.Local.Date, true);
+        await online.Connectivity.PushPendingAsync();
+        Assert.Equal((StoreConnectivityStatus.SyncProblem, true, true), (online.Connectivity.Current.Status, online.Connectivity.Current.AccessRefreshRequired, invalidated));
+    }
+
+    [Fact]
+    public async Task BootstrapAgainKeepsNoProtectedChangeAndTakesTheServersNextChange()
+    {
+        using var online = await Online.StartAsync();
+        await online.SignInOwnerAsync();
+        var task = Online.TaskDto("Открыть смену");
+        var metric = Online.TaskDto("Посетители") with { ExecutionType = (int)TaskExecutionType.Number, NumberMinimum = 10, NumberMaximum = 50 };
+        online.BootstrapServes(task, metric);
+        Assert.Equal(StoreBootstrapStatus.Success, (await online.Bootstrap.BootstrapAsync(Store)).Status);
+        Assert.Equal(StoreBootstrapStatus.Success, (await online.Bootstrap.BootstrapAsync(Store)).Status);
+
+        // The server takes the owner's edit as revision 2 and serves it from then on.
+        online.SyncAnswers(StoreSyncItemResultStatus.Applied, item =>
+        {
+            var edited = JsonNode.Parse(item.Payload)!;
+            edited["Revision"] = 2;
+            online.BootstrapServes(task = edited.Deserialize<TaskDefinitionBootstrapDto>()!, metric);
+        });
+        var dispatcher = new AdministrativeSyncDispatcher(online.Local.Sessions, new HttpStoreSyncGateway(online.Backend.Client, online.Backend.Options, online.Tokens),
+            new SqliteServerRevisionProvider(online.Local.Database, online.Local.Time), online.Connectivity, online.Bootstrap);
+        await new TaskManagementService(online.Local.Tasks, online.Local.Pin, online.Local.Sessions, null, online.Local.Sessions, dispatcher)
+            .UpdateAsync(task.Id, new TaskDefinitionDraft("Открыть смену к 9:00", "", true, TaskDayBlock.Morning, TaskExecutionType.Checkbox, TaskScheduleType.Daily, null, null, null, null));
+        Assert.Equal(StoreBootstrapStatus.Success, (await online.Bootstrap.BootstrapAsync(Store)).Status);
+
+        online.BootstrapServes(task with { Name = "Открыть смену к 8:30", Revision = 3 }, metric with { NumberMinimum = 1.5m, NumberMaximum = 2.25m, Revision = 2 });
+        Assert.Equal(StoreBootstrapStatus.Success, (await online.Bootstrap.BootstrapAsync(Store)).Status);
+        Assert.Equal("Открыть смену к 8:30", (await online.Local.Tasks.GetByIdAsync(task.Id))!.Name);
+        Assert.Equal(2.25m, (await online.Local.Tasks.GetByIdAsync(metric.Id))!.NumberMaximum);
     }
 
     [Fact]
@@ -167,6 +206,18 @@ public sealed class OnlineServicesTests
 
         online.Backend.Json("GET", "/api/billing/history", new BillingCustomerSummary("Active", Expires, 2, false, null, null, null, false, false, [], 1));
         Assert.Equal(2, (await new HttpCustomerBillingGateway(online.Backend.Client, online.Backend.Options, online.Tokens).SummaryAsync()).LicensedStoreLocationCount);
+    }
+
+    [Fact]
+    public async Task BillingPlansFailWithTheBillingMessage()
+    {
+        using var online = await Online.StartAsync();
+        var billing = new HttpCustomerBillingGateway(online.Backend.Client, online.Backend.Options, online.Tokens);
+        Assert.Equal("Сессия владельца завершена. Войдите снова.", (await Assert.ThrowsAsync<CustomerBillingException>(() => billing.PlansAsync())).Message);
+
+        await online.SignInOwnerAsync();
+        online.Backend.Json("GET", "/api/billing/plans", new { message = "Тарифы временно недоступны" }, HttpStatusCode.InternalServerError);
+        Assert.Equal("Тарифы временно недоступны", (await Assert.ThrowsAsync<CustomerBillingException>(() => billing.PlansAsync())).Message);
     }
 
     [Fact]
@@ -336,23 +387,31 @@ public sealed class OnlineServicesTests
 
         public void DeviceServer()
         {
-            var at = DateTime.UtcNow.AddDays(-1);
             Backend.Json("POST", ApiRoutes.ActivateDevice, new StoreDeviceActivationResponse(DeviceId, Store, "secret"))
                 .Json("POST", ApiRoutes.DeviceSession, new StoreDeviceSessionResponse("Bearer", "device", Expires))
-                .Json("GET", ApiRoutes.CurrentDevice, new CurrentStoreDeviceResponse(DeviceId, Organization, "Музыка", Store, "Анапа", true))
-                .Json("GET", ApiRoutes.StoreBootstrap(Store), new StoreBootstrapResponse(Organization, "Музыка", 1,
-                    new StoreLocationBootstrapDto(Store, "Анапа", true, 10, 1, at, at), DateOnly.FromDateTime(at), DateTimeOffset.UtcNow, [], [],
-                    [new TaskDefinitionBootstrapDto(Guid.NewGuid(), null, "Открыть смену", "", true, 10, 1, 1, 1, null, null, null, null, false, null, 1, at, at)],
-                    [new DailyRuleBootstrapDto(Guid.NewGuid(), 10, "Правило", "Текст", true, false, null, 1, at, at)],
-                    new StoreSettingsBootstrapDto(Store, true, false, true, true, true, true, 1, at, at), [], [], []));
+                .Json("GET", ApiRoutes.CurrentDevice, new CurrentStoreDeviceResponse(DeviceId, Organization, "Музыка", Store, "Анапа", true));
+            BootstrapServes(TaskDto("Открыть смену"));
         }
 
+        public static readonly DateTime At = DateTime.UtcNow.AddDays(-1);
+        private readonly DailyRuleBootstrapDto _rule = new(Guid.NewGuid(), 10, "Правило", "Текст", true, false, null, 1, At, At);
+
+        public static TaskDefinitionBootstrapDto TaskDto(string name) => new(Guid.NewGuid(), null, name, "", true, 10, 1, 1, 1, null, null, null, null, false, null, 1, At, At);
+
         /// <summary>
-        /// Every pushed operation gets the same answer.
+        /// The store's snapshot: these tasks, one rule and the settings.
         /// </summary>
-        public void SyncAnswers(StoreSyncItemResultStatus status) => Backend.On("POST", ApiRoutes.StoreSyncPush(Store), request =>
+        public void BootstrapServes(params TaskDefinitionBootstrapDto[] tasks) => Backend.Json("GET", ApiRoutes.StoreBootstrap(Store), new StoreBootstrapResponse(Organization, "Музыка", 1,
+            new StoreLocationBootstrapDto(Store, "Анапа", true, 10, 1, At, At), DateOnly.FromDateTime(At), DateTimeOffset.UtcNow, [], [], tasks, [_rule],
+            new StoreSettingsBootstrapDto(Store, true, false, true, true, true, true, 1, At, At), [], [], []));
+
+        /// <summary>
+        /// Every pushed operation gets the same answer, after the server has seen it.
+        /// </summary>
+        public void SyncAnswers(StoreSyncItemResultStatus status, Action<StoreSyncPushItemDto>? received = null) => Backend.On("POST", ApiRoutes.StoreSyncPush(Store), request =>
         {
             var pushed = JsonSerializer.Deserialize<StoreSyncPushRequest>(request.Content!.ReadAsStringAsync().Result, JsonSerializerOptions.Web)!;
+            foreach (var item in pushed.Items) received?.Invoke(item);
             return new HttpResponseMessage(HttpStatusCode.OK)
             {
                 Content = JsonContent.Create(new StoreSyncPushResponse(pushed.Items.Select(item => new StoreSyncPushItemResultDto(item.OperationId, status, 2)).ToList()))

@@ -101,7 +101,7 @@ public sealed class StoreDeviceConnectivityCoordinator(
             Publish(new StoreConnectivitySnapshot(
                 failure switch
                 {
-                    StoreSyncGatewayStatus.Unauthorized or StoreSyncGatewayStatus.Forbidden => StoreConnectivityStatus.Restricted,
+                    StoreSyncGatewayStatus.Forbidden => StoreConnectivityStatus.Restricted,
                     StoreSyncGatewayStatus.ServerUnavailable => StoreConnectivityStatus.Offline,
                     not null => StoreConnectivityStatus.SyncProblem,
                     _ when summary.HasProblems => StoreConnectivityStatus.SyncProblem,

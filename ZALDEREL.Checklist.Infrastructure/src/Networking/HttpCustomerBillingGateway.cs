@@ -16,7 +16,7 @@ public sealed class HttpCustomerBillingGateway : ZALDEREL.Checklist.Application.
     private readonly HttpClient http; private readonly BackendClientOptions options; private readonly IAccessTokenProvider tokens;
 
     public HttpCustomerBillingGateway(HttpClient http, BackendClientOptions options, IAccessTokenProvider tokens) => (this.http, this.options, this.tokens)=(http,options,tokens);
-    public Task<IReadOnlyList<BillingPlanOffer>> PlansAsync(CancellationToken ct=default)=>Send<BillingPlanOffer[]>(HttpMethod.Get, "/api/billing/plans", null, ct).ContinueWith(x=>x.Result as IReadOnlyList<BillingPlanOffer>, ct, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+    public async Task<IReadOnlyList<BillingPlanOffer>> PlansAsync(CancellationToken ct=default)=>await Send<BillingPlanOffer[]>(HttpMethod.Get, "/api/billing/plans", null, ct);
     public Task<BillingPriceQuote> QuoteAsync(BillingQuoteRequest request, CancellationToken ct=default)=>Send<BillingPriceQuote>(HttpMethod.Post, "/api/billing/quote", request, ct);
     public Task<BillingCheckoutResponse> CheckoutAsync(BillingCheckoutRequest request, CancellationToken ct=default)=>Send<BillingCheckoutResponse>(HttpMethod.Post, "/api/billing/checkout", request, ct);
     /// <summary>

@@ -65,16 +65,16 @@ public sealed class SqliteServerRevisionProvider : IServerRevisionProvider
     }
 
     /// <summary>
-    /// The constants fill bootstrap fields the entity lacks. Changing them or the argument order
-    /// changes every hash, so stored hashes stop matching.
+    /// The same form and argument order as the bootstrap applier's, so its hashes match the ones
+    /// stored here.
     /// </summary>
-    private static BootstrapTaskDefinition ToBootstrap(TaskDefinition x) => new(x.Id, x.AssignedEmployeeId, x.Name, x.Description, x.IsActive, x.DisplayOrder, x.DayBlock, x.ExecutionType, x.ScheduleType, x.ScheduledTime, x.ScheduledDayOfWeek, x.ScheduledDayOfMonth, x.OneTimeDate, x.IsDeleted, x.ArchivedAtUtc, 0, x.CreatedAtUtc, x.UpdatedAtUtc, x.MonthlyWindowDays, null, true, null, null, true, 2000);
+    private static BootstrapTaskDefinition ToBootstrap(TaskDefinition x) => new(x.Id, x.AssignedEmployeeId, x.Name, x.Description, x.IsActive, x.DisplayOrder, x.DayBlock, x.ExecutionType, x.ScheduleType, x.ScheduledTime, x.ScheduledDayOfWeek, x.ScheduledDayOfMonth, x.OneTimeDate, x.IsDeleted, x.ArchivedAtUtc, 0, x.CreatedAtUtc, x.UpdatedAtUtc, x.MonthlyWindowDays, x.MetricUnit, x.NumberAllowsFraction, x.NumberMinimum, x.NumberMaximum, x.AnswerRequired, x.TextMaxLength);
     private static BootstrapDailyRule ToBootstrap(DailyRule x) => new(x.Id, x.DisplayOrder, x.Title, x.Body, x.IsActive, x.IsDeleted, x.ArchivedAtUtc, 0, x.CreatedAtUtc, x.UpdatedAtUtc);
     private static BootstrapStoreSettings ToBootstrap(StoreSettings x) => new(x.StoreLocationId, x.AutostartEnabled, x.TrayEnabled, x.ForbidPreviousDayCompletion, x.DailyTasksModuleEnabled, x.ClimateModuleEnabled, x.InternalTasksModuleEnabled, 0, x.CreatedAtUtc, x.UpdatedAtUtc);
 
     private static string Hash<T>(T value)
     {
-        string json = JsonSerializer.Serialize(value, HashOptions);
+        string json = MetricCompatibleJson.Serialize(value, HashOptions);
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(json)));
     }
 

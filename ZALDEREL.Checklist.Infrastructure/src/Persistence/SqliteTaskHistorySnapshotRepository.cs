@@ -332,7 +332,9 @@ public sealed class SqliteTaskHistorySnapshotRepository
                     factTaskIds.Contains(task.Id)
                     || (!task.IsDeleted
                         && task.IsActive
-                        && DateOnly.FromDateTime(task.CreatedAtUtc)
+                        && DateOnly.FromDateTime(TimeZoneInfo.ConvertTimeFromUtc(
+                                task.CreatedAtUtc,
+                                _database.TimeProvider.LocalTimeZone))
                             <= workDate
                         && IsScheduledForDate(task, workDate)));
 

@@ -5,7 +5,8 @@ namespace ZALDEREL.Checklist.Infrastructure.Persistence.Sync;
 
 /// <summary>
 /// JSON for content hashes that leaves out the metric fields (schema 9) while they hold their
-/// defaults, so a row without metrics hashes as it did before those fields existed.
+/// defaults, so a row without metrics hashes as it did before those fields existed. Numbers in
+/// them are written without trailing zeros: SQLite gives 10 back as 10.0.
 /// </summary>
 internal static class MetricCompatibleJson
 {
@@ -30,6 +31,8 @@ internal static class MetricCompatibleJson
             {
                 if (fields.TryGetPropertyValue(name, out var field) && JsonNode.DeepEquals(field, defaultValue))
                     fields.Remove(name);
+                else if (field is JsonValue metric && metric.TryGetValue<decimal>(out var number))
+                    fields[name] = number / 1.0000000000000000000000000000m;
             }
         }
 
