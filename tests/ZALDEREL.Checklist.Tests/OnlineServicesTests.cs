@@ -160,6 +160,39 @@ public sealed class OnlineServicesTests
     }
 
     [Fact]
+    public async Task OwnerInEmployeeModeTicksAgainAfterALostReplyAndAnUntick()
+    {
+        using var online = await Online.StartAsync();
+        await online.SignInOwnerAsync();
+        var dto = Online.TaskDto("Открыть смену");
+        online.BootstrapServes(dto);
+        Assert.True((await online.Bootstrap.BootstrapAsync(Store)).Succeeded);
+        Assert.True(online.Local.DelegatedMode.Enter(Store));
+
+        // The server applies each operation once; its answer to the first one is lost.
+        var applied = new HashSet<Guid>();
+        bool? completed = null;
+        online.Backend.On("POST", ApiRoutes.StoreSyncPush(Store), request =>
+        {
+            var item = Assert.Single(JsonSerializer.Deserialize<StoreSyncPushRequest>(request.Content!.ReadAsStringAsync().Result, JsonSerializerOptions.Web)!.Items);
+            var fresh = applied.Add(item.OperationId);
+            if (fresh) completed = JsonSerializer.Deserialize<TaskCompletionMutationDto>(item.Payload)!.Completed;
+            return applied.Count == 1 ? new HttpResponseMessage(HttpStatusCode.ServiceUnavailable) : new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = JsonContent.Create(new StoreSyncPushResponse([new StoreSyncPushItemResultDto(item.OperationId, fresh ? StoreSyncItemResultStatus.Applied : StoreSyncItemResultStatus.AlreadyApplied, 2)]))
+            };
+        });
+        var operations = new OwnerDelegatedEmployeeOperations(online.Local.Sessions, online.Local.DelegatedMode, new HttpStoreSyncGateway(online.Backend.Client, online.Backend.Options, online.Tokens),
+            online.Bootstrap, new SqliteServerRevisionProvider(online.Local.Database, online.Local.Time), online.Local.Executions);
+        var task = (await online.Local.Tasks.GetByIdAsync(dto.Id))!;
+        var now = online.Local.Time.GetLocalNow();
+        await Assert.ThrowsAsync<ChecklistValidationException>(() => operations.SetTaskCompletionAsync(task, online.Local.Date, true, now));
+        await operations.SetTaskCompletionAsync(task, online.Local.Date, false, now);
+        await operations.SetTaskCompletionAsync(task, online.Local.Date, true, now);
+        Assert.True(completed);
+    }
+
+    [Fact]
     public async Task OwnerCreatesListsAndRevokesDevices()
     {
         using var online = await Online.StartAsync();

@@ -80,9 +80,12 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
         var executionId = existing?.Id ?? Guid.NewGuid();
         var changedUtc = changedAt.UtcDateTime;
         // The key includes the completed flag. Re-sending the same state reuses the cached
-        // operations, while toggling produces a different key and new OperationIds.
+        // operations, while toggling produces a different key and new OperationIds, and drops the
+        // other state's cached operations, so a later toggle back is not answered AlreadyApplied.
         var key = FormattableString.Invariant(
             $"completion|{locationId:N}|{task.Id:N}|{workDate:yyyyMMdd}|{completed}");
+        _pending.TryRemove(FormattableString.Invariant(
+            $"completion|{locationId:N}|{task.Id:N}|{workDate:yyyyMMdd}|{!completed}"), out _);
         var items = await GetOrCreateAsync(key, async () =>
         {
             var executionBaseline = await _revisions.GetAsync(
