@@ -28,8 +28,8 @@ public sealed class OwnerDelegatedEmployeeOperations : IOwnerDelegatedEmployeeOp
     /// <summary>
     /// Prepared push items keyed by the content of the change. A retry with the same key resends
     /// the same list, so the OperationIds stay the same and the server can report AlreadyApplied
-    /// instead of creating a duplicate. Entries are removed only after a completed push or after an
-    /// Unauthorized or Forbidden response.
+    /// instead of creating a duplicate. Entries are removed after a completed push, after an
+    /// Unauthorized or Forbidden response, or when a completion is toggled to the other state.
     /// </summary>
     private readonly ConcurrentDictionary<string, IReadOnlyList<StoreSyncPushItemDto>> _pending = new();
     /// <summary>
